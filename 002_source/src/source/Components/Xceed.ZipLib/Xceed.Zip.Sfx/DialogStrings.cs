@@ -1,0 +1,9 @@
+namespace Xceed.Zip.Sfx
+{
+  public enum DialogStrings
+  {
+    ProgressBar,
+    Title,
+    CurrentFolder
+  }
+}

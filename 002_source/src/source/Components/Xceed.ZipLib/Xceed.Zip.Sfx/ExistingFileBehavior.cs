@@ -1,0 +1,10 @@
+namespace Xceed.Zip.Sfx
+{
+  public enum ExistingFileBehavior
+  {
+    Prompt,
+    SkipAlways,
+    OverwriteAlways,
+    OverwriteOlderOnly
+  }
+}

@@ -1,0 +1,7 @@
+namespace Xceed.Zip.Sfx
+{
+	internal interface INotifyChanges
+	{
+		event ChangedEventHandler Changed;
+	}
+}

@@ -1,0 +1,10 @@
+namespace Xceed.Utils.Storage
+{
+  internal enum StorageItemState
+  {
+    UpToDate,
+    NeedUpdate,
+    Discarded,
+    Unassigned
+  }
+}

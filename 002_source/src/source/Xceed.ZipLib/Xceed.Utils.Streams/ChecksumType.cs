@@ -1,0 +1,8 @@
+namespace Xceed.Utils.Streams
+{
+  internal enum ChecksumType
+  {
+    Adler32,
+    CRC32
+  }
+}

@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace Xceed.Utils.Streams
+{
+  internal interface IPassThroughStream
+  {
+    Stream InnerStream { get; }
+  }
+}

@@ -1,0 +1,7 @@
+namespace Xceed.Utils.Streams
+{
+	internal interface ITransientStream
+	{
+		bool Transient{ get; set; }
+	}
+}

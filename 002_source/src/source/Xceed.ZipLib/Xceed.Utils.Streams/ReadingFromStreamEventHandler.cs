@@ -1,0 +1,4 @@
+namespace Xceed.Utils.Streams
+{
+	internal delegate void ReadingFromStreamEventHandler( object sender, DataNotifyStreamArgs args );
+}

@@ -1,0 +1,4 @@
+namespace Xceed.Utils.Streams
+{
+	internal delegate void WritingToStreamEventHandler( object sender, DataNotifyStreamArgs args );
+}

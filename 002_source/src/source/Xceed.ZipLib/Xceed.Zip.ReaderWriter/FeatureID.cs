@@ -1,0 +1,7 @@
+namespace Xceed.Zip.ReaderWriter
+{
+	internal enum FeatureID
+	{
+		NoFeatureSpecified = 0
+	}
+}

@@ -1,0 +1,8 @@
+namespace Xceed.Zip
+{
+	internal enum Dirtiness : ushort
+	{
+		Clean,
+		Dirty,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Xceed.Zip
+{
+	public enum DiskRequiredAction
+	{
+		Fail,
+		Continue
+	}
+}

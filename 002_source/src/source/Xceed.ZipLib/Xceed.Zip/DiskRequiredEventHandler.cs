@@ -1,0 +1,4 @@
+namespace Xceed.Zip
+{
+	public delegate void DiskRequiredEventHandler( object sender, DiskRequiredEventArgs e );
+}

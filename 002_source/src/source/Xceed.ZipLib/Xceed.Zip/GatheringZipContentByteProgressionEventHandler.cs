@@ -1,0 +1,6 @@
+using Xceed.FileSystem;
+
+namespace Xceed.Zip
+{
+	public delegate void GatheringZipContentByteProgressionEventHandler( object sender, ByteProgressionEventArgs e );
+}

@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+
+namespace Xceed.Zip
+{
+	public interface IAesAlgorithmManager
+	{
+		SymmetricAlgorithm CreateAesAlgorithm();
+	}
+}

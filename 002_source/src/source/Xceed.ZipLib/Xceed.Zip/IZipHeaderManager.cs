@@ -1,0 +1,8 @@
+namespace Xceed.Zip
+{
+  internal interface IZipHeaderManager
+  {
+    ZipHeaderBinaryWriterCache ZipHeaderBinaryWriterCache { get; }
+    TransientDataCache TransientDataCache { get; }
+  }
+}

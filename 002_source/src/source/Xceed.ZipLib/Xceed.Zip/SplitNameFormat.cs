@@ -1,0 +1,10 @@
+namespace Xceed.Zip
+{
+    public enum SplitNameFormat
+    {
+        None,
+        XceedZipActiveX,
+        PkZip,
+        WinZip
+    }
+}

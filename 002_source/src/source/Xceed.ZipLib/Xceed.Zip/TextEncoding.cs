@@ -1,0 +1,8 @@
+namespace Xceed.Zip
+{
+	public enum TextEncoding
+	{
+		Standard,
+		Unicode
+	}
+}

@@ -1,0 +1,40 @@
+using System;
+
+using Xceed.FileSystem;
+
+namespace Xceed.Ftp.Engine
+{
+  internal class RemoteFileMatchedEventArgs : EventArgs
+  {
+    public RemoteFileMatchedEventArgs( FtpItemInfo remoteFile, AbstractFile localFile )
+    {
+      if( remoteFile == null )
+        throw new ArgumentNullException( "remoteFile" );
+      if( localFile == null )
+        throw new ArgumentNullException( "localFile" );
+
+      m_remoteFile = remoteFile;
+      m_localFile = localFile;
+    }
+
+    public FtpItemInfo RemoteFile
+    {
+      get
+      {
+        return m_remoteFile;
+      }
+    }
+
+    public AbstractFile LocalFile
+    {
+      get
+      {
+        return m_localFile;
+      }
+    }
+
+    private FtpItemInfo m_remoteFile;
+
+    private AbstractFile m_localFile;
+  }
+}

@@ -1,0 +1,26 @@
+using System;
+
+namespace Xceed.Ftp.Engine
+{
+  internal class RenameFileFtpCommandSequence : FtpCommandSequence
+  {
+    public RenameFileFtpCommandSequence( RenameFromFtpCommand fromCommand, RenameToFtpCommand toCommand )
+      : base( new BaseFtpCommand[] { fromCommand, toCommand } )
+    {
+      if( fromCommand == null )
+        throw new ArgumentNullException( "fromCommand" );
+      if( toCommand == null )
+        throw new ArgumentNullException( "toCommand" );
+    }
+
+    protected RenameFileFtpCommandSequence( RenameFileFtpCommandSequence template )
+      : base( template )
+    {
+    }
+
+    public override BaseFtpCommand GetCopy()
+    {
+      return new RenameFileFtpCommandSequence( this );
+    }
+  }
+}

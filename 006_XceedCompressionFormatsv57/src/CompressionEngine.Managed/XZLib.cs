@@ -1,0 +1,99 @@
+namespace Xceed.Compression.CompressionEngine.Managed
+{
+    internal class XZLib
+    {
+        internal enum Constant
+        {
+            Z_DEFLATED = 8,
+            Z_DEFLATED64 = 9,
+            MAX_WBITS = 15,     /* 32K LZ77 window */
+            MAX_WBITS64 = 16,
+            DEF_WBITS = MAX_WBITS,
+            PRESET_DICT = 0x20, /* preset dictionary present in the stream (and so, flag present in 4 bytes header.) */
+            MAX_MEM_LEVEL = 9,
+            DEF_MEM_LEVEL = 8 /* MAX_MEM_LEVEL */
+        }
+
+        internal static ReturnCode DeflateInit(z_stream_s strm, int level)
+        {
+            return DeflateInit2(strm, level, (int)Constant.Z_DEFLATED, (int)Constant.MAX_WBITS, (int)Constant.DEF_MEM_LEVEL, CompressionStrategy.Z_DEFAULT_STRATEGY);
+        }
+
+        internal static ReturnCode Deflate(z_stream_s strm, FlushValue flush)
+        {
+            return XDeflate.deflate(strm, flush);
+        }
+
+
+        internal static ReturnCode DeflateEnd(z_stream_s strm)
+        {
+            return XDeflate.deflateEnd(strm);
+        }
+
+        internal static ReturnCode InflateInit(ref z_stream_s strm)
+        {
+            return InflateInit2( ref strm, (int)Constant.Z_DEFLATED, (int)Constant.MAX_WBITS);
+        }
+
+        internal static ReturnCode Inflate(ref z_stream_s z, FlushValue f)
+        {
+            return XInflate.inflate( ref z, f);
+        }
+
+        internal static ReturnCode InflateEnd(ref z_stream_s z)
+        {
+            return XInflate.InflateEnd( ref z);
+        }
+
+        internal static ReturnCode DeflateInit2(z_stream_s strm, int level, int method, int windowBits, int memLevel, CompressionStrategy strategy)
+        {
+            return XDeflate.DeflateInit(strm, level, method, windowBits, memLevel, strategy);
+        }
+
+        internal static ReturnCode DeflateReset(z_stream_s strm)
+        {
+            return XDeflate.deflateReset(strm);
+        }
+
+        internal static ReturnCode DeflateParams(z_stream_s strm, int level, CompressionStrategy strategy)
+        {
+            return XDeflate.deflateParams(strm, level, strategy);
+        }
+
+        internal static ReturnCode InflateInit2(ref z_stream_s strm, int method, int windowBits)
+        {
+            return XInflate.InflateInit(ref strm, method, windowBits);
+        }
+
+        internal static ReturnCode InflateReset(ref z_stream_s strm)
+        {
+            return XInflate.InflateReset(ref strm);
+        }
+    }
+
+    internal abstract class internal_state
+    {
+    }
+
+    internal class z_stream_s
+    {
+        internal byte[] next_in;   /* next input byte */
+        internal uint next_in_index;
+
+        internal uint avail_in;    /* number of bytes available at next_in */
+        internal ulong total_in;    /* total nb of input bytes read so far */
+
+        internal byte[] next_out;  /* next output byte should be put there */
+        internal uint next_out_index;
+
+        internal uint avail_out;   /* remaining free space at next_out */
+        internal ulong total_out;   /* total nb of bytes output so far */
+
+        internal string msg;    /* last error message, NULL if no error */
+
+        internal internal_state state;    /* not visible by applications */
+
+        internal DataTypeValue data_type;    /* best guess about the data type: ascii or binary */
+        internal uint adler;
+    }
+}
