@@ -556,7 +556,7 @@ namespace Xceed.Zip.ReaderWriter
           compressionMethod = Xceed.Compression.CompressionMethod.Deflated;
           break;
         case ZipCompressionMethod.Deflated64:
-          compressionMethod = Xceed.Compression.CompressionMethod.Enhanced;
+          compressionMethod = Xceed.Compression.CompressionMethod.Deflated64;
           break;
         case ZipCompressionMethod.LZMA:
           compressionMethod = Xceed.Compression.CompressionMethod.LZMA;

@@ -359,7 +359,7 @@ namespace Xceed.Compression
 							m_decompressor = SetupPPMdDecompression( m_stream );
 							break;
 
-						case CompressionMethod.Lzma:
+						case CompressionMethod.LZMA:
 							m_decompressor = DecompressorFactory.CreateLzmaDecompressor();
 							break;
 
@@ -509,7 +509,7 @@ namespace Xceed.Compression
 								m_compressor = SetupPPMdCompression( m_stream, m_compressionLevel );
 								break;
 
-							case CompressionMethod.Lzma:
+							case CompressionMethod.LZMA:
 								m_compressor = CompressorFactory.CreateLzmaCompressor( m_compressionLevel );
 								break;
 
