@@ -646,7 +646,7 @@ namespace Xceed.Ftp
 
 				// If the automatic option was specified, read the 'MLST' feature to check if it is supported by the server
 				if( listingMethod == ListingMethod.Automatic )
-					listingMethod = ( this.ShouldUseMachineListing( mlstFeature ) ? ListingMethod.MachineFormat : ListingMethod.RawFormat );
+					listingMethod = ( this.ShouldUseMachineListing( mlstFeature ) ? ListingMethod.MachineFormat : ListingMethod.Standard );
 
 				// When the machine listing is used, configure the listing facts if needed
 				if( listingMethod == ListingMethod.MachineFormat && this.ShouldConfigureMachineListingFacts( mlstFeature ) )

@@ -172,7 +172,7 @@ namespace Xceed.Ftp {
                     throw new FtpIOException("An IO error occurred while receiving an HTTP proxy reply.");
                 }
                 byte[] newBuffer = null;
-                if ((state.Reply == null) || (state.Reply.Type == HttpReplyType.None)) {
+                if ((state.Reply == null) || (state.Reply.Type == HttpReplyType.Incomplete)) {
                     string line;
                     state.AsyncReceiveState.AddBuffer(count, null);
                     while ((line = state.AsyncReceiveState.ReadLine()) != null) {
@@ -181,7 +181,7 @@ namespace Xceed.Ftp {
                             state.Reply = new HttpReply();
                         }
                         state.Reply.AddLine(line);
-                        if (state.Reply.Type != HttpReplyType.None) {
+                        if (state.Reply.Type != HttpReplyType.Incomplete) {
                             newBuffer = state.AsyncReceiveState.GetRemainingBuffer(null);
                             if ((newBuffer != null) && (newBuffer.Length > 0) && (state.Reply.ContentLength > 0)) {
                                 int length = newBuffer.Length;
@@ -207,14 +207,14 @@ namespace Xceed.Ftp {
                 do {
                     readCount = state.Reply.Content == null ? 0 : state.Reply.Content.Length;
                     int length = state.AsyncReceiveState.Buffer.Length;
-                    if ((state.Reply != null) && (state.Reply.Type != HttpReplyType.None)) {
+                    if ((state.Reply != null) && (state.Reply.Type != HttpReplyType.Incomplete)) {
                         length = state.Reply.ContentLength - readCount;
                     }
                     if (length == 0) {
                         break;
                     }
                     state.SocketStream.Read(state.AsyncReceiveState.Buffer, 0, length);
-                } while ((state.Reply == null) || (state.Reply.Type == HttpReplyType.None) || (readCount < state.Reply.ContentLength));
+                } while ((state.Reply == null) || (state.Reply.Type == HttpReplyType.Incomplete) || (readCount < state.Reply.ContentLength));
                 if (state.Reply.Type == HttpReplyType.Success) {
                     return newBuffer;
                 }

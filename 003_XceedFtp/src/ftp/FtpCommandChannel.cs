@@ -788,7 +788,7 @@ namespace Xceed.Ftp.Engine
         this.Engine.Tracing.WriteLine( "< " + receivedLine );
 
         finishedReply.AddLine( receivedLine );
-        if( finishedReply.Type != ReplyType.Multiline )
+        if( finishedReply.Type != FtpReplyType.Multiline )
           break;
       }
 
@@ -803,7 +803,7 @@ namespace Xceed.Ftp.Engine
         m_incompleteReply.AddLine( receivedLine );
       }
 
-      if( finishedReply.Type != ReplyType.Multiline )
+      if( finishedReply.Type != FtpReplyType.Multiline )
       {
         // We have ourselves a finished reply, notify receivers
         OnReplyReceived( finishedReply );
@@ -845,7 +845,7 @@ namespace Xceed.Ftp.Engine
 
         incompleteReply.AddLine( receivedLine );
 
-        if( incompleteReply.Type != ReplyType.Multiline )
+        if( incompleteReply.Type != FtpReplyType.Multiline )
         {
           if( replies == null )
           {
@@ -860,7 +860,7 @@ namespace Xceed.Ftp.Engine
       {
         FtpReply firstReply = replies[ 0 ];
 
-        if( firstReply.Type != ReplyType.Multiline )
+        if( firstReply.Type != FtpReplyType.Multiline )
           OnReplyReceived( firstReply );
       }
 

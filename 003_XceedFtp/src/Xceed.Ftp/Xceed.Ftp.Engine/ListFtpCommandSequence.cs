@@ -18,7 +18,7 @@ namespace Xceed.Ftp.Engine
 
       ListingMethod method =
         ( ( namesOnly ) || ( commandProvider.ListingMethod != ListingMethod.MachineFormat ) ) ?
-        ListingMethod.Legacy :
+        ListingMethod.Standard :
         ListingMethod.MachineFormat;
 
       if( parsers != null )

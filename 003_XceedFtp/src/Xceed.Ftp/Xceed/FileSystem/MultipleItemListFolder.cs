@@ -188,12 +188,12 @@ namespace Xceed.FileSystem
       throw new System.NotSupportedException();
     }
 
-    protected override void DoCreate ( FileSystemEventsSession session )
+    protected internal override void DoCreate ( FileSystemEventsSession session )
     {
       throw new System.NotSupportedException();
     }
 
-    protected override void DoDelete ( FileSystemEventsSession session )
+    protected internal override void DoDelete ( FileSystemEventsSession session )
     {
       throw new System.NotSupportedException();
     }
@@ -209,7 +209,7 @@ namespace Xceed.FileSystem
       throw new System.NotSupportedException();
     }
 
-    protected override void BuildList (
+    protected internal override void BuildList (
       FileSystemEventsSession session,
       FileSystemItem destination,
       bool forward,

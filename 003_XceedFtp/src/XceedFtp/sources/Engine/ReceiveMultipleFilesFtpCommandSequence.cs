@@ -99,7 +99,7 @@ namespace Xceed.Ftp.Engine
       }
     }
 
-    private Engine.MultipleFileTransferErrorAction OnMultipleFileTransferError( string localItemName, string remoteItemName, FtpItemType remoteItemType, Exception exception )
+    private MultipleFileTransferErrorAction OnMultipleFileTransferError( string localItemName, string remoteItemName, FtpItemType remoteItemType, Exception exception )
     {
       MultipleFileTransferErrorEventHandler multipleFileTransferErrorEvent = m_multipleFileTransferErrorStorage;
       if( multipleFileTransferErrorEvent != null )

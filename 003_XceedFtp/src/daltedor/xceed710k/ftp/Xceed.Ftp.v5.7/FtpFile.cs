@@ -327,7 +327,7 @@ namespace Xceed.Ftp
 		{
 			get
 			{
-				return ( base.DoCreationDateTime != DateTime.MinValue );
+				return ( this.DoCreationDateTime != DateTime.MinValue );
 			}
 		}
 
@@ -763,7 +763,7 @@ namespace Xceed.Ftp
 		/// Creates a file on the FTP server.
 		/// </summary>
 		/// <param name="session">FilesystemEventsSession used for events raising.</param>
-		protected override void DoCreate( FileSystemEventsSession session )
+		protected internal override void DoCreate( FileSystemEventsSession session )
 		{
 			try
 			{
@@ -796,7 +796,7 @@ namespace Xceed.Ftp
 		/// Deletes the file from the FTP server.
 		/// </summary>
 		/// <param name="session">FilesystemEventsSession used for events raising.</param>
-		protected override void DoDelete( FileSystemEventsSession session )
+		protected internal override void DoDelete( FileSystemEventsSession session )
 		{
 			try
 			{

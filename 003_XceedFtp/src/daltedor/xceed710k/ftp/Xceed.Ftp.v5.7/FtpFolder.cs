@@ -167,7 +167,7 @@ namespace Xceed.Ftp
 		{
 			get
 			{
-				return ( base.DoCreationDateTime != DateTime.MinValue );
+				return ( this.DoCreationDateTime != DateTime.MinValue );
 			}
 		}
 
@@ -448,7 +448,7 @@ namespace Xceed.Ftp
 		///	Creates a folder in the FTP server.
 		/// </summary>
 		/// <param name="session">Session for events calling.</param>
-		protected override void DoCreate( FileSystemEventsSession session )
+		protected internal override void DoCreate( FileSystemEventsSession session )
 		{
 			try
 			{
@@ -479,7 +479,7 @@ namespace Xceed.Ftp
 		///	Deletes a folder in the FTP server.
 		/// </summary>
 		/// <param name="session">Session for events calling.</param>
-		protected override void DoDelete( FileSystemEventsSession session )
+		protected internal override void DoDelete( FileSystemEventsSession session )
 		{
 			try
 			{

@@ -1,0 +1,4 @@
+namespace Xceed.Ftp
+{
+  public delegate void MultipleFileTransferErrorEventHandler( object sender, MultipleFileTransferErrorEventArgs e );
+}

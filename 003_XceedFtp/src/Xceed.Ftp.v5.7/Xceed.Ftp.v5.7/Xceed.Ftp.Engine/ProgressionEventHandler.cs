@@ -1,0 +1,4 @@
+namespace Xceed.Ftp.Engine
+{
+  internal delegate void ProgressionEventHandler( object sender, ProgressionEventArgs e );
+}

@@ -1,0 +1,4 @@
+namespace Xceed.Ftp.Engine
+{
+  internal delegate void RemoteFileMatchedEventHandler( object sender, RemoteFileMatchedEventArgs e );
+}

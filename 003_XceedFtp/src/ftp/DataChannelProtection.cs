@@ -1,0 +1,8 @@
+namespace Xceed.Ftp
+{
+  public enum DataChannelProtection
+  {
+    Clear = 0,
+    Private = 1
+  }
+}

@@ -1,0 +1,4 @@
+namespace Xceed.Ftp
+{
+  public delegate void FileTransferStatusEventHandler( object sender, FileTransferStatusEventArgs e );
+}

@@ -1,0 +1,4 @@
+namespace Xceed.Ftp
+{
+  public delegate void TransferringFileEventHandler( object sender, TransferringFileEventArgs e );
+}

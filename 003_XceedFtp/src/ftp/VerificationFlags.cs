@@ -1,0 +1,10 @@
+using System;
+
+namespace Xceed.Ftp
+{
+  [Flags]
+  public enum VerificationFlags
+  {
+    None = 0
+  }
+}

@@ -1,0 +1,4 @@
+namespace Xceed.Ftp
+{
+  public delegate void CertificateReceivedEventHandler( object sender, CertificateReceivedEventArgs e );
+}

@@ -1,0 +1,4 @@
+namespace Xceed.Ftp
+{
+  public delegate void CertificateRequiredEventHandler( object sender, CertificateRequiredEventArgs e );
+}

@@ -1,0 +1,4 @@
+namespace Xceed.Ftp
+{
+  public delegate void CommandSentEventHandler( object sender, CommandSentEventArgs e );
+}

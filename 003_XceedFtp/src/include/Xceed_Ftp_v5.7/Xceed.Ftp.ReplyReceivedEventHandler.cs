@@ -1,0 +1,4 @@
+namespace Xceed.Ftp
+{
+  public delegate void ReplyReceivedEventHandler( object sender, ReplyReceivedEventArgs e );
+}
