@@ -546,8 +546,12 @@ namespace Xceed.Ftp.Engine
     {
       if( startingBuffer != null )
       {
-        AsyncReceiveState state = new AsyncReceiveState();
-        state.AddStartingBuffer( startingBuffer, startingBuffer.Length, this.Engine.Encoding );
+        // The bytes received with the proxy's reply are the first ones the replies are read from.
+        Stream commandChannelStream = this.CommandChannelStream;
+        lock( m_lock )
+        {
+          m_commandChannelStream = new Xceed.Utils.Streams.CombinedStream( startingBuffer, commandChannelStream );
+        }
       }
     }
 

@@ -320,8 +320,8 @@ namespace Xceed.Ftp.Engine
       FtpReply reply = null;
       try
       {
-        IAsyncResult asyncResult = this.BeginReceiveReply();
         this.CommandChannel.ProcessStartingBuffer(remainingBuffer);
+        IAsyncResult asyncResult = this.BeginReceiveReply();
         reply = this.EndReceiveReply(asyncResult);
 
         if (reply == null)

@@ -30,7 +30,7 @@ namespace Xceed.Utils.Threading
       {
         //the base method might throw an ObjectDisposedException 
         //if the operation was disposed. just throw it.
-        base.AsyncWaitHandle.ToString();
+        WaitHandle disposedCheck = base.AsyncWaitHandle;
 
         if( m_event == null )
           m_event = new ManualResetEvent( m_completed );
