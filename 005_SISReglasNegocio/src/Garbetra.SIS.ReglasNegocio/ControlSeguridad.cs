@@ -858,9 +858,9 @@ namespace Garbetra.SIS.ReglasNegocio
             return totalRegistros;
         }
 
-        public List<RegistroBitacora> ExtraerTMPDatosBitacoraLocal(int numeroEnvios, int totalRegistrosxPaquete)
+        public List<Model.RegistroBitacora> ExtraerTMPDatosBitacoraLocal(int numeroEnvios, int totalRegistrosxPaquete)
         {
-            var listadoRegistros = new List<RegistroBitacora>(); 
+            var listadoRegistros = new List<Model.RegistroBitacora>(); 
 
 
             Int32 rangoInicial;
@@ -883,7 +883,7 @@ namespace Garbetra.SIS.ReglasNegocio
 
             foreach (DataRow itemRegistro in tablaRegistro.Rows)
             {
-                var iRegistroBitacora = new RegistroBitacora();
+                var iRegistroBitacora = new Model.RegistroBitacora();
                 iRegistroBitacora.Cliente = itemRegistro["NomCliente"].ToString();
                 iRegistroBitacora.Empresa = itemRegistro["Empresa"].ToString();
                 iRegistroBitacora.Fecha = DateTime.Parse(itemRegistro["Fecha"].ToString());
@@ -905,10 +905,10 @@ namespace Garbetra.SIS.ReglasNegocio
             return listadoRegistros;
         }
 
-        public List<RegistroBitacora> EnvioNotificacionEjecucionAgenteSIS(RegistroClienteCentralModel registroCliente)
+        public List<Model.RegistroBitacora> EnvioNotificacionEjecucionAgenteSIS(RegistroClienteCentralModel registroCliente)
         {
-            var listadoRegistros = new List<RegistroBitacora>();
-            var iRegistroBitacora = new RegistroBitacora();
+            var listadoRegistros = new List<Model.RegistroBitacora>();
+            var iRegistroBitacora = new Model.RegistroBitacora();
             iRegistroBitacora.Cliente = registroCliente.Nombre;
             iRegistroBitacora.Empresa = "AgenteSIS";
             iRegistroBitacora.Fecha = DateTime.Now;

@@ -1,4 +1,3 @@
-using Garbetra.SIS.ReglasNegocio.Model.Custom;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -51,9 +51,9 @@ namespace Garbetra.SIS.ReglasNegocio.Model
                                    select new CiudadModel()
                                    {
                                        Eliminar=false,
-                                       IdCiudad = ListadoCiudades.IdCiudad,
-                                       IdPais = ListadoCiudades.IdPais,
-                                       Nombre = ListadoCiudades.Nombre
+                                       IdCiudad = c.idCiudad,
+                                       IdPais = c.IdPais.ToString(),
+                                       Nombre = c.Nombre
                                    }).FirstOrDefault();
             }
             catch (Exception ex)

@@ -1,6 +1,5 @@
 namespace Garbetra.SIS.ReglasNegocio.Model
 {
-    using Garbetra.SIS.AccesoDatos.Modelo;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;

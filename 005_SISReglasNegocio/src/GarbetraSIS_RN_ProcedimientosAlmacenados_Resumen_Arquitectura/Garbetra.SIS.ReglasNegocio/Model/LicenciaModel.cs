@@ -198,7 +198,7 @@ namespace Garbetra.SIS.ReglasNegocio.Model
                             else
                             {
                                 dbrow.idLicencia = itemLicencia.IdLicencia;
-                                dbrow.NumeroLicencia = dbrow.NumeroLicencia;
+                                dbrow.NumeroLicencia = (Int16)itemLicencia.NumeroLicencia;
                                 dbrow.idCliente = itemLicencia.IdCliente;
                                 dbrow.Fecha = itemLicencia.Fecha;
                                 dbrow.idUsoLicencia = itemLicencia.IdUsoLicencia;                                

@@ -1,4 +1,3 @@
-using Garbetra.SIS.ReglasNegocio.Utilidades;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -120,7 +119,7 @@ namespace Garbetra.SIS.ReglasNegocio.Model
                 }
                 catch (Exception ex)
                 {
-                    Utilidades.Utilidades.EscribirArchivoSeguimiento("Genero error metodo consultar de CondicionLicenciaModel " + ex.ToString(), "C:\\Meldanex\\GarbetraEnterprise\\LogGarbetraSIS", "LogRNSeguimientoGarbetraSIS.txt");
+                    Utilidades.EscribirArchivoSeguimiento("Genero error metodo consultar de CondicionLicenciaModel " + ex.ToString(), "C:\\Meldanex\\GarbetraEnterprise\\LogGarbetraSIS", "LogRNSeguimientoGarbetraSIS.txt");
                     throw new Exception(ex.Message);
                 }
                 return modelo;
@@ -214,7 +213,7 @@ namespace Garbetra.SIS.ReglasNegocio.Model
                 }
                 catch (Exception ex)
                 {
-                    Utilidades.Utilidades.EscribirArchivoSeguimiento("Genero error metodo actualizar de CondicionLicenciaModel " + ex.ToString(), "C:\\Meldanex\\GarbetraEnterprise\\LogGarbetraSIS", "LogRNSeguimientoGarbetraSIS.txt");
+                    Utilidades.EscribirArchivoSeguimiento("Genero error metodo actualizar de CondicionLicenciaModel " + ex.ToString(), "C:\\Meldanex\\GarbetraEnterprise\\LogGarbetraSIS", "LogRNSeguimientoGarbetraSIS.txt");
                     throw new Exception(ex.Message);
                 }
             }
@@ -307,7 +306,7 @@ namespace Garbetra.SIS.ReglasNegocio.Model
                 }
                 catch (Exception ex)
                 {
-                    Utilidades.Utilidades.EscribirArchivoSeguimiento("Genero error metodo actualizar de CondicionLicenciaModel " + ex.ToString(), "C:\\Meldanex\\GarbetraEnterprise\\LogGarbetraSIS", "LogRNSeguimientoGarbetraSIS.txt");
+                    Utilidades.EscribirArchivoSeguimiento("Genero error metodo actualizar de CondicionLicenciaModel " + ex.ToString(), "C:\\Meldanex\\GarbetraEnterprise\\LogGarbetraSIS", "LogRNSeguimientoGarbetraSIS.txt");
                     throw new Exception(ex.Message);
                 }
             }
@@ -360,7 +359,7 @@ namespace Garbetra.SIS.ReglasNegocio.Model
                 }
                 catch (Exception ex)
                 {
-                    Utilidades.Utilidades.EscribirArchivoSeguimiento("Genero error metodo consultar de CondicionLicenciaModel " + ex.ToString(), "C:\\Meldanex\\GarbetraEnterprise\\LogGarbetraSIS", "LogRNSeguimientoGarbetraSIS.txt");
+                    Utilidades.EscribirArchivoSeguimiento("Genero error metodo consultar de CondicionLicenciaModel " + ex.ToString(), "C:\\Meldanex\\GarbetraEnterprise\\LogGarbetraSIS", "LogRNSeguimientoGarbetraSIS.txt");
                     throw new Exception(ex.Message);
                 }
                 return modelo;
