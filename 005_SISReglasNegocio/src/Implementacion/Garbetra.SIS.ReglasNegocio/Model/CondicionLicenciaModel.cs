@@ -109,7 +109,7 @@ namespace Garbetra.SIS.ReglasNegocio.Model
                             IdUsuario = registro.idUsuario,
                             PorcentajeActualizacion = registro.PorcentajeActualizacion,
                             PorcentajeDescuento = registro.PorcentajeDescto,
-                            FechaProntoPago = Convert.ToDateTime(registro.FechaProntoPago),
+                            FechaProntoPago = (DateTime)registro.FechaProntoPago,
                             TipoMovimiento = registro.TipoMovimiento,
                             Observaciones = registro.Observaciones
                         });
