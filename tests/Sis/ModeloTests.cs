@@ -80,5 +80,14 @@ namespace Tests.Sis
             Assert.Contains("Genero error metodo consultar de CiudadModel ", log);
             Assert.Contains(error.Message, log);
         }
+
+        [Fact]
+        public void ConsultarXCiudad_SinServidor_TerminaEnElErrorDeAccesoSQL()
+        {
+            // AccesoSQL takes the store connection out of the entity connection string of App.config.
+            var error = Assert.Throws<Exception>(() => CiudadModel.ConsultarXCiudad(Guid.NewGuid()));
+
+            Assert.NotEmpty(error.Message);
+        }
     }
 }
