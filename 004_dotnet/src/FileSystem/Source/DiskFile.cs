@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Xceed.FileSystem.IO;
-using Xceed.FileSystem.Util;
 using Xceed.Utils.Strings;
 using Xceed.Utils.Exceptions;
 

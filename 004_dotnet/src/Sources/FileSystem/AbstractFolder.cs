@@ -186,7 +186,7 @@ namespace Xceed.FileSystem
           if( relativeName.EndsWith( FolderSeparator ) )
             throw new ArgumentException( "The relative name specifies a folder without a file name.", "relativeName" );
 
-          if( AbstractFolder.IsPathRooted( relativeName ) == true )
+          if( IsPathRooted( relativeName ) == true )
             throw new ArgumentException( "The relative name cannot be an absolute path.", "relativeName" );
 
           session.CurrentItem = this;
@@ -272,7 +272,7 @@ namespace Xceed.FileSystem
             ThrowException.ThrowArgumentException( "The relative name contains invalid characters.", "relativeName", innerException );
           }
 
-          if( AbstractFolder.IsPathRooted( relativeName ) == true )
+          if( IsPathRooted( relativeName ) == true )
             throw new ArgumentException( "The relative name cannot be an absolute path.", "relativeName" );
 
           session.CurrentItem = this;
@@ -364,7 +364,7 @@ namespace Xceed.FileSystem
           folder = item as AbstractFolder;
 
           // Should the item be added to a subsequent scan
-          if( Filter.IsItemMatchingAll( folder, FilterScope.Recurse, filters ) != FilterResult.Exclude )
+          if( Filter.IsItemMatchingAll( folder, FilterScope.Recurse, filters ) != FilterResult.Reject )
             returnedFileList.AddRange( folder.DoGetFiles( session, true, filters ) );
 
         }
@@ -420,7 +420,7 @@ namespace Xceed.FileSystem
           if( Filter.IsItemMatchingAll( folder, filters ) )
             returnedFolderList.Add( folder );
 
-          if( recursive && Filter.IsItemMatchingAll( folder, FilterScope.Recurse, filters ) != FilterResult.Exclude )
+          if( recursive && Filter.IsItemMatchingAll( folder, FilterScope.Recurse, filters ) != FilterResult.Reject )
           {
             returnedFolderList.AddRange( folder.DoGetFolders( session, true, filters ) );
           }
@@ -837,7 +837,7 @@ namespace Xceed.FileSystem
           {
             if( recursive )
             {
-              if( Filter.IsItemMatchingAll( item, FilterScope.Recurse, filters ) != FilterResult.Exclude )
+              if( Filter.IsItemMatchingAll( item, FilterScope.Recurse, filters ) != FilterResult.Reject )
               {
                 if( destination != null )
                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using Xceed.Utils.Streams;
-using IO=System.IO;
 using System.Security.Permissions;
 
 namespace Xceed.FileSystem
@@ -37,7 +36,7 @@ namespace Xceed.FileSystem
       }
     }
 
-    public override IO.FileAttributes Attributes
+    public override System.IO.FileAttributes Attributes
     {
       get
       {
@@ -45,7 +44,7 @@ namespace Xceed.FileSystem
       }
       set
       {
-        if( ( ( value & IO.FileAttributes.ReadOnly ) == IO.FileAttributes.ReadOnly )
+        if( ( ( value & System.IO.FileAttributes.ReadOnly ) == System.IO.FileAttributes.ReadOnly )
           && ( m_writeRef > 0 ) )
           throw new FileSystemException( "A MemoryFile cannot be set read-only while it is opened for writing" );
 
@@ -64,7 +63,7 @@ namespace Xceed.FileSystem
     public override void Create()
     {
       m_exists = true;
-      m_stream = new IO.MemoryStream();
+      m_stream = new System.IO.MemoryStream();
 
       DateTime nowDateTime = DateTime.Now;
 
@@ -105,7 +104,7 @@ namespace Xceed.FileSystem
         parent.ChildFileDeleted( this );
     }
 
-    public IO.Stream OpenRead( IO.FileShare share )
+    public System.IO.Stream OpenRead( System.IO.FileShare share )
     {
       if( m_writeRef > 0 )
         throw new NotSupportedException( "Cannot read and write from a MemoryFile." );
@@ -113,7 +112,7 @@ namespace Xceed.FileSystem
       if( m_readRef > 0 )
         throw new NotSupportedException( "Cannot open a MemoryFile for reading more than once at a time." );
 
-      m_stream.Seek( 0, IO.SeekOrigin.Begin );
+      m_stream.Seek( 0, System.IO.SeekOrigin.Begin );
       MemoryHandlerStream stream = new MemoryHandlerStream( m_stream, true, false );
       m_readRef++;
       stream.ClosingStream += this.OnClosingStream;
@@ -121,7 +120,7 @@ namespace Xceed.FileSystem
       return stream;
     }
 
-    public IO.Stream OpenWrite( bool overwrite, IO.FileShare share )
+    public System.IO.Stream OpenWrite( bool overwrite, System.IO.FileShare share )
     {
       if( m_readRef > 0 )
         throw new NotSupportedException( "Cannot read and write from a MemoryFile." );
@@ -132,10 +131,10 @@ namespace Xceed.FileSystem
       if( overwrite )
       {
         m_stream.Close();
-        m_stream = new IO.MemoryStream();
+        m_stream = new System.IO.MemoryStream();
       }
       else
-        m_stream.Seek( 0, IO.SeekOrigin.End );
+        m_stream.Seek( 0, System.IO.SeekOrigin.End );
 
       MemoryHandlerStream stream = new MemoryHandlerStream( m_stream, false, true );
       m_writeRef++;
@@ -176,7 +175,7 @@ namespace Xceed.FileSystem
     }
 
 
-    private IO.MemoryStream m_stream = null;
+    private System.IO.MemoryStream m_stream = null;
     private int             m_readRef = 0;
     private int             m_writeRef = 0;
   }

@@ -1,5 +1,4 @@
 using System;
-using IO=System.IO;
 using System.Security.Permissions;
 
 namespace Xceed.FileSystem
@@ -25,7 +24,7 @@ namespace Xceed.FileSystem
       if( fullName.Length == 0 )
         throw new ArgumentException( "The memory folder name cannot be empty.", "fullName" );
 
-      fullName = fullName.Replace( IO.Path.AltDirectorySeparatorChar, IO.Path.DirectorySeparatorChar );
+      fullName = fullName.Replace( System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar );
       m_root = MemoryRootHandler.GetRoot( ref fullName );
       if( fullName.Length == 0 )
         m_folderName = string.Empty;
@@ -49,7 +48,7 @@ namespace Xceed.FileSystem
       if( rootName.Length == 0 )
         throw new ArgumentException( "The virtual memory drive name cannot be empty.", "rootName" );
 
-      fullPath = fullPath.Replace( IO.Path.AltDirectorySeparatorChar, IO.Path.DirectorySeparatorChar );
+      fullPath = fullPath.Replace( System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar );
       m_root = MemoryRootHandler.GetRoot( rootName );
       MemoryFolderHandler folder = m_root.GetFolder( fullPath );
       m_folderName = folder.FullName.Substring( m_root.FullName.Length );
@@ -86,7 +85,7 @@ namespace Xceed.FileSystem
         {
           if( handler.Exists )
             throw;
-          handler = handler.GetFolder( value );
+          handler = handler.Parent.GetFolder( value );
         }
 
         m_folderName = handler.FullName.Substring( m_root.FullName.Length );
@@ -101,12 +100,12 @@ namespace Xceed.FileSystem
       }
     }
 
-    protected override IO.FileAttributes DoAttributes
+    protected override System.IO.FileAttributes DoAttributes
     {
       get
       {
         MemoryFolderHandler handler = m_root.GetFolder( m_folderName );
-        return handler.Attributes | IO.FileAttributes.Directory;
+        return handler.Attributes | System.IO.FileAttributes.Directory;
       }
       set
       {
@@ -230,7 +229,7 @@ namespace Xceed.FileSystem
       if( !folder.Exists )
         throw new ItemDoesNotExistException( this );
 
-      if( ( folder.Attributes & IO.FileAttributes.ReadOnly ) == IO.FileAttributes.ReadOnly )
+      if( ( folder.Attributes & System.IO.FileAttributes.ReadOnly ) == System.IO.FileAttributes.ReadOnly )
         throw new ItemIsReadOnlyException( this );
 
       try
@@ -265,16 +264,16 @@ namespace Xceed.FileSystem
 
     protected override bool IsPathRooted( string path )
     {
-      path = path.Replace( IO.Path.AltDirectorySeparatorChar, IO.Path.DirectorySeparatorChar );
-      if( path.StartsWith( IO.Path.DirectorySeparatorChar.ToString() ) )
+      path = path.Replace( System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar );
+      if( path.StartsWith( System.IO.Path.DirectorySeparatorChar.ToString() ) )
         return false;
 
       string result = string.Empty;
       try
       {
-        result = IO.Path.GetPathRoot( path );
+        result = System.IO.Path.GetPathRoot( path );
       }
-      catch( IO.PathTooLongException pt )
+      catch( System.IO.PathTooLongException pt )
       {
         throw new FileSystemIOException( "The root's full name is too long for item : " + path, null, pt );
       }

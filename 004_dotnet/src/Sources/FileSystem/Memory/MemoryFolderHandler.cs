@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using IO=System.IO;
 
 namespace Xceed.FileSystem
 {
@@ -15,7 +14,7 @@ namespace Xceed.FileSystem
     {
       get
       {
-        return Parent.FullName + this.Name + IO.Path.DirectorySeparatorChar;
+        return Parent.FullName + this.Name + System.IO.Path.DirectorySeparatorChar;
       }
     }
 
@@ -74,12 +73,12 @@ namespace Xceed.FileSystem
       if( name == null )
         throw new ArgumentNullException( "name" );
 
-      if( name.StartsWith( IO.Path.DirectorySeparatorChar.ToString() ) )
+      if( name.StartsWith( System.IO.Path.DirectorySeparatorChar.ToString() ) )
         name = name.Substring( 1, name.Length - 1 );
       if( name.Length == 0 )
         throw new ArgumentException( "The filename is empty.", "name" );
 
-      int slashIndex = name.IndexOf( IO.Path.DirectorySeparatorChar );
+      int slashIndex = name.IndexOf( System.IO.Path.DirectorySeparatorChar );
       string fileName = ( slashIndex == -1 ) ? name : name.Substring( 0, slashIndex );
       string remainder = ( slashIndex == -1 ) ? string.Empty : name.Substring( slashIndex + 1, name.Length - slashIndex - 1 );
 
@@ -125,15 +124,15 @@ namespace Xceed.FileSystem
       if( name == null )
         throw new ArgumentNullException( "name" );
 
-      if( name.EndsWith( IO.Path.DirectorySeparatorChar.ToString() ) )
+      if( name.EndsWith( System.IO.Path.DirectorySeparatorChar.ToString() ) )
         name = name.Substring( 0, name.Length - 1 );
 
-      if( name.StartsWith( IO.Path.DirectorySeparatorChar.ToString() ) )
+      if( name.StartsWith( System.IO.Path.DirectorySeparatorChar.ToString() ) )
         name = name.Substring( 1, name.Length - 1 );
       if( name.Length == 0 )
         return this;
 
-      int slashIndex = name.IndexOf( IO.Path.DirectorySeparatorChar );
+      int slashIndex = name.IndexOf( System.IO.Path.DirectorySeparatorChar );
       string fileName = ( slashIndex == -1 ) ? name : name.Substring( 0, slashIndex );
       string remainder = ( slashIndex == -1 ) ? string.Empty : name.Substring( slashIndex + 1, name.Length - slashIndex - 1 );
 

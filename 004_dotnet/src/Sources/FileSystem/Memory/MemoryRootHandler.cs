@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using IO=System.IO;
 
 namespace Xceed.FileSystem
 {
@@ -52,7 +51,7 @@ namespace Xceed.FileSystem
     {
       get
       {
-        return m_worldName + ":" + IO.Path.DirectorySeparatorChar;
+        return m_worldName + ":" + System.IO.Path.DirectorySeparatorChar;
       }
     }
 
