@@ -747,6 +747,7 @@ namespace Xceed.FileSystem
       {
         m_info.Create().Close();
         created = true;
+        m_info.Refresh();
 
         if( m_creationTime != DateTime.MinValue )
         {
@@ -880,7 +881,9 @@ namespace Xceed.FileSystem
         }
       }
 
-      if( !moved )
+      if( moved )
+        this.SetFileInfo( this.IOHandler.NewFileInfo( m_fullName ) );
+      else
         base.DoMoveTo( session, destination, replaceExistingFiles );
     }
 

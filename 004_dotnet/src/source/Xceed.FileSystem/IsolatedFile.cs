@@ -344,7 +344,7 @@ namespace Xceed.FileSystem
         try
         {
           IsolatedStorageFile isoFile = IsolatedFolder.m_domainStore;
-          return ( isoFile.GetFileNames( this.FullName ).Length != 0 );
+          return ( isoFile.GetFileNames( this.StoreName ).Length != 0 );
         }
         catch( DirectoryNotFoundException )
         {
@@ -391,7 +391,7 @@ namespace Xceed.FileSystem
         IsolatedStorageFile isoFile = IsolatedFolder.m_domainStore;
 
         // Create the file.
-        IsolatedStorageFileStream file = new IsolatedStorageFileStream( this.FullName, FileMode.CreateNew, isoFile );
+        IsolatedStorageFileStream file = new IsolatedStorageFileStream( this.StoreName, FileMode.CreateNew, isoFile );
         file.Close();
         m_size = 0;
       }
@@ -428,7 +428,7 @@ namespace Xceed.FileSystem
       try
       {
         IsolatedStorageFile isoFile = IsolatedFolder.m_domainStore;
-        return new IsolatedStorageFileStream( this.FullName, FileMode.Open, FileAccess.Read, share, isoFile );
+        return new IsolatedStorageFileStream( this.StoreName, FileMode.Open, FileAccess.Read, share, isoFile );
       }
       catch( IsolatedStorageException ex )
       {
@@ -453,11 +453,11 @@ namespace Xceed.FileSystem
         // Open the file for writing.
         if( overwrite )
         {
-          return new IsolatedStorageFileStream( this.FullName, FileMode.Create, FileAccess.Write, share, isoFile );
+          return new IsolatedStorageFileStream( this.StoreName, FileMode.Create, FileAccess.Write, share, isoFile );
         }
         else
         {
-          return new IsolatedStorageFileStream( this.FullName, FileMode.Append, FileAccess.Write, share, isoFile );
+          return new IsolatedStorageFileStream( this.StoreName, FileMode.Append, FileAccess.Write, share, isoFile );
         }
       }
       catch( IsolatedStorageException ex )
@@ -509,12 +509,26 @@ namespace Xceed.FileSystem
       try
       {
         IsolatedStorageFile isoFile = IsolatedFolder.m_domainStore;
-        isoFile.DeleteFile( this.FullName );
+        isoFile.DeleteFile( this.StoreName );
         m_size = 0;
       }
       catch( IsolatedStorageException ex )
       {
         throw new FileSystemException( "The item could not be deleted.", this, ex );
+      }
+    }
+
+    #endregion
+
+    #region private string StoreName
+
+    // The name of the file in the store: relative to the store, without a leading separator,
+    // which the isolated storage of every runtime resolves inside the store.
+    private string StoreName
+    {
+      get
+      {
+        return this.FullName.TrimStart( Path.DirectorySeparatorChar );
       }
     }
 
@@ -528,7 +542,7 @@ namespace Xceed.FileSystem
       try
       {
         IsolatedStorageFile isoFile = IsolatedFolder.m_domainStore;
-        using( IsolatedStorageFileStream stream = new IsolatedStorageFileStream( this.FullName, FileMode.Open, isoFile ) )
+        using( IsolatedStorageFileStream stream = new IsolatedStorageFileStream( this.StoreName, FileMode.Open, isoFile ) )
         {
           m_size = stream.Length;
         }

@@ -61,8 +61,8 @@ namespace Xceed.FileSystem
         IsolatedStorageFile isoFile = m_domainStore;
 
         // Get the childitems of this folder.
-        string[] fileNames = isoFile.GetFileNames( this.FullName + "*" );
-        string[] folderNames = isoFile.GetDirectoryNames( this.FullName + "*" );
+        string[] fileNames = isoFile.GetFileNames( this.FullName.TrimStart( Path.DirectorySeparatorChar ) + "*" );
+        string[] folderNames = isoFile.GetDirectoryNames( this.FullName.TrimStart( Path.DirectorySeparatorChar ) + "*" );
 
         items = new FileSystemItem[ folderNames.Length + fileNames.Length ];
 
@@ -324,7 +324,7 @@ namespace Xceed.FileSystem
         try
         {
           // remove the '\'
-          string key = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
+          string key = this.FullName.Trim( Path.DirectorySeparatorChar );
 
           IsolatedStorageFile isoFile = m_domainStore;
           return ( isoFile.GetDirectoryNames( key ).Length != 0 );
@@ -372,7 +372,7 @@ namespace Xceed.FileSystem
       try
       {
         // remove the '\'
-        string key = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
+        string key = this.FullName.Trim( Path.DirectorySeparatorChar );
 
         IsolatedStorageFile isoFile = m_domainStore;
         isoFile.CreateDirectory( key );
@@ -454,7 +454,7 @@ namespace Xceed.FileSystem
       try
       {
         // remove the '\'
-        string key = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
+        string key = this.FullName.Trim( Path.DirectorySeparatorChar );
 
         IsolatedStorageFile isoFile = m_domainStore;
         isoFile.DeleteDirectory( key );
