@@ -143,11 +143,6 @@ namespace Xceed.FileSystem
       { return m_info.ReparsePointTags; }
     }
 
-    public bool IsReparseTagNameSurrogate()
-    {
-      return ( this.ReparsePointTags & ReparsePointTags.ReparseTagNameSurrogate ) != 0;
-    }
-
     /// <summary>
     /// Gets or sets the name of the current <see cref="DiskFolder"/> item. Renaming an existing
     /// folder renames the physical folder.

@@ -49,14 +49,6 @@ namespace Xceed.FileSystem
       }
     }
 
-    public object Sender
-    {
-      get
-      {
-        return m_sender;
-      }
-    }
-
     public object UserData
     {
       get
@@ -85,21 +77,6 @@ namespace Xceed.FileSystem
     }
 
     /// <summary>
-    /// Gets or sets the item to which the current item is copied or moved.
-    /// </summary>
-    public FileSystemItem TargetItem
-    {
-      get
-      {
-        return m_targetItem;
-      }
-      set
-      {
-        m_targetItem = value;
-      }
-    }
-
-    /// <summary>
     /// Indicates that no item pair is left to process.
     /// </summary>
     public bool IsEmpty
@@ -113,30 +90,6 @@ namespace Xceed.FileSystem
         }
 
         return true;
-      }
-    }
-
-    public ProgressionInfo AllItems
-    {
-      get
-      {
-        return m_allItems;
-      }
-    }
-
-    public ProgressionInfo AllFilesBytes
-    {
-      get
-      {
-        return m_allFilesBytes;
-      }
-    }
-
-    public ProgressionInfo CurrentFileBytes
-    {
-      get
-      {
-        return m_currentFileBytes;
       }
     }
 
