@@ -74,6 +74,21 @@ namespace Tests.FileSystem
       Assert.Equal( expected, List( filter ) );
     }
 
+    [Theory]
+    [InlineData( "readme", "*.*", true )]
+    [InlineData( "a.b.c", "*.c", true )]
+    [InlineData( "abc", "a?c", true )]
+    [InlineData( "ac", "a?c", false )]
+    [InlineData( "aXbYc", "a*b*c", true )]
+    [InlineData( "aXbYcZ", "a*b*c", false )]
+    [InlineData( "ABC.TXT", "abc.txt", true )]
+    [InlineData( "ABC.TXT", ">abc.txt", false )]
+    [InlineData( "x.doc", "*.txt|*.doc", true )]
+    public void NameFilterWildcardRules( string name, string mask, bool expected )
+    {
+      Assert.Equal( expected, new NameFilter( mask ).IsItemMatching( new MemoryFolder().GetFile( name ) ) );
+    }
+
     [Fact]
     public void ListsFoldersMatchingFolderFilter()
     {
