@@ -440,5 +440,24 @@ namespace Tests.Ftp
         Assert.Equal( "through the proxy", Encoding.ASCII.GetString( received.ToArray() ) );
       }
     }
+
+    [Fact]
+    public void ProxyRefusalIsReported()
+    {
+      using( FtpServer server = new FtpServer( true ) )
+      {
+        FtpClient client = new FtpClient();
+        client.Proxy = new HttpProxyClient( "127.0.0.1", server.ProxyPort );
+
+        // Nothing listens on port 1: the proxy answers 502.
+        FtpException error = Assert.ThrowsAny<FtpException>( () => client.Connect( "127.0.0.1", 1 ) );
+
+        Exception inner = error;
+        while( inner != null && !( inner is HttpReplyException ) )
+          inner = inner.InnerException;
+        Assert.Equal( 502, ( ( HttpReplyException )inner ).Reply.ReplyCode );
+        Assert.False( client.Connected );
+      }
+    }
   }
 }

@@ -836,11 +836,8 @@ namespace Xceed.Ftp.Engine
 
       while( ( receivedLine = state.ReadLine() ) != null )
       {
-        if( replies == null )
-        {
-          // We report first line of reply right away
-          this.Engine.Tracing.WriteLine( "< " + receivedLine );
-        }
+        // We report each line of reply right away
+        this.Engine.Tracing.WriteLine( "< " + receivedLine );
 
         if( incompleteReply == null )
         {
@@ -862,10 +859,8 @@ namespace Xceed.Ftp.Engine
 
       if( ( replies != null ) && ( replies.Count > 0 ) )
       {
-        FtpReply firstReply = replies[ 0 ];
-
-        if( firstReply.Type != FtpReplyType.Multiline )
-          OnReplyReceived( firstReply );
+        foreach( FtpReply reply in replies )
+          OnReplyReceived( reply );
       }
 
       return replies;
