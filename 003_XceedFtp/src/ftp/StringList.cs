@@ -50,34 +50,33 @@ namespace Xceed.Ftp
       {
         return ( string )this.ListGetItem( index );
       }
-      set
-      {
-        if( value != null )
-        {
-          if( value.IndexOfAny( new char[] { '\r', '\n' } ) != -1 )
-            throw new ArgumentException( "The value cannot contain a line feed or carriage return." );
-        }
-
-        this.ListSetItem( index, value );
-      }
     }
 
     #endregion
 
     #region Public methods
 
-    public bool Contains( string value )
+    public override string ToString()
     {
-      return this.ListContains( value );
+      StringBuilder text = new StringBuilder();
+
+      for( int i = 0; i < this.Count; i++ )
+      {
+        if( i > 0 )
+          text.Append( "\r\n" );
+
+        text.Append( this[ i ] );
+      }
+
+      return text.ToString();
     }
 
-    public int IndexOf( string value )
-    {
-      return this.ListIndexOf( value );
-    }
+    #endregion
+
+    #region Internal methods
 
     // Adds each line of the value as an item; returns the index of the first one.
-    public int Add( string value )
+    internal int Add( string value )
     {
       if( value == null )
         throw new ArgumentNullException( "value" );
@@ -99,25 +98,6 @@ namespace Xceed.Ftp
 
       return first;
     }
-
-    public override string ToString()
-    {
-      StringBuilder text = new StringBuilder();
-
-      for( int i = 0; i < this.Count; i++ )
-      {
-        if( i > 0 )
-          text.Append( "\r\n" );
-
-        text.Append( this[ i ] );
-      }
-
-      return text.ToString();
-    }
-
-    #endregion
-
-    #region Internal methods
 
     // Adds the value as one item, as received.
     internal int AddOne( string value )

@@ -14,18 +14,6 @@ namespace Xceed.Ftp
 
     #endregion
 
-    #region Public properties
-
-    public FtpListingParser this[ int index ]
-    {
-      get
-      {
-        return ( FtpListingParser )this.ListGetItem( index );
-      }
-    }
-
-    #endregion
-
     #region Public methods
 
     public int Add( FtpListingParser value )
