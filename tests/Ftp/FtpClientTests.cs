@@ -156,7 +156,8 @@ namespace Tests.Ftp
       Assert.Equal( "three.txt:File:7", Describe( m_client.GetFolderContents( "sub/*.txt" ) ) );
 
       FtpItemInfo file = m_client.GetFolderContents( "two.dat" )[ 0 ];
-      Assert.Equal( File.GetLastWriteTime( m_server.PathOf( "two.dat" ) ).Date, file.DateTime.Date );
+      // pyftpdlib gives LIST times in UTC.
+      Assert.Equal( File.GetLastWriteTimeUtc( m_server.PathOf( "two.dat" ) ).Date, file.DateTime.Date );
     }
 
     [Fact]
@@ -315,6 +316,28 @@ namespace Tests.Ftp
       Assert.Equal( "a", File.ReadAllText( Local( "tree/a.txt" ) ) );
       Assert.Equal( "c", File.ReadAllText( Local( "tree/sub/c.txt" ) ) );
       Assert.False( File.Exists( Local( "tree/b.dat" ) ) );
+    }
+
+    [Fact]
+    public void MultipleFileTransferErrorCanIgnoreAFile()
+    {
+      Directory.CreateDirectory( m_server.PathOf( "tree" ) );
+      File.WriteAllText( m_server.PathOf( "tree/a.txt" ), "a" );
+      File.WriteAllText( m_server.PathOf( "tree/b.txt" ), "b" );
+      Directory.CreateDirectory( Local( "tree/a.txt" ) );
+      List<string> errors = new List<string>();
+      m_client.MultipleFileTransferError += ( sender, e ) =>
+      {
+        errors.Add( e.RemoteItemName );
+        e.Action = MultipleFileTransferErrorAction.Ignore;
+      };
+      Login();
+
+      m_client.ReceiveMultipleFiles( "tree/*.txt", m_local, false, true );
+
+      Assert.Equal( new[] { "a.txt" }, errors );
+      Assert.Equal( "b", File.ReadAllText( Local( "tree/b.txt" ) ) );
+      Assert.Equal( FtpClientState.Connected, m_client.State );
     }
 
     [Fact]
