@@ -69,6 +69,35 @@ namespace Xceed.Compression.CompressionEngine.Managed
         {
             return XInflate.InflateReset(ref strm);
         }
+
+        private const uint BASE = 65521; /* largest prime smaller than 65536 */
+        private const uint NMAX = 5552;  /* NMAX is the largest n such that 255n(n+1)/2 + (n+1)(BASE-1) <= 2^32-1 */
+
+        /* Update a running Adler-32 checksum with the bytes buf[index..index+len-1] and
+         * return the updated checksum. If buf is null, this function returns the required
+         * initial value for the checksum.
+         */
+        internal static uint Adler32(uint adler, byte[] buf, uint index, uint len)
+        {
+            if (buf == null) return 1;
+
+            uint s1 = adler & 0xffff;
+            uint s2 = (adler >> 16) & 0xffff;
+
+            while (len > 0)
+            {
+                uint k = len < NMAX ? len : NMAX;
+                len -= k;
+                while (k-- > 0)
+                {
+                    s1 += buf[index++];
+                    s2 += s1;
+                }
+                s1 %= BASE;
+                s2 %= BASE;
+            }
+            return (s2 << 16) | s1;
+        }
     }
 
     internal abstract class internal_state

@@ -102,6 +102,14 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			return ReturnCode.Z_OK;
 		}
 
+		/* Get the next input byte of the stream header or trailer */
+		internal static byte NEXTBYTE(z_stream_s z)
+		{
+			z.avail_in--;
+			z.total_in++;
+			return z.next_in[z.next_in_index++];
+		}
+
 		internal static ReturnCode inflate(ref z_stream_s z, FlushValue f)
 		{
 			internal_state s = null;
