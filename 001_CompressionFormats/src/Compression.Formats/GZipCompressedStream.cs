@@ -775,7 +775,7 @@ namespace Xceed.Compression.Formats
         // The deflate stream does not read all data in its input stream, so we must seek forward
         // in the deflate stream's underlying input
         int remainingOffset = m_compressedStream.RemainingOffset;
-        m_slidingWindowStream.Seek( remainingOffset, SeekOrigin.Current );
+        m_slidingWindowStream.SeekFromCurrentPosition( remainingOffset );
 
         int offset = 0;
         byte[] footer = new byte[ FooterLength ];
@@ -822,6 +822,10 @@ namespace Xceed.Compression.Formats
     protected override void WriteFooter( Stream stream )
     {
       ChecksumStream checksumStream = InnerStream as ChecksumStream;
+
+      // Without data, no compressed data was written: the deflate data still needs its final, empty block.
+      if( m_uncompressedSize == 0 )
+        stream.Write( new byte[] { 0x03, 0x00 }, 0, 2 );
 
       // The first 4 bytes of the footer contains the checksum.
       stream.Write( BitConverter.GetBytes( ( uint )checksumStream.Checksum ), 0, 4 );
