@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 
-using Xceed.Utils.Diagnostics;
 using Xceed.Utils.Exceptions;
 using Xceed.Utils.Strings;
 
@@ -62,8 +61,8 @@ namespace Xceed.FileSystem
         IsolatedStorageFile isoFile = m_domainStore;
 
         // Get the childitems of this folder.
-        string[] fileNames = isoFile.GetFileNames( this.FullName + "*" );
-        string[] folderNames = isoFile.GetDirectoryNames( this.FullName + "*" );
+        string[] fileNames = isoFile.GetFileNames( this.FullName.TrimStart( Path.DirectorySeparatorChar ) + "*" );
+        string[] folderNames = isoFile.GetDirectoryNames( this.FullName.TrimStart( Path.DirectorySeparatorChar ) + "*" );
 
         items = new FileSystemItem[ folderNames.Length + fileNames.Length ];
 
@@ -325,7 +324,7 @@ namespace Xceed.FileSystem
         try
         {
           // remove the '\'
-          string key = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
+          string key = this.FullName.Trim( Path.DirectorySeparatorChar );
 
           IsolatedStorageFile isoFile = m_domainStore;
           return ( isoFile.GetDirectoryNames( key ).Length != 0 );
@@ -373,7 +372,7 @@ namespace Xceed.FileSystem
       try
       {
         // remove the '\'
-        string key = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
+        string key = this.FullName.Trim( Path.DirectorySeparatorChar );
 
         IsolatedStorageFile isoFile = m_domainStore;
         isoFile.CreateDirectory( key );
@@ -455,7 +454,7 @@ namespace Xceed.FileSystem
       try
       {
         // remove the '\'
-        string key = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
+        string key = this.FullName.Trim( Path.DirectorySeparatorChar );
 
         IsolatedStorageFile isoFile = m_domainStore;
         isoFile.DeleteDirectory( key );
