@@ -43,12 +43,16 @@ namespace Tests.Compression
       Assert.Equal( data, Decompress( compressed, method ) );
     }
 
-    [Fact]
-    public void DeflatedIsReadByDeflateStream()
+    // Level 0 stores, levels 1 to 3 match fast, the others lazily.
+    [Theory]
+    [InlineData( CompressionLevel.None )]
+    [InlineData( CompressionLevel.Lowest )]
+    [InlineData( CompressionLevel.Normal )]
+    public void DeflatedIsReadByDeflateStream( CompressionLevel level )
     {
       byte[] data = CompressionData.Make( 1000000, 1 );
 
-      using( DeflateStream deflate = new DeflateStream( new MemoryStream( Compress( data, CompressionMethod.Deflated, CompressionLevel.Normal ) ), CompressionMode.Decompress ) )
+      using( DeflateStream deflate = new DeflateStream( new MemoryStream( Compress( data, CompressionMethod.Deflated, level ) ), CompressionMode.Decompress ) )
       {
         Assert.Equal( data, CompressionData.ReadAll( deflate ) );
       }
@@ -87,11 +91,13 @@ namespace Tests.Compression
       Assert.Equal( data, Decompress( compressed, CompressionMethod.Deflated64 ) );
     }
 
-    [Fact]
-    public void Deflated64IsReadBy7Zip()
+    [Theory]
+    [InlineData( CompressionLevel.Lowest )]
+    [InlineData( CompressionLevel.Highest )]
+    public void Deflated64IsReadBy7Zip( CompressionLevel level )
     {
       byte[] data = CompressionData.Make( 1500000, 4 );
-      byte[] compressed = Compress( data, CompressionMethod.Deflated64, CompressionLevel.Highest );
+      byte[] compressed = Compress( data, CompressionMethod.Deflated64, level );
       File.WriteAllBytes( Path.Combine( m_folder, "ours.zip" ), ZipOfOneEntry( "data.bin", 9, data, compressed ) );
 
       CompressionData.Run( m_folder, "7z", "x -y -oout ours.zip" );
