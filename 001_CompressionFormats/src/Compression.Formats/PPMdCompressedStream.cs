@@ -328,7 +328,7 @@ namespace Xceed.Compression.Formats
         }
 
         if( ManagedPPMdDecompressor.ReadPPMdZipHeader( stream,
-          ref m_allocatorSize, ref m_modelOrder, ref m_method ) == true ) 
+          out m_allocatorSize, out m_modelOrder, out m_method ) == true ) 
         {
           decompressor = new ManagedPPMdDecompressor( m_allocatorSize,
             m_modelOrder, m_method );

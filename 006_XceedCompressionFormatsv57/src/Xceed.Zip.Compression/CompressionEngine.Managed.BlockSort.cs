@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace Xceed.Compression.CompressionEngine.Managed
 {
-	internal static class BlockSort
+	internal static partial class BlockSort
    {
       private const Int32 FALLBACK_QSORT_SMALL_THRESH = 10;
       private const Int32 FALLBACK_QSORT_STACK_SIZE = 100;

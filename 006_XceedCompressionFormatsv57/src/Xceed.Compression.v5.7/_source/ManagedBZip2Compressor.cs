@@ -69,6 +69,21 @@ namespace Xceed.Compression
       Licenser.VerifyLicense( FeatureID.BZip2_BWT );  
     }
 
+    /// <summary>
+    /// The stream formats written: BZip2, or BWT, which leaves out the "BZh" signature and the CRCs.
+    /// </summary>
+    public enum BlockAlgorithm
+    {
+      BZip2,
+      BWT
+    }
+
+    public ManagedBZip2Compressor( int compressionLevel, BlockAlgorithm algorithm )
+      : this( compressionLevel, ( algorithm == BlockAlgorithm.BWT ) ? '\x1' : '\0', 0, 0 )
+    {
+      Licenser.VerifyLicense( FeatureID.BZip2_BWT );
+    }
+
     public override int Compress( byte[] buffer, int offset, int count, bool endOfData, out byte[] compressed )
     {
       if( buffer == null )

@@ -67,6 +67,21 @@ namespace Xceed.Compression
     {
       Licenser.VerifyLicense( FeatureID.BZip2_BWT );
     }
+
+    /// <summary>
+    /// The stream formats read: BZip2, or BWT, which leaves out the "BZh" signature and the CRCs.
+    /// </summary>
+    public enum BlockAlgorithm
+    {
+      BZip2,
+      BWT
+    }
+
+    public ManagedBZip2Decompressor( BlockAlgorithm algorithm )
+      : this( ( algorithm == BlockAlgorithm.BWT ) ? '\x1' : '\0', false, 0 )
+    {
+      Licenser.VerifyLicense( FeatureID.BZip2_BWT );
+    }
     
     public override int Decompress( byte[] buffer, int offset, int count, ref bool endOfData, out byte[] decompressed, out int remaining ) 
     {
