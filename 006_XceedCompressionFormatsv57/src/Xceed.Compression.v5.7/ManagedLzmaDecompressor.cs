@@ -137,7 +137,19 @@ namespace Xceed.Compression
             return;
         }
 
-        int decodedCount = ( wanted > 0 ) ? m_lzma.Read( m_decoded, 0, ( int )wanted ) : 0;
+        int decodedCount = 0;
+
+        try
+        {
+          if( wanted > 0 )
+            decodedCount = m_lzma.Read( m_decoded, 0, ( int )wanted );
+        }
+        catch( Exception )
+        {
+          // Past the end of the input, the decoder only meets garbage.
+          if( m_input.Overrun == 0 )
+            throw;
+        }
 
         if( m_input.Overrun > 0 )
           throw new CompressionException( "The LZMA data ends before its end." );

@@ -101,7 +101,20 @@ namespace Xceed.Compression.PPMd
             return false;
         }
 
-        int decodedCount = m_stream.Read( m_decoded, 0, wanted );
+        int decodedCount;
+
+        try
+        {
+          decodedCount = m_stream.Read( m_decoded, 0, wanted );
+        }
+        catch( Exception e )
+        {
+          // Past the end of the input, the decoder only meets garbage.
+          if( m_input.Overrun == 0 )
+            throw;
+
+          throw new CompressionException( "The PPMd data ends before its end mark.", e );
+        }
 
         if( m_input.Overrun > MaxOverrun )
           throw new CompressionException( "The PPMd data ends before its end mark." );
