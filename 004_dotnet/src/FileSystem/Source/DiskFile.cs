@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Xceed.FileSystem.IO;
-using Xceed.FileSystem.Util;
 using Xceed.Utils.Strings;
 using Xceed.Utils.Exceptions;
 
@@ -748,6 +747,7 @@ namespace Xceed.FileSystem
       {
         m_info.Create().Close();
         created = true;
+        m_info.Refresh();
 
         if( m_creationTime != DateTime.MinValue )
         {
@@ -881,7 +881,9 @@ namespace Xceed.FileSystem
         }
       }
 
-      if( !moved )
+      if( moved )
+        this.SetFileInfo( this.IOHandler.NewFileInfo( m_fullName ) );
+      else
         base.DoMoveTo( session, destination, replaceExistingFiles );
     }
 
