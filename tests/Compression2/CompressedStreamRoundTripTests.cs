@@ -41,9 +41,14 @@ namespace Tests.Compression2
       {
         stream.Transient = true;
 
-        // Several writes, so that the coders get their input in pieces.
+        // Several writes, so that the coders get their input in pieces, and a flush between.
         for( int offset = 0; offset < data.Length; offset += 40000 )
+        {
           stream.Write( data, offset, Math.Min( 40000, data.Length - offset ) );
+
+          if( offset == 40000 )
+            stream.Flush();
+        }
       }
 
       return compressed.ToArray();
