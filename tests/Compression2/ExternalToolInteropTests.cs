@@ -51,7 +51,8 @@ namespace Tests.Compression2
     {
       byte[] data = CompressedStreamRoundTripTests.MakeData( size, 0 );
 
-      File.WriteAllBytes( PathOf( "ours.bz2" ), CompressedStreamRoundTripTests.Compress( CompressionMethod.BZip2, level, data ) );
+      byte[] ours = CompressedStreamRoundTripTests.Compress( CompressionMethod.BZip2, level, data );
+      File.WriteAllBytes( PathOf( "ours.bz2" ), ours );
       Run( "bzip2", "-d -k " + PathOf( "ours.bz2" ) );
       Assert.Equal( data, File.ReadAllBytes( PathOf( "ours" ) ) );
 
@@ -59,6 +60,15 @@ namespace Tests.Compression2
       Run( "bzip2", "-" + ( int )level + " " + PathOf( "theirs" ) );
       byte[] theirs = File.ReadAllBytes( PathOf( "theirs.bz2" ) );
       Assert.Equal( data, CompressedStreamRoundTripTests.Decompress( CompressionMethod.BZip2, theirs ) );
+
+      // Written in one piece (no flush ending a block early), the data gets the same blocks,
+      // sort and tables as bzip2's: the very same bytes.
+      MemoryStream single = new MemoryStream();
+
+      using( CompressedStream stream = new CompressedStream( single, CompressionMethod.BZip2, level ) )
+        stream.Write( data, 0, data.Length );
+
+      Assert.Equal( theirs, single.ToArray() );
     }
 
     [Theory]
