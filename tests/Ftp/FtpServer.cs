@@ -13,12 +13,18 @@ namespace Tests.Ftp
     private readonly Process m_process;
 
     public FtpServer( bool proxy = false )
+      : this( proxy ? "--proxy" : "" )
+    {
+    }
+
+    // One of the script's options: "--tls", "--implicit" or "--modez".
+    public FtpServer( string option )
     {
       Root = Path.Combine( Path.GetTempPath(), "ftp-" + Guid.NewGuid().ToString( "N" ) );
       Directory.CreateDirectory( Root );
 
       string script = FindScript();
-      ProcessStartInfo info = new ProcessStartInfo( "/usr/bin/python3", "\"" + script + "\" \"" + Root + "\"" + ( proxy ? " --proxy" : "" ) );
+      ProcessStartInfo info = new ProcessStartInfo( "/usr/bin/python3", "\"" + script + "\" \"" + Root + "\" " + option );
       info.UseShellExecute = false;
       info.RedirectStandardInput = true;
       info.RedirectStandardOutput = true;

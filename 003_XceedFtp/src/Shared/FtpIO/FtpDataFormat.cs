@@ -95,13 +95,13 @@ namespace Xceed.Ftp.Engine
 			if( startingBuffer != null )
 				stream = new CombinedStream( startingBuffer, stream );
 
+			if( this.TransferMode == TransferMode.ZLibCompressed )
+				stream = new Xceed.Compression.Formats.ZLibCompressedStream( stream, Xceed.Compression.CompressionMethod.Deflated, Xceed.Compression.CompressionLevel.Level6 );
+
 			if( this.RepresentationType == RepresentationType.Ascii )
 				stream = new FtpAsciiDataStream( stream );
 			else if( this.RepresentationType != RepresentationType.Binary )
 				throw new FtpInternalException( "This encoding format is not supported." );
-
-			if( this.TransferMode == TransferMode.ZLibCompressed )
-				stream = new Xceed.Compression.Formats.ZLibCompressedStream( stream, Xceed.Compression.CompressionMethod.Deflated, Xceed.Compression.CompressionLevel.Level6 );
 
 			return stream;
 		}
