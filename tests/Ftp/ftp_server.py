@@ -1,7 +1,7 @@
 """FTP server (pyftpdlib) and HTTP CONNECT proxy on 127.0.0.1 for the FTP tests.
 
 Run with Debian's /usr/bin/python3:
-    ftp_server.py ROOT [--proxy] [--tls | --implicit | --modez]
+    ftp_server.py ROOT [--proxy] [--tls | --implicit | --modez | --fxp]
 It serves ROOT to the user "test" (password "secret") on a free port, prints
 "ftp PORT" (and "proxy PORT" with --proxy), then "ready", and stops when its
 standard input is closed. Whatever the tests need beyond pyftpdlib goes into
@@ -10,6 +10,8 @@ TestHandler (or a subclass chosen by a new option):
                 self-signed certificate for 127.0.0.1 made with openssl
     --implicit  the same, with TLS from the first byte (implicit FTPS)
     --modez     MODE Z: the data channel carries zlib (RFC 1950) data
+    --fxp       FXP: data may come from the other server before STOR arrives
+                (--tls and --implicit allow it too)
 """
 
 import fnmatch
@@ -49,6 +51,22 @@ class TestHandler(FTPHandler):
             return None
         self.push_dtp_data(BufferedIteratorProducer(iterator), isproducer=True, cmd="LIST")
         return path
+
+
+class FxpDTPHandler(DTPHandler):
+
+    def readable(self):
+        # Under FXP the other server may send before STOR reaches this one: leave its data
+        # until the transfer starts (pyftpdlib would take it for a disconnection).
+        if not self.receive and not self._initialized:
+            return False
+        return DTPHandler.readable(self)
+
+
+class FxpHandler(TestHandler):
+    """Site-to-site transfers: the data connection comes from, or goes to, another server."""
+
+    dtp_handler = FxpDTPHandler
 
 
 class ZlibProducer(object):
@@ -133,6 +151,15 @@ def tls_handlers(certfile):
                 self.socket.set_connect_state()
                 self._do_ssl_handshake()
 
+        def readable(self):
+            # Under FXP the two servers' TLS handshake comes before RETR and STOR: read it,
+            # and leave what follows until the transfer starts (as FxpDTPHandler does).
+            if self._ssl_accepting or self._ssl_want_read:
+                return True
+            if not self.receive and not self._initialized:
+                return False
+            return TLS_DTPHandler.readable(self)
+
         def close(self):
             # An upload may end without close_notify; OpenSSL 3 would then refuse SSL_shutdown for ever.
             if self.receive and self.transfer_finished:
@@ -143,6 +170,9 @@ def tls_handlers(certfile):
         """Explicit TLS, with CCC, SSCN and CPSV, which pyftpdlib lacks."""
 
         certfile = None
+        # TLS 1.2 at most: a server that only sends on the data channel would leave TLS 1.3's
+        # session tickets unread, and closing with them unread resets the connection (FXP).
+        ssl_options = TLS_FTPHandler.ssl_options | SSL.OP_NO_TLSv1_3
         dtp_handler = TlsDTPHandler
         proto_cmds = TLS_FTPHandler.proto_cmds.copy()
         proto_cmds.update({
@@ -290,6 +320,8 @@ def main(args):
         handler = tls_handlers(certfile)[1 if "--implicit" in args[1:] else 0]
     elif "--modez" in args[1:]:
         handler = ModeZHandler
+    elif "--fxp" in args[1:]:
+        handler = FxpHandler
     server, port = make_server(args[0], handler)
     print("ftp", port)
     if "--proxy" in args[1:]:

@@ -469,6 +469,9 @@ namespace Xceed.Ftp
 			if( context == null )
 				throw new ArgumentException( "An invalid IAsyncResult was provided.", "asyncResult" );
 
+			if( !context.AsyncResult.IsCompleted )
+				context.AsyncResult.AsyncWaitHandle.WaitOne();
+
 			if( context.AsyncResult.Error != null )
 				throw context.AsyncResult.Error;
 		}
