@@ -143,7 +143,7 @@ namespace Xceed.Utils.Storage {
 			}
 		}
 
-		protected override void DoCreate( FileSystemEventsSession session ) {
+		protected internal override void DoCreate( FileSystemEventsSession session ) {
 			session.Events.BeginSubOperation();
 			try {
 				m_matchingFile.Create( session.Events, session.UserData );
@@ -152,7 +152,7 @@ namespace Xceed.Utils.Storage {
 			}
 		}
 
-		protected override void DoDelete( FileSystemEventsSession session ) {
+		protected internal override void DoDelete( FileSystemEventsSession session ) {
 			session.Events.BeginSubOperation();
 			try {
 				m_matchingFile.Delete( session.Events, session.UserData );

@@ -4,6 +4,7 @@ namespace Xceed.Utils.Storage {
 	using System.IO;
 	using Xceed.FileSystem;
 	using Xceed.Utils.Streams;
+	using Xceed.Zip;
 
 	// This stream is used for create flat storage where
 	// data is completely stored on one disk if it is fits.

@@ -5,6 +5,7 @@ namespace Xceed.Utils.Storage {
 	using System.IO;
 	using Xceed.FileSystem;
 	using Xceed.Utils;
+	using Xceed.Zip;
 
 	internal class SpannedCommitFile : CommitFile, ISpannedStorage {
 		public SpannedCommitFile( AbstractFile matchingFile ) : base( matchingFile, null ) {

@@ -281,11 +281,11 @@ namespace Xceed.Zip
           {
             switch( header.Signature )
             {
-              case FileTimesExtraHeader.HeaderSignature:
+              case FileTimesExtraHeader.FileTimesSignature:
                 fileHeader |= ExtraHeaders.FileTimes;
                 break;
 
-              case ExtendedTimeStampExtraHeader.HeaderSignature:
+              case ExtendedTimeStampExtraHeader.ExtendedTimeStampSignature:
                 fileHeader |= ExtraHeaders.ExtendedTimeStamp;
                 break;
 
@@ -327,7 +327,7 @@ namespace Xceed.Zip
               }
             }
 
-            header = item.ExtraHeaders.Find( FileTimesExtraHeader.HeaderSignature );
+            header = item.ExtraHeaders.Find( FileTimesExtraHeader.FileTimesSignature );
             if( ( value & ExtraHeaders.FileTimes ) == ExtraHeaders.FileTimes )
             {
               if( ( header == null ) )
@@ -345,7 +345,7 @@ namespace Xceed.Zip
               }
             }
 
-            header = item.ExtraHeaders.Find( ExtendedTimeStampExtraHeader.HeaderSignature );
+            header = item.ExtraHeaders.Find( ExtendedTimeStampExtraHeader.ExtendedTimeStampSignature );
             if( ( value & ExtraHeaders.ExtendedTimeStamp ) == ExtraHeaders.ExtendedTimeStamp )
             {
               if( ( header == null ) )
@@ -1142,7 +1142,7 @@ namespace Xceed.Zip
       }
     }
 
-    protected override void DoCreate( FileSystemEventsSession session )
+    protected internal override void DoCreate( FileSystemEventsSession session )
     {
       try
       {
@@ -1167,7 +1167,7 @@ namespace Xceed.Zip
       }
     }
 
-    protected override void DoDelete( FileSystemEventsSession session )
+    protected internal override void DoDelete( FileSystemEventsSession session )
     {
       try
       {

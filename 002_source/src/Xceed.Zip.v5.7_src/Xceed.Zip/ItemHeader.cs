@@ -528,17 +528,17 @@ namespace Xceed.Zip
     {
       get
       {
-        return ( ( m_internalFileAttribs & ZipInternalFlags.IsText ) != 0 );
+        return ( ( m_internalFileAttribs & ZipInternalFlags.TextFile ) != 0 );
       }
       set
       {
         if( value )
         {
-          m_internalFileAttribs |= ZipInternalFlags.IsText;
+          m_internalFileAttribs |= ZipInternalFlags.TextFile;
         }
         else
         {
-          m_internalFileAttribs &= ~ZipInternalFlags.IsText;
+          m_internalFileAttribs &= ~ZipInternalFlags.TextFile;
         }
       }
     }
@@ -708,15 +708,15 @@ namespace Xceed.Zip
     {
       get
       {
-        return ( ( m_generalBitFlags & ZipGeneralBitFlags.UsesLZMAEndOfStreamMarker ) != 0 );
+        return ( ( m_generalBitFlags & ZipGeneralBitFlags.EndOfStreamMarker ) != 0 );
       }
       set
       {
-        m_generalBitFlags &= ~ZipGeneralBitFlags.MaskCompressionLevel;
+        m_generalBitFlags &= ~ZipGeneralBitFlags.CompLevelMask;
 
         if( value )
         {
-          m_generalBitFlags |= ZipGeneralBitFlags.UsesLZMAEndOfStreamMarker;
+          m_generalBitFlags |= ZipGeneralBitFlags.EndOfStreamMarker;
         }
       }
     }
@@ -867,7 +867,7 @@ namespace Xceed.Zip
       }
       else if( compressionMethod == ZipCompressionMethod.Deflated || compressionMethod == ZipCompressionMethod.Deflated64 )
       {
-        switch( generalBitFlags & ZipGeneralBitFlags.MaskCompressionLevel )
+        switch( generalBitFlags & ZipGeneralBitFlags.CompLevelMask )
         {
           case ZipGeneralBitFlags.LowestCompLevel:
             {
@@ -896,7 +896,7 @@ namespace Xceed.Zip
     {
       if( compressionMethod == ZipCompressionMethod.Deflated || compressionMethod == ZipCompressionMethod.Deflated64 )
       {
-        generalBitFlags &= ~ZipGeneralBitFlags.MaskCompressionLevel;
+        generalBitFlags &= ~ZipGeneralBitFlags.CompLevelMask;
 
         if( compressionLevel >= CompressionLevel.Highest )
         {

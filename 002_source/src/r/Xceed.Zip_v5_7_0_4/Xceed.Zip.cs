@@ -2,7 +2,6 @@ using System;
 using Xceed.Compression;
 using Xceed.Compression.Formats;
 using Xceed.FileSystem;
-using Xceed.Utils.Debug;
 
 namespace Xceed.Zip
 {
@@ -197,7 +196,7 @@ namespace Xceed.Zip
       set
       {
 
-        if ((value & ~(ExtraHeaders.Unicode | ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp)) != value)
+        if ((value & ~(ExtraHeaders.Unicode | ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp)) != 0)
           throw new ArgumentException("Unknown extra header flag.", "DefaultExtraHeaders");
 
         using (ZipItemHandlerToken token = m_zipHandler.GetItemToken(m_fullName))
@@ -871,7 +870,7 @@ namespace Xceed.Zip
       }
     }
 
-    protected override void DoCreate( FileSystemEventsSession session )
+    protected internal override void DoCreate( FileSystemEventsSession session )
     {
       try
       {
@@ -917,7 +916,7 @@ namespace Xceed.Zip
       }
     }
 
-    protected override void DoDelete( FileSystemEventsSession session )
+    protected internal override void DoDelete( FileSystemEventsSession session )
     {
       try
       {

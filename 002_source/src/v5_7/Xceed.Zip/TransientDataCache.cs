@@ -10,5 +10,17 @@ namespace Xceed.Zip
       ItemHeader.TransientData transientData = new ItemHeader.TransientData();
       return transientData;
     }
+
+    protected override void ResetObject( ItemHeader.TransientData transientData )
+    {
+      transientData.Filename = null;
+      transientData.RawFileName = null;
+      transientData.RawFileComment = null;
+      transientData.FileNameContainsNonASCII = false;
+      transientData.FileCommentContainsNonASCII = false;
+      transientData.FileNameArray = null;
+      transientData.FileCommentArray = null;
+      transientData.FileCommentCrc32 = 0;
+    }
   }
 }

@@ -164,6 +164,8 @@ namespace Xceed.Zip
     {
       stream = base.OnPreparingWriteStream( session, stream );
 
+      this.WriteLocalHeader( session, stream );
+
       if( m_header.CompressionMethod == Xceed.Zip.ZipCompressionMethod.Deflated64 )
       {
         Licenser.VerifyLicense( FeatureID.Deflate64 );
@@ -461,7 +463,7 @@ namespace Xceed.Zip
     {
       get
       {
-        return m_header.CompressionMethod;
+        return ( Xceed.Compression.CompressionMethod )m_header.CompressionMethod;
       }
     }
 
@@ -625,6 +627,34 @@ namespace Xceed.Zip
       {
         throw new ZipIOException( ( AbstractFile )null, exception );
       }
+    }
+
+    public Stream OpenWrite( FileSystemEventsSession session, FileShare share, bool createWrite,
+      Xceed.Compression.CompressionMethod compressionMethod, CompressionLevel compressionLevel, string encryptionPassword,
+      Xceed.Zip.EncryptionMethod encryptionMethod, int encryptionStrength, TextEncoding textEncoding, UnicodeUsagePolicy unicodeUsagePolicy )
+    {
+      if( encryptionPassword == null )
+        throw new ArgumentNullException( "encryptionPassword" );
+
+      // The data, its checksum and sizes are written anew.
+      m_header.CompressionMethod = ( ZipCompressionMethod )compressionMethod;
+      m_header.CompressionLevel = compressionLevel;
+      m_header.Encrypted = ( encryptionPassword.Length > 0 );
+      m_header.EncryptionMethod = encryptionMethod;
+
+      if( encryptionMethod == Xceed.Zip.EncryptionMethod.WinZipAes )
+        m_header.EncryptionStrength = encryptionStrength;
+
+      m_header.LanguageEncoding = ( textEncoding == TextEncoding.Unicode );
+      m_header.UnicodeOnNonASCIIOnly = ( unicodeUsagePolicy == UnicodeUsagePolicy.NonASCIIOnly );
+      m_header.HasDescriptorHeader = true;
+      m_header.Crc32 = 0;
+      m_header.CompressedSize = 0;
+      m_header.UncompressedSize = 0;
+
+      m_encryptionPassword = encryptionPassword;
+
+      return this.OpenWrite( session, createWrite );
     }
 
     public void WriteCentralHeader( ISpannedStorage storage, Stream stream, EndHeader endHeader )

@@ -73,7 +73,7 @@ namespace Xceed.Zip
 			header.CompressionLevel = ItemHeader.ToCompressionLevel(header.CompressionMethod, header.GeneralBitFlags);
 			header.EncryptionMethod = EncryptionMethod.WinZipAes;
 			header.EncryptionStrength = encryptionStrength;
-			header.EncryptionVendorVersion = (int)version;
+			header.EncryptionVendorVersion = version;
 			return true;
 		}
 

@@ -7,6 +7,7 @@ using System.Reflection;
 using Xceed.FileSystem;
 using Xceed.Utils;
 using Xceed.Utils.Streams;
+using Xceed.Zip;
 
 namespace Xceed.Utils.Storage
 {

@@ -3,6 +3,7 @@ namespace Xceed.Zip.ReaderWriter
   internal enum ZipReaderState
   {
     IDLE = 0,
+    UNITIALIZED = IDLE,
     READ_ENDHEADER = 1,
     READ_ZIP64_ENDHEADER_LOCATOR = 2,
     READ_ZIP64_ENDHEADER = 3,

@@ -12,6 +12,7 @@ namespace Xceed.Zip
 		LZMA = 0x000E,
 		BWT = 0x0012,
 		PPMd = 0x0062,
-		Unknown = 0x0063
+		Unknown = 0x0063,
+		WinZipAES = 0x0063
 	}
 }
