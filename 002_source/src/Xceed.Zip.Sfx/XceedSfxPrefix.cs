@@ -490,21 +490,21 @@ namespace Xceed.Zip.Sfx {
           ushort key = 15510;
 
           XceedSfxPrefix.WriteEncodedBoolean(
-            writer, ( this.m_dialogMessages[DialogMessages.DestinationFolder].Length > 0 ), ref key );
+            writer, ( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.DestinationFolder].Length > 0 ), ref key );
           XceedSfxPrefix.WriteEncodedBoolean(
-            writer, ( this.m_dialogMessages[DialogMessages.Progress].Length > 0 ), ref key );
+            writer, ( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Progress].Length > 0 ), ref key );
           XceedSfxPrefix.WriteEncodedBoolean(
-            writer, ( this.m_dialogMessages[DialogMessages.Password].Length > 0 ), ref key );
+            writer, ( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Password].Length > 0 ), ref key );
           XceedSfxPrefix.WriteEncodedBoolean(
-            writer, ( this.m_dialogMessages[DialogMessages.CreateFolder].Length > 0 ), ref key );
+            writer, ( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.CreateFolder].Length > 0 ), ref key );
           XceedSfxPrefix.WriteEncodedBoolean(
-            writer, ( this.m_dialogMessages[DialogMessages.Success].Length > 0 ), ref key );
+            writer, ( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Success].Length > 0 ), ref key );
           XceedSfxPrefix.WriteEncodedBoolean(
-            writer, ( this.m_dialogMessages[DialogMessages.Error].Length > 0 ), ref key );
+            writer, ( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Error].Length > 0 ), ref key );
           XceedSfxPrefix.WriteEncodedBoolean(
-            writer, ( this.m_dialogMessages[DialogMessages.ErrorCreatingFolder].Length > 0 ), ref key );
+            writer, ( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.ErrorCreatingFolder].Length > 0 ), ref key );
           XceedSfxPrefix.WriteEncodedBoolean(
-            writer, ( this.m_dialogMessages[DialogMessages.Introduction].Length > 0 ), ref key );
+            writer, ( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Introduction].Length > 0 ), ref key );
 
           for( int i = 0; i <= 10; i++ )
           {
@@ -583,27 +583,27 @@ namespace Xceed.Zip.Sfx {
 
           XceedSfxPrefix.WriteEncodedString( writer,
             XceedSfxPrefix.ReplaceNewVariables(
-            this.m_dialogMessages[DialogMessages.DestinationFolder] ), this.m_writeUnicodeStrings, ref key );
+            this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.DestinationFolder] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.Password] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Password] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.InsertLastDisk] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.InsertLastDisk] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.InsertDisk] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.InsertDisk] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.AbortUnzip] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.AbortUnzip] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.CreateFolder] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.CreateFolder] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.Overwrite] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Overwrite] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.Progress] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Progress] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogStrings[DialogStrings.ProgressBar] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.ProgressBar] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogStrings[DialogStrings.Title] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.Title] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogStrings[DialogStrings.CurrentFolder] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.CurrentFolder] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
             XceedSfxPrefix.ShareNameDialogString, this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
@@ -620,13 +620,13 @@ namespace Xceed.Zip.Sfx {
           }
 
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.Success] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Success] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.Error] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Error] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.ErrorCreatingFolder] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.ErrorCreatingFolder] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
-            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[DialogMessages.Introduction] ), this.m_writeUnicodeStrings, ref key );
+            XceedSfxPrefix.ReplaceNewVariables( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Introduction] ), this.m_writeUnicodeStrings, ref key );
 
           if( Licenser.IsTrial )
           {
@@ -672,9 +672,9 @@ namespace Xceed.Zip.Sfx {
             this.m_deleteUnzippedFiles, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
             XceedSfxPrefix.ReplaceNewVariables(
-            this.m_dialogMessages[DialogMessages.License] ), this.m_writeUnicodeStrings, ref key );
+            this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.License] ), this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedBoolean( writer,
-            ( this.m_dialogMessages[DialogMessages.License].Length > 0 ), ref key );
+            ( this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.License].Length > 0 ), ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
             this.m_buttonCaptions[Buttons.Agree], this.m_writeUnicodeStrings, ref key );
           XceedSfxPrefix.WriteEncodedString( writer,
@@ -938,57 +938,57 @@ namespace Xceed.Zip.Sfx {
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString(
           reader, XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.DestinationFolder] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.DestinationFolder] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, false );
 
         string passwordMessage = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.Password] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Password] =
           XceedSfxPrefix.ReplaceOldVariables( passwordMessage, false );
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.InsertLastDisk] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.InsertLastDisk] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, false );
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.InsertDisk] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.InsertDisk] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, true );
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.AbortUnzip] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.AbortUnzip] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, false );
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.CreateFolder] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.CreateFolder] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, false );
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.Overwrite] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Overwrite] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, false );
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.Progress] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Progress] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, false );
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogStrings[DialogStrings.ProgressBar] =
+        this.m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.ProgressBar] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, false );
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumTitleSize, readUnicodeStrings, ref key );
-        this.m_dialogStrings[DialogStrings.Title] =
+        this.m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.Title] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, false );
 
         defaultDestinationFolder = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumStringSize, readUnicodeStrings, ref key );
-        this.m_dialogStrings[DialogStrings.CurrentFolder] =
+        this.m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.CurrentFolder] =
           XceedSfxPrefix.ReplaceOldVariables( defaultDestinationFolder, false );
 
         //don't have to be read in
@@ -1002,22 +1002,22 @@ namespace Xceed.Zip.Sfx {
 
         string successMessage = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumMessageSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.Success] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Success] =
           XceedSfxPrefix.ReplaceOldVariables( successMessage, false );
 
         string errorMessage = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumMessageSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.Error] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Error] =
           XceedSfxPrefix.ReplaceOldVariables( errorMessage, true );
 
         string errorCreatingFolderMessage = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumMessageSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.ErrorCreatingFolder] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.ErrorCreatingFolder] =
           XceedSfxPrefix.ReplaceOldVariables( errorCreatingFolderMessage, false );
 
         string introductionMessage = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumMessageSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.Introduction] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Introduction] =
           XceedSfxPrefix.ReplaceOldVariables( introductionMessage, false );
 
         this.m_trialMessage = XceedSfxPrefix.ReadEncodedString( reader,
@@ -1076,7 +1076,7 @@ namespace Xceed.Zip.Sfx {
 
         string license = XceedSfxPrefix.ReadEncodedString( reader,
           XceedSfxPrefix.MaximumLicenseSize, readUnicodeStrings, ref key );
-        this.m_dialogMessages[DialogMessages.License] =
+        this.m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.License] =
           XceedSfxPrefix.ReplaceOldVariables( license, false );
 
         XceedSfxPrefix.ReadEncodedBoolean( reader, ref key );

@@ -582,7 +582,8 @@ namespace Xceed.Zip
 
       if( zipStorage == null || !zipStorage.Slave )
       {
-        if( this.IsSplittingOrSpanning || this.IsSplitOrSpanned )
+        // Whether an archive read is split is known only once its ending header is read.
+        if( !writing || this.IsSplittingOrSpanning || this.IsSplitOrSpanned )
           return new StorageStream( session, storage, innerStream, writing );
       }
 

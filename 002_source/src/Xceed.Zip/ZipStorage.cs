@@ -436,11 +436,15 @@ namespace Xceed.Zip
         if( !itemHandlers.TryGetValue( item, out itemHandler ) )
           itemHandler = new ZipItemHandler( m_zipHandler, header );
 
-        itemHandler.WriteCentralHeader( this, stream, endHeader );
+        itemHandler.WriteCentralHeader( ( contiguous || spannedStream.Storage == null ) ? this : spannedStream.Storage, stream, endHeader );
       }
 
       if( spannedStream != null && !contiguous )
+      {
+        // The ending records are not cut in two: they start the next disk when they do not fit.
+        spannedStream.Lock( ( endHeader.Zip64Format ? Zip64EndHeaderSize + Zip64LocatorSize : 0 ) + endHeader.WriteToStream().Length );
         diskNumber = spannedStream.DiskNumber;
+      }
 
       endHeader.DiskNumber = diskNumber;
 
@@ -461,6 +465,12 @@ namespace Xceed.Zip
 
       endHeader.WriteToStream( stream );
 
+      if( !contiguous )
+      {
+        m_zipHandler.SetLastDiskNumber( diskNumber );
+        m_zipHandler.IsSplitOrSpanned = ( diskNumber > 0 );
+      }
+
       if( contiguous && stream.CanSeek )
         stream.SetLength( stream.Position );
 
@@ -468,6 +478,95 @@ namespace Xceed.Zip
     }
 
     #endregion Writing
+
+    #region Split and spanned archives
+
+    // The file of a disk: the zip file itself for the last disk, the part
+    // named after the split name format for the others. The DiskRequired event
+    // may name another file; without a name, a disk fails to be found.
+    public override void DoChangeDisk( FileSystemEventsSession session, ref uint diskNumber, DiskRequiredReason reason, ref AbstractFile storageFile )
+    {
+      AbstractFile zipFile = m_zipHandler.MainFile;
+      AbstractFile file = zipFile;
+      DiskRequiredAction action = DiskRequiredAction.Continue;
+
+      if( !this.HaveLastDiskNumber || diskNumber != this.LastDiskNumber )
+      {
+        SplitNameFormat format = m_zipHandler.SplitNameFormat;
+
+        if( format != SplitNameFormat.None )
+        {
+          file = ZipStorage.GetSplitPart( zipFile, diskNumber );
+        }
+        else
+        {
+          // A disk being read may be a part named the usual way; otherwise the
+          // caller inserts the disk or names its file.
+          AbstractFile part = ZipStorage.GetSplitPart( zipFile, diskNumber );
+          bool reading = ( reason == DiskRequiredReason.Reading || reason == DiskRequiredReason.MovingExistingItems );
+
+          if( reading && part.Exists )
+            file = part;
+          else
+            action = DiskRequiredAction.Fail;
+        }
+      }
+
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+      {
+        DiskRequiredEventArgs args = new DiskRequiredEventArgs( reason, file, checked( ( int )diskNumber + 1 ), checked( ( long )m_zipHandler.SplitSize ), action );
+
+        zipSession.OnDiskRequired( args );
+
+        file = args.ZipFile;
+        action = args.Action;
+      }
+
+      if( action == DiskRequiredAction.Fail )
+        throw new ZipIOException( "Disk " + ( diskNumber + 1 ).ToString() + " of the zip file is required.", zipFile );
+
+      storageFile = file;
+    }
+
+    // PKZIP and WinZip name the parts before the last one like the zip file,
+    // with the extensions .z01, .z02 and so on; the last part is the zip file.
+    private static AbstractFile GetSplitPart( AbstractFile zipFile, uint diskNumber )
+    {
+      string name = Path.GetFileNameWithoutExtension( zipFile.Name ) + ".z" + ( diskNumber + 1 ).ToString( "00" );
+
+      return zipFile.ParentFolder.GetFile( name );
+    }
+
+    // The items of the other disks of a split archive learn the size of
+    // their local header when they are read.
+    protected override Stream OnReadStreamOpened( FileSystemEventsSession session, StorageItem item, Stream stream, object context )
+    {
+      StorageKey key = item.Location;
+
+      if( item is ItemHeader && this.HaveLastDiskNumber && key.DiskNumber != this.LastDiskNumber )
+      {
+        byte[] localHeader = new byte[ LocalHeaderSize ];
+
+        int read = 0;
+        int count;
+
+        stream.Seek( key.Offset, SeekOrigin.Begin );
+
+        while( read < LocalHeaderSize && ( count = stream.Read( localHeader, read, LocalHeaderSize - read ) ) > 0 )
+          read += count;
+
+        if( read != LocalHeaderSize || BitConverter.ToUInt32( localHeader, 0 ) != ItemHeader.LocalSignature )
+          throw new InvalidZipStructureException( "The local header of the item '" + ItemHeader.UnfixFilename( ( ( ItemHeader )item ).FileName ) + "' could not be found.", m_zipHandler.LastZipFile );
+
+        key.HeaderSize = LocalHeaderSize + BitConverter.ToUInt16( localHeader, 26 ) + BitConverter.ToUInt16( localHeader, 28 );
+      }
+
+      return stream;
+    }
+
+    #endregion Split and spanned archives
 
     // Signature and fixed fields of the records.
     private const int LocalHeaderSize = 30;

@@ -7,6 +7,12 @@ namespace Xceed.Utils.Streams
   // a given number of bytes. Positions are relative to the start of the window.
   internal class WindowStream : Stream, IPassThroughStream, ITransientStream
   {
+    // A window that starts at the inner stream's current position.
+    public WindowStream( Stream innerStream, long size )
+      : this( innerStream, ( innerStream == null ) ? 0 : innerStream.Position, size )
+    {
+    }
+
     public WindowStream( Stream innerStream, long offset, long size )
     {
       if( innerStream == null )
