@@ -197,6 +197,10 @@ namespace Xceed.Zip
               }
 
               preparedStream = new ZCryptStream( stream, this.EncryptionPassword, (long)m_header.EncryptionKey, true );
+
+              // The headers keep the time the check byte comes from, and their size is known anew.
+              m_header.OriginalEncryptionKey = m_header.EncryptionKey;
+              m_header.KnowsHeaderSize = false;
               break;
 
             case Xceed.Zip.EncryptionMethod.WinZipAes:
