@@ -350,6 +350,8 @@ namespace Xceed.Zip.Sfx {
     {
       try
       {
+        long positionAfterStub;
+
         using( Stream sourceStream = sourceModule.OpenRead() )
         {
           if( !IsXceedSfx( sourceStream, sourceModule.Size ) )
@@ -378,7 +380,7 @@ namespace Xceed.Zip.Sfx {
 
           this.m_configVersion = version;
 
-          long positionAfterStub = sourceStream.Position;
+          positionAfterStub = sourceStream.Position;
 
           if( positionAfterStub < sourceModule.Size )
           {
@@ -388,7 +390,12 @@ namespace Xceed.Zip.Sfx {
               sourceStream, sourceModule.Size - positionAfterStub );
           }
 
-          sourceStream.SetLength( positionAfterStub );
+        }
+
+        // The stream read cannot be written to: the configuration is cut off with another.
+        using( Stream stubStream = sourceModule.OpenWrite( false ) )
+        {
+          stubStream.SetLength( positionAfterStub );
         }
 
         base.SetInternalSourceModule( sourceModule );

@@ -126,6 +126,10 @@ namespace Xceed.Utils.Streams
 
       m_position = target;
 
+      // The inner stream follows, for whoever reads it next.
+      if( m_innerStream.CanSeek )
+        m_innerStream.Seek( checked( m_offset + m_position ), SeekOrigin.Begin );
+
       return m_position;
     }
 
