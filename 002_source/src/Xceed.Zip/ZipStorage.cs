@@ -442,7 +442,7 @@ namespace Xceed.Zip
       if( spannedStream != null && !contiguous )
       {
         // The ending records are not cut in two: they start the next disk when they do not fit.
-        spannedStream.Lock( ( endHeader.Zip64Format ? Zip64EndHeaderSize + Zip64LocatorSize : 0 ) + endHeader.WriteToStream().Length );
+        spannedStream.Lock( ( endHeader.Zip64Format ? Zip64EndHeaderSize + Zip64LocatorSize : 0 ) + EndHeaderSize + System.Text.Encoding.Default.GetByteCount( endHeader.ZipComment ) );
         diskNumber = spannedStream.DiskNumber;
       }
 

@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Tests.Zip;
+using Xceed.FileSystem;
+using Xceed.Zip;
+using Xunit;
+
+namespace Tests.ZipFeatures
+{
+  [Collection( "Zip" )]
+  public class SplitSpanTests : IDisposable
+  {
+    private readonly ZipTestFolder m_folder = new ZipTestFolder();
+
+    public void Dispose()
+    {
+      m_folder.Dispose();
+    }
+
+    private static string ReadText( AbstractFile file )
+    {
+      using( StreamReader reader = new StreamReader( file.OpenRead() ) )
+        return reader.ReadToEnd();
+    }
+
+    // Random bytes do not compress: the archive is larger than the split size.
+    private string MakeFiles()
+    {
+      string source = m_folder.MakeTree();
+      byte[] noise = new byte[ 70000 ];
+      new Random( 7 ).NextBytes( noise );
+      File.WriteAllBytes( Path.Combine( source, "noise.bin" ), noise );
+      return source;
+    }
+
+    [Fact]
+    public void SplitArchiveIsWrittenInPartsAndReadBackWhole()
+    {
+      string source = this.MakeFiles();
+      string zipPath = m_folder.Path( "out/split.zip" );
+      Directory.CreateDirectory( m_folder.Path( "out" ) );
+
+      ZipArchive zip = new ZipArchive( new DiskFile( zipPath ) );
+      using( new AutoBatchUpdate( zip ) )
+      {
+        zip.SplitNameFormat = SplitNameFormat.PkZip;
+        zip.SplitSize = 32768;
+        new DiskFolder( source ).CopyFilesTo( zip, true, true );
+      }
+
+      string[] parts = { "split.z01", "split.z02", "split.zip" };
+      foreach( string part in parts )
+        Assert.True( new FileInfo( m_folder.Path( "out/" + part ) ).Length <= 32768, part );
+      Assert.False( File.Exists( m_folder.Path( "out/split.z03" ) ) );
+
+      ZipArchive read = new ZipArchive( new DiskFile( zipPath ) );
+      Assert.Equal( File.ReadAllBytes( Path.Combine( source, "noise.bin" ) ), ReadAll( read.GetFile( "noise.bin" ) ) );
+      Assert.Equal( m_folder.Read( "src/big.txt" ), ReadText( read.GetFile( "big.txt" ) ) );
+      Assert.Equal( "delta", ReadText( read.GetFile( "sub/deep/d.txt" ) ) );
+
+      // 7-Zip reads the parts as the volumes of one archive.
+      string output;
+      Assert.True( m_folder.Run( "7z", "t out/split.zip", out output ) == 0, output );
+      Assert.Contains( "Volumes = 3", output );
+    }
+
+    private static byte[] ReadAll( AbstractFile file )
+    {
+      using( Stream stream = file.OpenRead() )
+      {
+        MemoryStream copy = new MemoryStream();
+        stream.CopyTo( copy );
+        return copy.ToArray();
+      }
+    }
+
+    [Fact]
+    public void SpannedArchiveAsksForEachDisk()
+    {
+      string source = this.MakeFiles();
+      Directory.CreateDirectory( m_folder.Path( "disks" ) );
+      string zipPath = m_folder.Path( "disks/last.zip" );
+
+      List<string> asked = new List<string>();
+      ZipEvents events = new ZipEvents();
+      events.DiskRequired += ( sender, e ) =>
+      {
+        asked.Add( e.Reason + " " + e.DiskNumber );
+        if( e.Action == DiskRequiredAction.Fail )
+        {
+          e.ZipFile = new DiskFile( m_folder.Path( "disks/disk" + e.DiskNumber + ".zip" ) );
+          e.Action = DiskRequiredAction.Continue;
+        }
+      };
+
+      ZipArchive zip = new ZipArchive( events, null, new DiskFile( zipPath ) );
+      zip.BeginUpdate( events, null );
+      zip.AllowSpanning = true;
+      zip.SplitSize = 40000;
+      new DiskFolder( source ).CopyFilesTo( events, null, zip, true, true );
+      zip.EndUpdate( events, null );
+
+      // The first disk is the one named by the handler, the last one is the zip file.
+      Assert.Equal( new[] { "Updating 1", "Updating 2" }, asked );
+      Assert.True( new FileInfo( m_folder.Path( "disks/disk1.zip" ) ).Length <= 40000 );
+      Assert.True( File.Exists( zipPath ) );
+
+      asked.Clear();
+      ZipArchive read = new ZipArchive( events, null, new DiskFile( zipPath ) );
+      using( Stream noise = read.GetFile( "noise.bin" ).OpenRead( events, null, FileShare.Read ) )
+      {
+        MemoryStream copy = new MemoryStream();
+        noise.CopyTo( copy );
+        Assert.Equal( File.ReadAllBytes( Path.Combine( source, "noise.bin" ) ), copy.ToArray() );
+      }
+      Assert.Equal( "alpha", ReadText( read.GetFile( "a.txt" ) ) );
+      Assert.Equal( "Reading 1", asked[ 0 ] );
+
+      // Without an answer, a disk that cannot be found fails the reading.
+      File.Delete( m_folder.Path( "disks/disk1.zip" ) );
+      ZipArchive lost = new ZipArchive( new DiskFile( zipPath ) );
+      Exception error = Assert.ThrowsAny<Exception>( () => ReadAll( lost.GetFile( "noise.bin" ) ) );
+      Assert.Contains( "Disk 1 of the zip file is required.", error.ToString() );
+    }
+  }
+}
