@@ -75,6 +75,24 @@ namespace Tests.ZipFeatures
     }
 
     [Fact]
+    public void EmptyStoredFileKeepsItsAesHeaderAndCode()
+    {
+      m_folder.Write( "empty/none.txt", string.Empty );
+      string zipPath = m_folder.Path( "empty.zip" );
+
+      ZipArchive zip = new ZipArchive( new DiskFile( zipPath ) );
+      zip.DefaultEncryptionPassword = "s3cret";
+      zip.DefaultEncryptionMethod = EncryptionMethod.WinZipAes;
+      zip.DefaultCompressionMethod = Xceed.Compression.CompressionMethod.Stored;
+      new DiskFolder( m_folder.Path( "empty" ) ).CopyFilesTo( zip, true, true );
+
+      string output;
+      Assert.True( m_folder.Run( "7z", "t -ps3cret \"" + zipPath + "\"", out output ) == 0, output );
+      zip.DefaultDecryptionPassword = "s3cret";
+      Assert.Equal( string.Empty, ReadText( zip.GetFile( "none.txt" ) ) );
+    }
+
+    [Fact]
     public void ReadsSevenZipAes256Archive()
     {
       string source = m_folder.MakeTree();

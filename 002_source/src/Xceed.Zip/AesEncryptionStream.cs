@@ -490,7 +490,14 @@ namespace Xceed.Zip
                     {
                         if( m_footerStream == null )
                         {
-                            if( m_header == null )
+                            if( m_header != null )
+                            {
+                                // No data was written: the salt and the verifier still lead the code.
+                                byte[] headerBytes = m_header.ToArray();
+                                m_innerStream.Write( headerBytes, 0, headerBytes.Length );
+                                m_header = null;
+                            }
+
                             {
                                 m_hmacSha1.TransformFinalBlock( new byte[ 0 ], 0, 0 );
                                 byte[] hash = m_hmacSha1.Hash;
