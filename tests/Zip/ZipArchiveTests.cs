@@ -95,13 +95,40 @@ namespace Tests.Zip
     }
 
     [Fact]
+    public void ZipEventsReportReadingAndBuilding()
+    {
+      string source = m_folder.MakeTree();
+      string zipPath = m_folder.Path( "events.zip" );
+      QuickZip.Zip( zipPath, true, true, false, Path.Combine( source, "*" ) );
+
+      ZipEvents events = new ZipEvents();
+      System.Collections.Generic.HashSet<string> read = new System.Collections.Generic.HashSet<string>();
+      System.Collections.Generic.HashSet<string> built = new System.Collections.Generic.HashSet<string>();
+      long builtBytes = 0;
+      events.ReadingZipItemProgression += ( sender, e ) => read.Add( e.CurrentItem.FullName );
+      events.BuildingZipItemProgression += ( sender, e ) => built.Add( e.CurrentItem.FullName );
+      events.BuildingZipByteProgression += ( sender, e ) => builtBytes = e.AllFilesBytes.Processed;
+
+      ZipArchive.ClearCachedZipHandlers();
+      ZipArchive archive = new ZipArchive( events, null, new DiskFile( zipPath ) );
+      Assert.Equal( new[] { "/a.txt", "/b.log", "/big.txt", "/c.txt", "/d.txt" }, read.OrderBy( name => name, StringComparer.Ordinal ) );
+
+      archive.BeginUpdate( events, null );
+      archive.GetFile( "b.log" ).Delete();
+      archive.EndUpdate( events, null );
+
+      Assert.Equal( new[] { "/a.txt", "/big.txt", "/c.txt", "/d.txt" }, built.OrderBy( name => name, StringComparer.Ordinal ) );
+      Assert.True( builtBytes > ( ( ZippedFile )archive.GetFile( "big.txt" ) ).CompressedSize );
+    }
+
+    [Fact]
     public void ArchiveAndEntryComments()
     {
       string source = m_folder.MakeTree();
       string zipPath = m_folder.Path( "comments.zip" );
-      ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
-      new DiskFolder( source ).CopyFilesTo( archive, true, true );
+      new DiskFolder( source ).CopyFilesTo( new ZipArchive( new DiskFile( zipPath ) ), true, true );
 
+      ZipArchive archive = this.Reopen( zipPath );
       archive.Comment = "The archive's comment";
       ( ( ZippedFile )archive.GetFile( "a.txt" ) ).Comment = "A file's comment";
       ( ( ZippedFolder )archive.GetFolder( "sub" ) ).Comment = "A folder's comment";
@@ -197,10 +224,11 @@ namespace Tests.Zip
       {
         ZipArchive.DefaultExtraHeaders = ExtraHeaders.None;
         ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+        archive.DefaultCompressionMethod = CompressionMethod.Stored;
         using( new AutoBatchUpdate( archive ) )
         {
           for( int i = 0; i < count; i++ )
-            archive.GetFile( i.ToString( "x5" ) ).Create();
+            archive.GetFile( i.ToString( "x5" ) ).CreateWrite().Close();
           Write( archive.GetFile( "last.txt" ), "last" );
         }
       }

@@ -78,7 +78,8 @@ namespace Xceed.Zip
           }
         }
 
-        handler.m_registrations = 1;
+        // Items read may already have registered.
+        handler.m_registrations++;
         mg_zipHandlers.Add( handler );
       }
 

@@ -53,7 +53,7 @@ namespace Xceed.Zip
       return new ItemHeader();
     }
 
-    protected override ReadItemsSession CreateReadItemsSession( FileSystemEventsSession session, Stream source )
+    private ZipReadItemsSession FindEndHeaders( Stream source )
     {
       AbstractFile zipFile = m_zipHandler.LastZipFile;
 
@@ -161,6 +161,17 @@ namespace Xceed.Zip
       return new ZipReadItemsSession( reader, endHeader, centralDirectoryStart, centralDirectoryEnd, offsetDelta );
     }
 
+    protected override ReadItemsSession CreateReadItemsSession( FileSystemEventsSession session, Stream source )
+    {
+      ZipReadItemsSession readSession = this.FindEndHeaders( source );
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+        zipSession.InitializeTotalItems( ( long )readSession.EndHeader.CentralHeadersTotal );
+
+      return readSession;
+    }
+
     private long FindZip64EndHeader( BinaryReader reader, Stream source, long reportedOffset, long locatorStart )
     {
       // Where the locator says, or right before the locator when data put in
@@ -190,6 +201,11 @@ namespace Xceed.Zip
       {
         this.CompleteReadItems( zipSession, source );
 
+        ZipEventsSession zipEventsSession = session as ZipEventsSession;
+
+        if( zipEventsSession != null )
+          zipEventsSession.OnReadingZipItemCompletion();
+
         endOfStorage = true;
         return null;
       }
@@ -201,11 +217,21 @@ namespace Xceed.Zip
 
       if( item != null )
       {
+        // Offsets written back are the true ones.
         item.Location.Offset = checked( item.Location.Offset + zipSession.OffsetDelta );
+        ( ( ItemHeader )item ).LocalHeaderOffset = item.Location.Offset;
         zipSession.ItemCount++;
       }
 
       return item;
+    }
+
+    protected override void OnItemRead( FileSystemEventsSession session, ReadItemsSession readItemsSession, Stream source, ISpannedStream spannedStream, StorageItem item )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null && zipSession.Events.WantsReadingZipItemProgression )
+        zipSession.OnReadingZipItemProgression( this.GetFileSystemItem( item ) );
     }
 
     // Once the central directory is read, the local headers give the true size
@@ -468,6 +494,118 @@ namespace Xceed.Zip
     }
 
     #endregion Writing
+
+    #region Building events
+
+    public override void Update( FileSystemEventsSession session )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+      {
+        long itemCount = 0;
+        long byteCount = 0;
+
+        foreach( StorageItem item in this.Items )
+        {
+          if( item is ItemHeader && item.State != StorageItemState.Discarded )
+          {
+            itemCount++;
+            byteCount += item.Location.TotalSize;
+          }
+        }
+
+        foreach( Storage slave in this.Slaves )
+        {
+          foreach( StorageItem item in slave.Items )
+          {
+            itemCount++;
+            byteCount += item.Location.TotalSize;
+          }
+        }
+
+        zipSession.InitializeTotalItems( itemCount );
+        zipSession.InitializeTotalBytes( byteCount );
+      }
+
+      base.Update( session );
+
+      if( zipSession != null )
+        zipSession.OnBuildingZipItemCompletion();
+    }
+
+    protected override void OnPreparingItemMove( FileSystemEventsSession session, StorageItem item, long itemSize, Stream destStream )
+    {
+      this.OnPreparingBuildingItem( session, itemSize );
+    }
+
+    protected override void OnMovingItem( FileSystemEventsSession session, long bytesWritten )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+        zipSession.OnBuildingZipByteProgression( bytesWritten );
+    }
+
+    protected override void OnItemMoved( FileSystemEventsSession session, StorageItem item, Stream destStream )
+    {
+      this.OnBuildingItemCompleted( session, item );
+    }
+
+    protected override void OnPrepartingItemUpdate( FileSystemEventsSession session, StorageItem item, long itemSize, Stream destStream )
+    {
+      this.OnPreparingBuildingItem( session, itemSize );
+    }
+
+    protected override void OnUpdatingItem( FileSystemEventsSession session, StorageItem item, long bytesWritten )
+    {
+      this.OnMovingItem( session, bytesWritten );
+    }
+
+    protected override void OnItemUpdated( FileSystemEventsSession session, StorageItem item, Stream destStream )
+    {
+      this.OnBuildingItemCompleted( session, item );
+    }
+
+    private void OnPreparingBuildingItem( FileSystemEventsSession session, long itemSize )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+      {
+        zipSession.InitializeCurrentTotalBytes( itemSize );
+        zipSession.OnBuildingZipByteProgression( 0 );
+      }
+    }
+
+    private void OnBuildingItemCompleted( FileSystemEventsSession session, StorageItem item )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession == null || !( item is ItemHeader ) )
+        return;
+
+      zipSession.OnBuildingZipByteCompletion();
+
+      if( zipSession.Events.WantsBuildingZipItemProgression )
+        zipSession.OnBuildingZipItemProgression( this.GetFileSystemItem( item ) );
+    }
+
+    // The ZippedFile or ZippedFolder reported for an item of the archive.
+    private FileSystemItem GetFileSystemItem( StorageItem item )
+    {
+      ItemHeader header = item as ItemHeader;
+
+      if( header == null )
+        return null;
+
+      if( header.IsFolder )
+        return new ZippedFolder( m_zipHandler, header.FullName );
+
+      return new ZippedFile( m_zipHandler, header.FullName );
+    }
+
+    #endregion Building events
 
     // Signature and fixed fields of the records.
     private const int LocalHeaderSize = 30;
