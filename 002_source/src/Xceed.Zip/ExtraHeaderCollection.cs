@@ -14,19 +14,6 @@ namespace Xceed.Zip
     {
     }
 
-    internal ExtraHeaderCollection( ExtraHeaderCollection template )
-      : base( template )
-    {
-    }
-
-    public ExtraHeader this[ int index ]
-    {
-      get
-      {
-        return ( ExtraHeader )this.ListGetItem( index );
-      }
-    }
-
     public int Add( ExtraHeader value )
     {
       return this.ListAdd( value );
@@ -35,16 +22,6 @@ namespace Xceed.Zip
     public void Remove( ExtraHeader value )
     {
       this.ListRemove( value );
-    }
-
-    public bool Contains( ExtraHeader value )
-    {
-      return this.ListContains( value );
-    }
-
-    public void Clear()
-    {
-      this.ListClear();
     }
 
     public ExtraHeader Find( short signature )

@@ -458,13 +458,6 @@ namespace Xceed.Zip
       {
         return m_lastZipFile;
       }
-      set
-      {
-        if( value == null )
-          throw new ArgumentNullException( "LastZipFile" );
-
-        m_lastZipFile = value;
-      }
     }
 
     public DisposableResourceManager DisposableResourceManager

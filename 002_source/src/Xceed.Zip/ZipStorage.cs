@@ -22,21 +22,7 @@ namespace Xceed.Zip
       m_zipHandler = handler;
     }
 
-    public ZipStorage( ZipHandler handler, AbstractFile storageFile, uint diskNumber )
-      : base( handler, storageFile, diskNumber )
-    {
-      m_zipHandler = handler;
-    }
-
     #endregion Constructors
-
-    public ZipHandler ZipHandler
-    {
-      get
-      {
-        return m_zipHandler;
-      }
-    }
 
     #region Reading
 
@@ -53,6 +39,17 @@ namespace Xceed.Zip
       return new ItemHeader();
     }
 
+    protected override ReadItemsSession CreateReadItemsSession( FileSystemEventsSession session, Stream source )
+    {
+      ZipReadItemsSession readSession = this.FindEndHeaders( source );
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+        zipSession.InitializeTotalItems( ( long )readSession.EndHeader.CentralHeadersTotal );
+
+      return readSession;
+    }
+
     private ZipReadItemsSession FindEndHeaders( Stream source )
     {
       AbstractFile zipFile = m_zipHandler.LastZipFile;
@@ -61,8 +58,7 @@ namespace Xceed.Zip
         throw new FileSystemNotSupportedException( "The zip file must be on a file system that allows seeking to be read.", zipFile );
 
       BinaryReader reader = new BinaryReader( source, System.Text.Encoding.UTF8, true );
-      long length = source.Length;
-      long searchFrom = length;
+      long searchFrom = source.Length;
 
       while( true )
       {
@@ -74,7 +70,7 @@ namespace Xceed.Zip
           throw new InvalidZipStructureException( "The ending header of the zip file could not be found. The file is not a zip file or it is corrupted.", zipFile );
 
         long endHeaderStart = source.Position - 4;
-        ZipReadItemsSession readSession = this.ReadEndHeaders( reader, source, endHeaderStart, length );
+        ZipReadItemsSession readSession = this.ReadEndHeaders( reader, source, endHeaderStart );
 
         if( readSession != null )
           return readSession;
@@ -87,7 +83,7 @@ namespace Xceed.Zip
     // Reads the ending header found at endHeaderStart, and the Zip64 ending
     // records that come before it. Returns null when the values read do not
     // describe a central directory that fits in the file.
-    private ZipReadItemsSession ReadEndHeaders( BinaryReader reader, Stream source, long endHeaderStart, long length )
+    private ZipReadItemsSession ReadEndHeaders( BinaryReader reader, Stream source, long endHeaderStart )
     {
       EndHeader endHeader;
 
@@ -159,17 +155,6 @@ namespace Xceed.Zip
       source.Seek( centralDirectoryStart, SeekOrigin.Begin );
 
       return new ZipReadItemsSession( reader, endHeader, centralDirectoryStart, centralDirectoryEnd, offsetDelta );
-    }
-
-    protected override ReadItemsSession CreateReadItemsSession( FileSystemEventsSession session, Stream source )
-    {
-      ZipReadItemsSession readSession = this.FindEndHeaders( source );
-      ZipEventsSession zipSession = session as ZipEventsSession;
-
-      if( zipSession != null )
-        zipSession.InitializeTotalItems( ( long )readSession.EndHeader.CentralHeadersTotal );
-
-      return readSession;
     }
 
     private long FindZip64EndHeader( BinaryReader reader, Stream source, long reportedOffset, long locatorStart )

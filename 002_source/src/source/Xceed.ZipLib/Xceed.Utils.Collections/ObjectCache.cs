@@ -6,16 +6,6 @@ namespace Xceed.Utils.Collections
   // for every use. Derived classes create the objects and reset them on release.
   internal abstract class ObjectCache<T> where T : class
   {
-    protected ObjectCache()
-      : this( DefaultMaximumCount )
-    {
-    }
-
-    protected ObjectCache( int maximumCount )
-    {
-      m_maximumCount = maximumCount;
-    }
-
     public T AcquireObject()
     {
       lock( m_objects )
@@ -36,7 +26,7 @@ namespace Xceed.Utils.Collections
 
       lock( m_objects )
       {
-        if( m_objects.Count < m_maximumCount )
+        if( m_objects.Count < MaximumCount )
           m_objects.Push( value );
       }
     }
@@ -47,9 +37,8 @@ namespace Xceed.Utils.Collections
     {
     }
 
-    private const int DefaultMaximumCount = 8;
+    private const int MaximumCount = 8;
 
     private Stack<T> m_objects = new Stack<T>();
-    private int m_maximumCount;
   }
 }

@@ -5,7 +5,7 @@ namespace Xceed.Utils.Streams
 {
   // Wraps a stream that cannot seek and accepts forward seeks by reading and
   // discarding the bytes in between. CanSeek stays false.
-  internal class ForwardSeekableStream : Stream, IPassThroughStream, ITransientStream
+  internal class ForwardSeekableStream : Stream, IPassThroughStream
   {
     public ForwardSeekableStream( Stream innerStream )
     {
@@ -20,18 +20,6 @@ namespace Xceed.Utils.Streams
       get
       {
         return m_innerStream;
-      }
-    }
-
-    public bool Transient
-    {
-      get
-      {
-        return m_transient;
-      }
-      set
-      {
-        m_transient = value;
       }
     }
 
@@ -139,7 +127,7 @@ namespace Xceed.Utils.Streams
     {
       try
       {
-        if( disposing && ( m_innerStream != null ) && !m_transient )
+        if( disposing && ( m_innerStream != null ) )
           m_innerStream.Close();
       }
       finally
@@ -157,6 +145,5 @@ namespace Xceed.Utils.Streams
 
     private Stream m_innerStream;
     private long m_position;
-    private bool m_transient;
   }
 }

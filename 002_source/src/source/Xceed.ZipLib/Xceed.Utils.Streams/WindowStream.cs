@@ -5,7 +5,7 @@ namespace Xceed.Utils.Streams
 {
   // Exposes for reading a part of an inner stream, from a given offset and for
   // a given number of bytes. Positions are relative to the start of the window.
-  internal class WindowStream : Stream, IPassThroughStream, ITransientStream
+  internal class WindowStream : Stream, IPassThroughStream
   {
     public WindowStream( Stream innerStream, long offset, long size )
     {
@@ -28,18 +28,6 @@ namespace Xceed.Utils.Streams
       get
       {
         return m_innerStream;
-      }
-    }
-
-    public bool Transient
-    {
-      get
-      {
-        return m_transient;
-      }
-      set
-      {
-        m_transient = value;
       }
     }
 
@@ -163,7 +151,7 @@ namespace Xceed.Utils.Streams
     {
       try
       {
-        if( disposing && ( m_innerStream != null ) && !m_transient )
+        if( disposing && ( m_innerStream != null ) )
           m_innerStream.Close();
       }
       finally
@@ -183,6 +171,5 @@ namespace Xceed.Utils.Streams
     private long m_offset;
     private long m_size;
     private long m_position;
-    private bool m_transient;
   }
 }

@@ -40,22 +40,6 @@ namespace Xceed.Utils.Text
       }
     }
 
-    public override string WebName
-    {
-      get
-      {
-        return "IBM437";
-      }
-    }
-
-    public override string EncodingName
-    {
-      get
-      {
-        return "OEM United States";
-      }
-    }
-
     public override int GetByteCount( char[] chars, int index, int count )
     {
       CheckRange( chars, index, count );
