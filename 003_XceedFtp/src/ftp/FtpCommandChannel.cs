@@ -546,8 +546,12 @@ namespace Xceed.Ftp.Engine
     {
       if( startingBuffer != null )
       {
-        AsyncReceiveState state = new AsyncReceiveState();
-        state.AddStartingBuffer( startingBuffer, startingBuffer.Length, this.Engine.Encoding );
+        // The bytes received with the proxy's reply are the first ones the replies are read from.
+        Stream commandChannelStream = this.CommandChannelStream;
+        lock( m_lock )
+        {
+          m_commandChannelStream = new Xceed.Utils.Streams.CombinedStream( startingBuffer, commandChannelStream );
+        }
       }
     }
 
@@ -788,7 +792,7 @@ namespace Xceed.Ftp.Engine
         this.Engine.Tracing.WriteLine( "< " + receivedLine );
 
         finishedReply.AddLine( receivedLine );
-        if( finishedReply.Type != ReplyType.Multiline )
+        if( finishedReply.Type != FtpReplyType.Multiline )
           break;
       }
 
@@ -803,7 +807,7 @@ namespace Xceed.Ftp.Engine
         m_incompleteReply.AddLine( receivedLine );
       }
 
-      if( finishedReply.Type != ReplyType.Multiline )
+      if( finishedReply.Type != FtpReplyType.Multiline )
       {
         // We have ourselves a finished reply, notify receivers
         OnReplyReceived( finishedReply );
@@ -832,11 +836,8 @@ namespace Xceed.Ftp.Engine
 
       while( ( receivedLine = state.ReadLine() ) != null )
       {
-        if( replies == null )
-        {
-          // We report first line of reply right away
-          this.Engine.Tracing.WriteLine( "< " + receivedLine );
-        }
+        // We report each line of reply right away
+        this.Engine.Tracing.WriteLine( "< " + receivedLine );
 
         if( incompleteReply == null )
         {
@@ -845,7 +846,7 @@ namespace Xceed.Ftp.Engine
 
         incompleteReply.AddLine( receivedLine );
 
-        if( incompleteReply.Type != ReplyType.Multiline )
+        if( incompleteReply.Type != FtpReplyType.Multiline )
         {
           if( replies == null )
           {
@@ -858,10 +859,8 @@ namespace Xceed.Ftp.Engine
 
       if( ( replies != null ) && ( replies.Count > 0 ) )
       {
-        FtpReply firstReply = replies[ 0 ];
-
-        if( firstReply.Type != ReplyType.Multiline )
-          OnReplyReceived( firstReply );
+        foreach( FtpReply reply in replies )
+          OnReplyReceived( reply );
       }
 
       return replies;
