@@ -28,10 +28,16 @@ namespace Tests.Zip
       return m_folder.Path( relativePath );
     }
 
+    // Debian's unzip knows up to BZip2; 7-Zip knows all but Xceed's BWT.
     [Theory]
-    [InlineData( CompressionMethod.Stored )]
-    [InlineData( CompressionMethod.Deflated )]
-    public void ZipFolderTreeWithMaskAndRecursion( CompressionMethod method )
+    [InlineData( CompressionMethod.Stored, true, true )]
+    [InlineData( CompressionMethod.Deflated, true, true )]
+    [InlineData( CompressionMethod.Deflated64, true, true )]
+    [InlineData( CompressionMethod.BZip2, true, true )]
+    [InlineData( CompressionMethod.LZMA, false, true )]
+    [InlineData( CompressionMethod.PPMd, false, true )]
+    [InlineData( CompressionMethod.BWT, false, false )]
+    public void ZipFolderTreeWithMaskAndRecursion( CompressionMethod method, bool unzipKnowsIt, bool sevenZipKnowsIt )
     {
       string source = m_folder.MakeTree();
       string zipPath = m_folder.Path( "tree.zip" );
@@ -49,7 +55,14 @@ namespace Tests.Zip
       else
         Assert.True( big.CompressedSize < big.Size / 10 );
 
-      m_folder.AssertToolsAccept( zipPath );
+      string output;
+      if( unzipKnowsIt )
+        Assert.True( m_folder.Run( "unzip", "-t \"" + zipPath + "\"", out output ) == 0, output );
+      if( sevenZipKnowsIt )
+        Assert.True( m_folder.Run( "7z", "t \"" + zipPath + "\"", out output ) == 0, output );
+
+      QuickZip.Unzip( zipPath, m_folder.Path( "out" ), "big.txt" );
+      Assert.Equal( m_folder.Read( "src/big.txt" ), m_folder.Read( "out" + m_folder.Path( "src/big.txt" ) ) );
     }
 
     [Fact]

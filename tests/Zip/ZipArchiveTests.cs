@@ -264,6 +264,10 @@ namespace Tests.Zip
     [InlineData( "zip -q -r made.zip src" )]
     [InlineData( "7z a -tzip made.zip src" )]
     [InlineData( "7z a -tzip -mx=0 made.zip src" )]
+    [InlineData( "7z a -tzip -mm=Deflate64 made.zip src" )]
+    [InlineData( "7z a -tzip -mm=BZip2 made.zip src" )]
+    [InlineData( "7z a -tzip -mm=LZMA made.zip src" )]
+    [InlineData( "7z a -tzip -mm=PPMd made.zip src" )]
     public void ReadArchivesMadeByOtherTools( string command )
     {
       m_folder.MakeTree();
