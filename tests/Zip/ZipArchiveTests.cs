@@ -300,6 +300,35 @@ namespace Tests.Zip
     }
 
     [Fact]
+    public void DataInFrontOfTheArchiveIsKept()
+    {
+      // A stub put in front of an archive without its offsets being updated.
+      m_folder.MakeTree();
+      File.WriteAllBytes( m_folder.Path( "stub" ), Enumerable.Repeat( ( byte )'M', 1000 ).ToArray() );
+      string output;
+      Assert.True( m_folder.Run( "sh", "-c \"zip -q -r made.zip src && cat stub made.zip > front.zip\"", out output ) == 0, output );
+      string zipPath = m_folder.Path( "front.zip" );
+
+      ZipArchive archive = this.Reopen( zipPath );
+      Assert.Equal( 1000, archive.SfxPrefix.SourceModuleSize );
+      Write( archive.GetFile( "added.txt" ), "added" );
+      m_folder.AssertToolsAccept( zipPath );
+      archive.GetFile( "src/a.txt" ).Delete();
+
+      ZipArchive read = this.Reopen( zipPath );
+      Assert.Equal( "added", Text( read.GetFile( "added.txt" ) ) );
+      Assert.Equal( "delta", Text( read.GetFile( "src/sub/deep/d.txt" ) ) );
+      Assert.False( read.GetFile( "src/a.txt" ).Exists );
+      Assert.Equal( File.ReadAllBytes( m_folder.Path( "stub" ) ), File.ReadAllBytes( zipPath ).Take( 1000 ) );
+      m_folder.AssertToolsAccept( zipPath );
+
+      // The prefix can be taken away.
+      read.SfxPrefix = null;
+      Assert.Equal( 0x04034b50, BitConverter.ToInt32( File.ReadAllBytes( zipPath ), 0 ) );
+      m_folder.AssertToolsAccept( zipPath );
+    }
+
+    [Fact]
     public void DamagedArchivesAreReported()
     {
       string source = m_folder.MakeTree();

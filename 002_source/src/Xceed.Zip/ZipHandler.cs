@@ -414,7 +414,18 @@ namespace Xceed.Zip
           {
             m_sfxPrefixItem = new SfxPrefixStorageItem( this );
             m_sfxPrefixItem.State = StorageItemState.NeedUpdate;
-            storage.RequiresUpdate( m_sfxPrefixItem );
+
+            if( storage.FirstItem == null )
+            {
+              storage.RequiresUpdate( m_sfxPrefixItem );
+            }
+            else
+            {
+              // The prefix goes in front of the items already stored: it is kept in
+              // a prefix storage, moved first when the archive is written again.
+              storage.FindSlaveStorage( m_sfxPrefixItem ).RequiresUpdate( m_sfxPrefixItem );
+              storage.RequiresUpdate( m_sfxPrefixItem, false );
+            }
           }
 
           this.Dirty = Dirtiness.Dirty;
