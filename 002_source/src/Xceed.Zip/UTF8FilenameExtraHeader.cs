@@ -50,7 +50,7 @@ namespace Xceed.Zip
       uint nameCrc32 = BitConverter.ToUInt32( data, offset + 1 );
       byte[] rawFileName = ( transientData.RawFileName == null ) ? new byte[ 0 ] : transientData.RawFileName;
 
-      if( ChecksumStream.CalculateCrc32( rawFileName, 0, rawFileName.Length, 0 ) != nameCrc32 )
+      if( ( uint )ChecksumStream.CalculateCrc32( rawFileName, 0, rawFileName.Length, 0 ) != nameCrc32 )
         return false;
 
       if( size > 5 )
