@@ -78,7 +78,8 @@ namespace Xceed.Zip
           }
         }
 
-        handler.m_registrations = 1;
+        // Items read may already have registered.
+        handler.m_registrations++;
         mg_zipHandlers.Add( handler );
       }
 
@@ -413,7 +414,18 @@ namespace Xceed.Zip
           {
             m_sfxPrefixItem = new SfxPrefixStorageItem( this );
             m_sfxPrefixItem.State = StorageItemState.NeedUpdate;
-            storage.RequiresUpdate( m_sfxPrefixItem );
+
+            if( storage.FirstItem == null )
+            {
+              storage.RequiresUpdate( m_sfxPrefixItem );
+            }
+            else
+            {
+              // The prefix goes in front of the items already stored: it is kept in
+              // a prefix storage, moved first when the archive is written again.
+              storage.FindSlaveStorage( m_sfxPrefixItem ).RequiresUpdate( m_sfxPrefixItem );
+              storage.RequiresUpdate( m_sfxPrefixItem, false );
+            }
           }
 
           this.Dirty = Dirtiness.Dirty;
@@ -456,13 +468,6 @@ namespace Xceed.Zip
       get
       {
         return m_lastZipFile;
-      }
-      set
-      {
-        if( value == null )
-          throw new ArgumentNullException( "LastZipFile" );
-
-        m_lastZipFile = value;
       }
     }
 

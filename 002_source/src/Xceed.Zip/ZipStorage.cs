@@ -22,21 +22,7 @@ namespace Xceed.Zip
       m_zipHandler = handler;
     }
 
-    public ZipStorage( ZipHandler handler, AbstractFile storageFile, uint diskNumber )
-      : base( handler, storageFile, diskNumber )
-    {
-      m_zipHandler = handler;
-    }
-
     #endregion Constructors
-
-    public ZipHandler ZipHandler
-    {
-      get
-      {
-        return m_zipHandler;
-      }
-    }
 
     #region Reading
 
@@ -55,14 +41,24 @@ namespace Xceed.Zip
 
     protected override ReadItemsSession CreateReadItemsSession( FileSystemEventsSession session, Stream source )
     {
+      ZipReadItemsSession readSession = this.FindEndHeaders( source );
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+        zipSession.InitializeTotalItems( ( long )readSession.EndHeader.CentralHeadersTotal );
+
+      return readSession;
+    }
+
+    private ZipReadItemsSession FindEndHeaders( Stream source )
+    {
       AbstractFile zipFile = m_zipHandler.LastZipFile;
 
       if( !source.CanSeek )
         throw new FileSystemNotSupportedException( "The zip file must be on a file system that allows seeking to be read.", zipFile );
 
       BinaryReader reader = new BinaryReader( source, System.Text.Encoding.UTF8, true );
-      long length = source.Length;
-      long searchFrom = length;
+      long searchFrom = source.Length;
 
       while( true )
       {
@@ -74,7 +70,7 @@ namespace Xceed.Zip
           throw new InvalidZipStructureException( "The ending header of the zip file could not be found. The file is not a zip file or it is corrupted.", zipFile );
 
         long endHeaderStart = source.Position - 4;
-        ZipReadItemsSession readSession = this.ReadEndHeaders( reader, source, endHeaderStart, length );
+        ZipReadItemsSession readSession = this.ReadEndHeaders( reader, source, endHeaderStart );
 
         if( readSession != null )
           return readSession;
@@ -87,7 +83,7 @@ namespace Xceed.Zip
     // Reads the ending header found at endHeaderStart, and the Zip64 ending
     // records that come before it. Returns null when the values read do not
     // describe a central directory that fits in the file.
-    private ZipReadItemsSession ReadEndHeaders( BinaryReader reader, Stream source, long endHeaderStart, long length )
+    private ZipReadItemsSession ReadEndHeaders( BinaryReader reader, Stream source, long endHeaderStart )
     {
       EndHeader endHeader;
 
@@ -190,6 +186,11 @@ namespace Xceed.Zip
       {
         this.CompleteReadItems( zipSession, source );
 
+        ZipEventsSession zipEventsSession = session as ZipEventsSession;
+
+        if( zipEventsSession != null )
+          zipEventsSession.OnReadingZipItemCompletion();
+
         endOfStorage = true;
         return null;
       }
@@ -201,11 +202,21 @@ namespace Xceed.Zip
 
       if( item != null )
       {
+        // Offsets written back are the true ones.
         item.Location.Offset = checked( item.Location.Offset + zipSession.OffsetDelta );
+        ( ( ItemHeader )item ).LocalHeaderOffset = item.Location.Offset;
         zipSession.ItemCount++;
       }
 
       return item;
+    }
+
+    protected override void OnItemRead( FileSystemEventsSession session, ReadItemsSession readItemsSession, Stream source, ISpannedStream spannedStream, StorageItem item )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null && zipSession.Events.WantsReadingZipItemProgression )
+        zipSession.OnReadingZipItemProgression( this.GetFileSystemItem( item ) );
     }
 
     // Once the central directory is read, the local headers give the true size
@@ -567,6 +578,118 @@ namespace Xceed.Zip
     }
 
     #endregion Split and spanned archives
+
+    #region Building events
+
+    public override void Update( FileSystemEventsSession session )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+      {
+        long itemCount = 0;
+        long byteCount = 0;
+
+        foreach( StorageItem item in this.Items )
+        {
+          if( item is ItemHeader && item.State != StorageItemState.Discarded )
+          {
+            itemCount++;
+            byteCount += item.Location.TotalSize;
+          }
+        }
+
+        foreach( Storage slave in this.Slaves )
+        {
+          foreach( StorageItem item in slave.Items )
+          {
+            itemCount++;
+            byteCount += item.Location.TotalSize;
+          }
+        }
+
+        zipSession.InitializeTotalItems( itemCount );
+        zipSession.InitializeTotalBytes( byteCount );
+      }
+
+      base.Update( session );
+
+      if( zipSession != null )
+        zipSession.OnBuildingZipItemCompletion();
+    }
+
+    protected override void OnPreparingItemMove( FileSystemEventsSession session, StorageItem item, long itemSize, Stream destStream )
+    {
+      this.OnPreparingBuildingItem( session, itemSize );
+    }
+
+    protected override void OnMovingItem( FileSystemEventsSession session, long bytesWritten )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+        zipSession.OnBuildingZipByteProgression( bytesWritten );
+    }
+
+    protected override void OnItemMoved( FileSystemEventsSession session, StorageItem item, Stream destStream )
+    {
+      this.OnBuildingItemCompleted( session, item );
+    }
+
+    protected override void OnPrepartingItemUpdate( FileSystemEventsSession session, StorageItem item, long itemSize, Stream destStream )
+    {
+      this.OnPreparingBuildingItem( session, itemSize );
+    }
+
+    protected override void OnUpdatingItem( FileSystemEventsSession session, StorageItem item, long bytesWritten )
+    {
+      this.OnMovingItem( session, bytesWritten );
+    }
+
+    protected override void OnItemUpdated( FileSystemEventsSession session, StorageItem item, Stream destStream )
+    {
+      this.OnBuildingItemCompleted( session, item );
+    }
+
+    private void OnPreparingBuildingItem( FileSystemEventsSession session, long itemSize )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession != null )
+      {
+        zipSession.InitializeCurrentTotalBytes( itemSize );
+        zipSession.OnBuildingZipByteProgression( 0 );
+      }
+    }
+
+    private void OnBuildingItemCompleted( FileSystemEventsSession session, StorageItem item )
+    {
+      ZipEventsSession zipSession = session as ZipEventsSession;
+
+      if( zipSession == null || !( item is ItemHeader ) )
+        return;
+
+      zipSession.OnBuildingZipByteCompletion();
+
+      if( zipSession.Events.WantsBuildingZipItemProgression )
+        zipSession.OnBuildingZipItemProgression( this.GetFileSystemItem( item ) );
+    }
+
+    // The ZippedFile or ZippedFolder reported for an item of the archive.
+    private FileSystemItem GetFileSystemItem( StorageItem item )
+    {
+      ItemHeader header = item as ItemHeader;
+
+      if( header == null )
+        return null;
+
+      if( header.IsFolder )
+        return new ZippedFolder( m_zipHandler, header.FullName );
+
+      return new ZippedFile( m_zipHandler, header.FullName );
+    }
+
+    #endregion Building events
 
     // Signature and fixed fields of the records.
     private const int LocalHeaderSize = 30;
