@@ -5,7 +5,7 @@ namespace Xceed.Utils.Streams
 {
   // Keeps track of the position on a stream that cannot seek, starting at a
   // known offset. Only the current position can be "sought".
-  internal class PositionedStream : Stream, IPassThroughStream
+  internal class PositionedStream : Stream, IPassThroughStream, ITransientStream
   {
     public PositionedStream( Stream innerStream )
       : this( innerStream, 0 )
@@ -29,6 +29,18 @@ namespace Xceed.Utils.Streams
       get
       {
         return m_innerStream;
+      }
+    }
+
+    public bool Transient
+    {
+      get
+      {
+        return m_transient;
+      }
+      set
+      {
+        m_transient = value;
       }
     }
 
@@ -126,7 +138,7 @@ namespace Xceed.Utils.Streams
     {
       try
       {
-        if( disposing && ( m_innerStream != null ) )
+        if( disposing && ( m_innerStream != null ) && !m_transient )
           m_innerStream.Close();
       }
       finally
@@ -144,5 +156,6 @@ namespace Xceed.Utils.Streams
 
     private Stream m_innerStream;
     private long m_position;
+    private bool m_transient;
   }
 }
