@@ -35,6 +35,7 @@ namespace Tests.ZipFeatures
       public override long Seek( long offset, SeekOrigin origin ) { throw new NotSupportedException(); }
       public override void SetLength( long value ) { throw new NotSupportedException(); }
       public override void Write( byte[] buffer, int offset, int count ) { m_inner.Write( buffer, offset, count ); }
+      protected override void Dispose( bool disposing ) { if( disposing ) m_inner.Dispose(); base.Dispose( disposing ); }
     }
 
     private static byte[] Big()
@@ -83,8 +84,11 @@ namespace Tests.ZipFeatures
     {
       MemoryStream zip = new MemoryStream();
       Write( zip, method, password );
+      Assert.True( zip.CanWrite );
 
-      Dictionary<string, byte[]> items = Read( new MemoryStream( zip.ToArray() ), password );
+      MemoryStream input = new MemoryStream( zip.ToArray() );
+      Dictionary<string, byte[]> items = Read( input, password );
+      Assert.True( input.CanRead );
       Assert.Equal( Big(), items[ "big.txt" ] );
       Assert.Equal( "small", Encoding.ASCII.GetString( items[ "dir/small.txt" ] ) );
 
