@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using Tests.Support;
 using Xceed.Compression;
 using Xunit;
 using CompressionLevel = Xceed.Compression.CompressionLevel;
@@ -98,7 +99,7 @@ namespace Tests.Compression
     {
       byte[] data = CompressionData.Make( 1500000, 4 );
       byte[] compressed = Compress( data, CompressionMethod.Deflated64, level );
-      File.WriteAllBytes( Path.Combine( m_folder, "ours.zip" ), ZipOfOneEntry( "data.bin", 9, data, compressed ) );
+      File.WriteAllBytes( Path.Combine( m_folder, "ours.zip" ), CompressionData.ZipOfOneEntry( "data.bin", 9, 0, data, compressed ) );
 
       CompressionData.Run( m_folder, "7z", "x -y -oout ours.zip" );
 
@@ -154,52 +155,6 @@ namespace Tests.Compression
       {
         return CompressionData.ReadAll( decompressed );
       }
-    }
-
-    // A zip file holding one entry, for a tool to extract.
-    private static byte[] ZipOfOneEntry( string name, ushort method, byte[] data, byte[] compressed )
-    {
-      MemoryStream zip = new MemoryStream();
-      BinaryWriter writer = new BinaryWriter( zip );
-      byte[] nameBytes = System.Text.Encoding.ASCII.GetBytes( name );
-      uint crc = CompressionData.Crc32( data );
-
-      writer.Write( 0x04034b50u );
-      WriteEntryFields( writer, method, crc, compressed.Length, data.Length, nameBytes.Length );
-      writer.Write( nameBytes );
-      writer.Write( compressed );
-
-      long centralOffset = zip.Position;
-      writer.Write( 0x02014b50u );
-      writer.Write( ( ushort )21 );
-      WriteEntryFields( writer, method, crc, compressed.Length, data.Length, nameBytes.Length );
-      writer.Write( new byte[ 14 ] );   // comment length, disk, attributes, offset of the local header (0)
-      writer.Write( nameBytes );
-      long centralSize = zip.Position - centralOffset;
-
-      writer.Write( 0x06054b50u );
-      writer.Write( 0u );
-      writer.Write( ( ushort )1 );
-      writer.Write( ( ushort )1 );
-      writer.Write( ( uint )centralSize );
-      writer.Write( ( uint )centralOffset );
-      writer.Write( ( ushort )0 );
-      writer.Flush();
-
-      return zip.ToArray();
-    }
-
-    private static void WriteEntryFields( BinaryWriter writer, ushort method, uint crc, int compressedSize, int size, int nameLength )
-    {
-      writer.Write( ( ushort )21 );     // version needed to extract
-      writer.Write( ( ushort )0 );      // flags
-      writer.Write( method );
-      writer.Write( 0x21u );            // time and date: 1980-01-01
-      writer.Write( crc );
-      writer.Write( compressedSize );
-      writer.Write( size );
-      writer.Write( ( ushort )nameLength );
-      writer.Write( ( ushort )0 );      // extra field length
     }
   }
 }

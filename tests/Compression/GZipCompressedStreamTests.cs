@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Tests.Support;
 using Xceed.Compression;
 using Xceed.Compression.Formats;
 using Xunit;

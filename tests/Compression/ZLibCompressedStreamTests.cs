@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using Tests.Support;
 using Xceed.Compression.Formats;
 using Xunit;
 using CompressionLevel = Xceed.Compression.CompressionLevel;

@@ -1,7 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Text;
+using Tests.Support;
 using Xceed.Compression;
 using Xceed.Compression.LZMA;
 using Xunit;
@@ -27,23 +26,6 @@ namespace Tests.Compression2
       return Path.Combine( m_folder, name );
     }
 
-    private static string Run( string command, string arguments )
-    {
-      ProcessStartInfo info = new ProcessStartInfo( command, arguments );
-      info.UseShellExecute = false;
-      info.RedirectStandardOutput = true;
-      info.RedirectStandardError = true;
-
-      using( Process process = Process.Start( info ) )
-      {
-        string output = process.StandardOutput.ReadToEnd();
-        string error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True( process.ExitCode == 0, command + " " + arguments + " failed: " + output + error );
-        return output;
-      }
-    }
-
     [Theory]
     [InlineData( CompressionLevel.Lowest, 350000 )]
     [InlineData( CompressionLevel.Highest, 1000000 )]
@@ -53,11 +35,11 @@ namespace Tests.Compression2
 
       byte[] ours = CompressedStreamRoundTripTests.Compress( CompressionMethod.BZip2, level, data );
       File.WriteAllBytes( PathOf( "ours.bz2" ), ours );
-      Run( "bzip2", "-d -k " + PathOf( "ours.bz2" ) );
+      CompressionData.Run( m_folder, "bzip2", "-d -k " + PathOf( "ours.bz2" ) );
       Assert.Equal( data, File.ReadAllBytes( PathOf( "ours" ) ) );
 
       File.WriteAllBytes( PathOf( "theirs" ), data );
-      Run( "bzip2", "-" + ( int )level + " " + PathOf( "theirs" ) );
+      CompressionData.Run( m_folder, "bzip2", "-" + ( int )level + " " + PathOf( "theirs" ) );
       byte[] theirs = File.ReadAllBytes( PathOf( "theirs.bz2" ) );
       Assert.Equal( data, CompressedStreamRoundTripTests.Decompress( CompressionMethod.BZip2, theirs ) );
 
@@ -82,9 +64,9 @@ namespace Tests.Compression2
 
       // LZMA items written with the end marker say so in bit 1 of the general purpose flag.
       ushort flags = ( ushort )( method == CompressionMethod.LZMA ? 2 : 0 );
-      File.WriteAllBytes( PathOf( "ours.zip" ), BuildZip( "data.txt", ( ushort )method, flags, data, compressed ) );
+      File.WriteAllBytes( PathOf( "ours.zip" ), CompressionData.ZipOfOneEntry( "data.txt", ( ushort )method, flags, data, compressed ) );
 
-      Run( "7z", "x -y -o" + PathOf( "out" ) + " " + PathOf( "ours.zip" ) );
+      CompressionData.Run( m_folder, "7z", "x -y -o" + PathOf( "out" ) + " " + PathOf( "ours.zip" ) );
       Assert.Equal( data, File.ReadAllBytes( PathOf( "out/data.txt" ) ) );
     }
 
@@ -95,7 +77,7 @@ namespace Tests.Compression2
     {
       byte[] data = CompressedStreamRoundTripTests.MakeData( 300000, 0 );
       File.WriteAllBytes( PathOf( "data.txt" ), data );
-      Run( "7z", "a -tzip -mm=" + method + " " + PathOf( "theirs.zip" ) + " " + PathOf( "data.txt" ) );
+      CompressionData.Run( m_folder, "7z", "a -tzip -mm=" + method + " " + PathOf( "theirs.zip" ) + " " + PathOf( "data.txt" ) );
 
       byte[] zip = File.ReadAllBytes( PathOf( "theirs.zip" ) );
       Assert.Equal( 0x04034b50, BitConverter.ToInt32( zip, 0 ) );
@@ -128,67 +110,6 @@ namespace Tests.Compression2
         // The reader goes back to where the item's data ends, to read what follows.
         Assert.Equal( compressedSize, itemData.Position + stream.RemainingOffset );
       }
-    }
-
-    // A zip holding one item whose data is already compressed.
-    private static byte[] BuildZip( string name, ushort method, ushort flags, byte[] data, byte[] compressed )
-    {
-      byte[] nameBytes = Encoding.ASCII.GetBytes( name );
-      uint crc = Crc32( data );
-      MemoryStream zip = new MemoryStream();
-      BinaryWriter writer = new BinaryWriter( zip );
-
-      writer.Write( 0x04034b50 );
-      WriteCommonHeader( writer, method, flags, crc, compressed.Length, data.Length, nameBytes.Length );
-      writer.Write( nameBytes );
-      writer.Write( compressed );
-
-      long centralOffset = zip.Position;
-      writer.Write( 0x02014b50 );
-      writer.Write( ( ushort )63 );
-      WriteCommonHeader( writer, method, flags, crc, compressed.Length, data.Length, nameBytes.Length );
-      writer.Write( new byte[ 14 ] ); // comment length, disk, attributes, local header offset 0
-      writer.Write( nameBytes );
-      long centralSize = zip.Position - centralOffset;
-
-      writer.Write( 0x06054b50 );
-      writer.Write( 0 );
-      writer.Write( ( ushort )1 );
-      writer.Write( ( ushort )1 );
-      writer.Write( ( uint )centralSize );
-      writer.Write( ( uint )centralOffset );
-      writer.Write( ( ushort )0 );
-      writer.Flush();
-
-      return zip.ToArray();
-    }
-
-    private static void WriteCommonHeader( BinaryWriter writer, ushort method, ushort flags, uint crc, int compressedSize, int size, int nameLength )
-    {
-      writer.Write( ( ushort )63 );
-      writer.Write( flags );
-      writer.Write( method );
-      writer.Write( 0x00210000 ); // 1980-01-01 00:00
-      writer.Write( crc );
-      writer.Write( compressedSize );
-      writer.Write( size );
-      writer.Write( ( ushort )nameLength );
-      writer.Write( ( ushort )0 );
-    }
-
-    private static uint Crc32( byte[] data )
-    {
-      uint crc = 0xFFFFFFFF;
-
-      foreach( byte b in data )
-      {
-        crc ^= b;
-
-        for( int k = 0; k < 8; k++ )
-          crc = ( crc & 1 ) != 0 ? ( crc >> 1 ) ^ 0xEDB88320 : crc >> 1;
-      }
-
-      return ~crc;
     }
 
     private readonly string m_folder = Path.Combine( Path.GetTempPath(), "compression2-" + Guid.NewGuid().ToString( "N" ) );

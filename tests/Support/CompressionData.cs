@@ -3,9 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 
-namespace Tests.Compression
+namespace Tests.Support
 {
-  // Test data made at run time, the checksums to check formats against, and the outside tools.
+  // Test data made at run time, the checksums to check formats against, zips of one entry, and the outside tools.
   internal static class CompressionData
   {
     private static readonly string[] Words = { "deflate ", "window ", "the ", "length ", "distance ", "Huffman ", "block ", "zlib\n", "literal ", "64K " };
@@ -121,6 +121,52 @@ namespace Tests.Compression
       string folder = Path.Combine( Path.GetTempPath(), "xceed-compression-" + Guid.NewGuid().ToString( "N" ) );
       Directory.CreateDirectory( folder );
       return folder;
+    }
+
+    // A zip file holding one entry, for a tool to extract.
+    public static byte[] ZipOfOneEntry( string name, ushort method, ushort flags, byte[] data, byte[] compressed )
+    {
+      MemoryStream zip = new MemoryStream();
+      BinaryWriter writer = new BinaryWriter( zip );
+      byte[] nameBytes = System.Text.Encoding.ASCII.GetBytes( name );
+      uint crc = Crc32( data );
+
+      writer.Write( 0x04034b50u );
+      WriteEntryFields( writer, method, flags, crc, compressed.Length, data.Length, nameBytes.Length );
+      writer.Write( nameBytes );
+      writer.Write( compressed );
+
+      long centralOffset = zip.Position;
+      writer.Write( 0x02014b50u );
+      writer.Write( ( ushort )21 );
+      WriteEntryFields( writer, method, flags, crc, compressed.Length, data.Length, nameBytes.Length );
+      writer.Write( new byte[ 14 ] );   // comment length, disk, attributes, offset of the local header (0)
+      writer.Write( nameBytes );
+      long centralSize = zip.Position - centralOffset;
+
+      writer.Write( 0x06054b50u );
+      writer.Write( 0u );
+      writer.Write( ( ushort )1 );
+      writer.Write( ( ushort )1 );
+      writer.Write( ( uint )centralSize );
+      writer.Write( ( uint )centralOffset );
+      writer.Write( ( ushort )0 );
+      writer.Flush();
+
+      return zip.ToArray();
+    }
+
+    private static void WriteEntryFields( BinaryWriter writer, ushort method, ushort flags, uint crc, int compressedSize, int size, int nameLength )
+    {
+      writer.Write( ( ushort )21 );     // version needed to extract
+      writer.Write( flags );
+      writer.Write( method );
+      writer.Write( 0x21u );            // time and date: 1980-01-01
+      writer.Write( crc );
+      writer.Write( compressedSize );
+      writer.Write( size );
+      writer.Write( ( ushort )nameLength );
+      writer.Write( ( ushort )0 );      // extra field length
     }
   }
 }
