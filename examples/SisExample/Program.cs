@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Linq;
 using Garbetra.SIS.ReglasNegocio;
@@ -18,7 +19,7 @@ namespace SisExample
                 IdTributario = "900123456",
                 Licencia = new LicenciaModel { IdLicencia = Guid.NewGuid() }
             };
-            var control = new ControlSeguridad("Data Source=127.0.0.1;Initial Catalog=GarbetraEnterprise;Integrated Security=True;Connect Timeout=5", cliente);
+            var control = new ControlSeguridad(ConfigurationManager.ConnectionStrings["GarbetraEnterprise"].ConnectionString, cliente);
 
             // The notice of the agent's run, as the log entries sent to the central server.
             foreach (var bitacora in control.EnvioNotificacionEjecucionAgenteSIS(cliente))
