@@ -8,10 +8,6 @@ namespace Xceed.SecureClient.Authenticator
 {
 }
 
-namespace Xceed.Utils.Text
-{
-}
-
 namespace Xceed.Ftp.Licensing
 {
 }

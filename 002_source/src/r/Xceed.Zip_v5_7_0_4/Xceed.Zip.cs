@@ -2,6 +2,7 @@ using System;
 using Xceed.Compression;
 using Xceed.Compression.Formats;
 using Xceed.FileSystem;
+using Xceed.Utils.Debug;
 
 namespace Xceed.Zip
 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Xceed.FileSystem.IO;
+using Xceed.FileSystem.Util;
 using Xceed.Utils.Strings;
 using Xceed.Utils.Exceptions;
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
+using Xceed.Utils.Diagnostics;
 
 using Xceed.Utils.Exceptions;
 using Xceed.Utils.Strings;
