@@ -215,13 +215,18 @@ def tls_handlers(certfile):
             if not isinstance(self.socket, SSL.Connection):
                 self.respond("533 Command channel is already clear.")
                 return
-            self.respond("200 Command channel cleared.")
+            # The reply and the close_notify leave in one segment, so the client finds the
+            # close_notify as soon as the reply.
             connection = self.socket
+            raw = connection._socket
+            raw.setsockopt(socket.IPPROTO_TCP, socket.TCP_CORK, 1)
+            self.respond("200 Command channel cleared.")
             try:
                 connection.shutdown()
             except SSL.Error:
                 pass
-            self.socket = connection._socket
+            raw.setsockopt(socket.IPPROTO_TCP, socket.TCP_CORK, 0)
+            self.socket = raw
             self._ssl_requested = self._ssl_established = False
             self._ccc = True
 
