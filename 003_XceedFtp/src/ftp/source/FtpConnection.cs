@@ -795,8 +795,8 @@ namespace Xceed.Ftp
       ArrayList tempList = new ArrayList();
       ICollection folderNames = m_folderInfos.Keys;
       string folderName = workingFolder;
-      if( folderName.Equals( "\\" ) == false )
-        folderName += "\\";
+      if( folderName.Equals( Path.DirectorySeparatorChar.ToString() ) == false )
+        folderName += Path.DirectorySeparatorChar;
 
       foreach(string key in folderNames)
       {

@@ -71,18 +71,18 @@ namespace Xceed.Ftp
 				throw new ArgumentException( "Invalid filename.", "fullName" );
 
 			m_connection = connection;
-			fullName = fullName.Replace( connection.ServerFolderSeparator, '\\' );
+			fullName = fullName.Replace( connection.ServerFolderSeparator, Path.DirectorySeparatorChar );
 
 			m_name = Path.GetFileName( fullName );
 
 			if ( m_name.Length == 0 )
 				throw new ArgumentException( "Invalid filename.", "fullName" );
 
-			m_fullName = "\\" + fullName.TrimStart( '\\' );
+			m_fullName = FolderSeparator + fullName.TrimStart( Path.DirectorySeparatorChar );
 
 			try
 			{
-				m_parentFolder = "\\" + Path.GetDirectoryName( m_fullName ).TrimStart( '\\' ).TrimEnd( '\\' );
+				m_parentFolder = FolderSeparator + Path.GetDirectoryName( m_fullName ).TrimStart( Path.DirectorySeparatorChar ).TrimEnd( Path.DirectorySeparatorChar );
 			}
 			catch ( PathTooLongException ex )
 			{
@@ -100,10 +100,10 @@ namespace Xceed.Ftp
 				throw new ArgumentNullException( "name" );
 
 			m_connection = connection;
-			m_parentFolder = "\\" + parentFolder.TrimStart( '\\' ).TrimEnd( '\\' );
+			m_parentFolder = FolderSeparator + parentFolder.TrimStart( Path.DirectorySeparatorChar ).TrimEnd( Path.DirectorySeparatorChar );
 			m_name = name;
 
-			m_fullName = m_parentFolder.TrimEnd( '\\' ) + "\\" + m_name;
+			m_fullName = m_parentFolder.TrimEnd( Path.DirectorySeparatorChar ) + FolderSeparator + m_name;
 		}
 
 		///<summary>
@@ -483,7 +483,7 @@ namespace Xceed.Ftp
 							connection.RenameFile( m_name, value );
 
 						m_name = value;
-						m_fullName = m_parentFolder.TrimEnd( '\\' ) + "\\" + m_name;
+						m_fullName = m_parentFolder.TrimEnd( Path.DirectorySeparatorChar ) + FolderSeparator + m_name;
 					}
 					finally
 					{
@@ -588,7 +588,7 @@ namespace Xceed.Ftp
 		/// <returns>Returns false if the specified path is a relative path.</returns>
 		protected override bool IsPathRooted( string path )
 		{
-			return path.StartsWith( "\\" );
+			return path.StartsWith( FolderSeparator );
 		}
 
 		protected override void DoCopyTo( FileSystemEventsSession session, FileSystemItem destination, bool replaceExistingFiles )

@@ -66,7 +66,7 @@ namespace Xceed.Ftp
 			m_connection = connection;
 
 			m_workingFolder = GetStartingFolder();
-			m_fullName = m_workingFolder.TrimEnd( '\\' ) + "\\";
+			m_fullName = m_workingFolder.TrimEnd( Path.DirectorySeparatorChar ) + FolderSeparator;
 
 			m_name = Path.GetFileName( m_workingFolder );
 
@@ -93,9 +93,9 @@ namespace Xceed.Ftp
 				throw new ArgumentNullException( "fullName" );
 
 			m_connection = connection;
-			fullName = fullName.Replace( connection.ServerFolderSeparator, '\\' );
-			m_workingFolder = "\\" + fullName.TrimStart( '\\' ).TrimEnd( '\\' );
-			m_fullName = m_workingFolder.TrimEnd( '\\' ) + "\\";
+			fullName = fullName.Replace( connection.ServerFolderSeparator, Path.DirectorySeparatorChar );
+			m_workingFolder = FolderSeparator + fullName.TrimStart( Path.DirectorySeparatorChar ).TrimEnd( Path.DirectorySeparatorChar );
+			m_fullName = m_workingFolder.TrimEnd( Path.DirectorySeparatorChar ) + FolderSeparator;
 
 			m_name = Path.GetFileName( m_workingFolder );
 
@@ -125,8 +125,8 @@ namespace Xceed.Ftp
 			m_connection = connection;
 			m_name = name;
 			m_parentFolder = parentFolder;
-			m_workingFolder = m_parentFolder.TrimEnd( '\\' ) + "\\" + m_name;
-			m_fullName = m_workingFolder.TrimEnd( '\\' ) + "\\";
+			m_workingFolder = m_parentFolder.TrimEnd( Path.DirectorySeparatorChar ) + FolderSeparator + m_name;
+			m_fullName = m_workingFolder.TrimEnd( Path.DirectorySeparatorChar ) + FolderSeparator;
 		}
 
 		#region AbstractFolder Members
@@ -328,7 +328,7 @@ namespace Xceed.Ftp
 					{
 						if ( connection == null )
 						{
-							m_workingFolder = m_parentFolder.TrimEnd( '\\' ) + "\\" + value;
+							m_workingFolder = m_parentFolder.TrimEnd( Path.DirectorySeparatorChar ) + FolderSeparator + value;
 						}
 						else
 						{
@@ -339,7 +339,7 @@ namespace Xceed.Ftp
 						}
 
 						m_name = value;
-						m_fullName = m_workingFolder.TrimEnd( '\\' ) + "\\";
+						m_fullName = m_workingFolder.TrimEnd( Path.DirectorySeparatorChar ) + FolderSeparator;
 					}
 					finally
 					{
@@ -382,7 +382,7 @@ namespace Xceed.Ftp
 				if ( m_name.Length == 0 )
 					return this;
 				else
-					return new FtpFolder( m_connection, "\\" );
+					return new FtpFolder( m_connection, FolderSeparator );
 			}
 		}
 
@@ -430,7 +430,7 @@ namespace Xceed.Ftp
 		/// <returns>Returns false if the specified path is a relative path.</returns>
 		protected override bool IsPathRooted( string path )
 		{
-			return path.StartsWith( "\\" );
+			return path.StartsWith( FolderSeparator );
 		}
 		#endregion
 
