@@ -303,6 +303,7 @@ namespace Xceed.FileSystem
         if( previousPair != null )
         {
           ListCopyToCore( session, previousPair, replaceExistingFiles );
+          session.OnItemCompleted();
           previousPair = session.GetNextItemPair( true );
         }
       } while( previousPair != null );
