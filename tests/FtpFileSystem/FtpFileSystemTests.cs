@@ -79,6 +79,8 @@ namespace Tests.FtpFileSystem
     {
       byte[] data = Data( 200000 );
       File.WriteAllBytes( m_server.PathOf( "big.bin" ), data );
+      StringWriter trace = new StringWriter();
+      m_connection.TraceWriter = TextWriter.Synchronized( trace );
 
       using( Stream stream = new FtpFile( m_connection, "/big.bin" ).OpenRead() )
       {
@@ -100,6 +102,53 @@ namespace Tests.FtpFileSystem
         stream.Seek( -10, SeekOrigin.End );
         Assert.Equal( 10, stream.Read( buffer, 0, 100 ) );
         Assert.Equal( data.Skip( data.Length - 10 ), buffer.Take( 10 ) );
+      }
+
+      Assert.Contains( "REST 150000", trace.ToString() );
+      Assert.Contains( "REST 1000", trace.ToString() );
+      Assert.Contains( "REST " + ( data.Length - 10 ), trace.ToString() );
+    }
+
+    [Fact]
+    public void ReadAsText()
+    {
+      // The server sends its lines with CR LF in ASCII.
+      File.WriteAllText( m_server.PathOf( "text.txt" ), "one\ntwo\n" );
+      FtpFile file = new FtpFile( m_connection, "/text.txt" );
+
+      using( StreamReader reader = new StreamReader( file.OpenRead( RepresentationType.Ascii ) ) )
+        Assert.Equal( "one\r\ntwo\r\n", reader.ReadToEnd() );
+      // The representation type given holds for that stream only.
+      using( StreamReader reader = new StreamReader( file.OpenRead() ) )
+        Assert.Equal( "one\ntwo\n", reader.ReadToEnd() );
+    }
+
+    [Fact]
+    public void CopyFileBetweenServers()
+    {
+      byte[] data = Data( 100000 );
+      File.WriteAllBytes( m_server.PathOf( "source.bin" ), data );
+
+      using( FtpServer other = new FtpServer() )
+      using( FtpConnection target = new FtpConnection( "127.0.0.1", other.Port, FtpServer.User, FtpServer.Password ) )
+      {
+        StringWriter trace = new StringWriter();
+        target.TraceWriter = TextWriter.Synchronized( trace );
+        FtpFile source = new FtpFile( m_connection, "/source.bin" );
+
+        // Without a policy allowing FXP, the data goes through this client.
+        source.CopyTo( new FtpFile( target, "/streamed.bin" ), false );
+        Assert.Equal( data, File.ReadAllBytes( other.PathOf( "streamed.bin" ) ) );
+        Assert.DoesNotContain( "PORT", trace.ToString() );
+
+        // With it, from server to server: the target server is told where to connect.
+        m_connection.FxpTransferPolicy = FxpTransferPolicy.AcceptOutgoingTransfers;
+        target.FxpTransferPolicy = FxpTransferPolicy.AcceptIncomingTransfers;
+        source.CopyTo( new FtpFile( target, "/fxp.bin" ), false );
+        Assert.Equal( data, File.ReadAllBytes( other.PathOf( "fxp.bin" ) ) );
+        Assert.Contains( "PORT", trace.ToString() );
+
+        Assert.Throws<ItemAlreadyExistsException>( () => source.CopyTo( new FtpFile( target, "/fxp.bin" ), false ) );
       }
     }
 

@@ -141,5 +141,17 @@ namespace Tests.FtpFileSystem
       Assert.Equal( new[] { "a.log", "dir/keep.txt" }, Files( m_server.Root ) );
       Assert.Throws<ArgumentException>( () => QuickFtp.Delete( "127.0.0.1", m_server.Port, FtpServer.User, FtpServer.Password, false, "none/*" ) );
     }
+
+    [Fact]
+    public void FileSystemErrorsComeAsQuickFtpException()
+    {
+      File.WriteAllText( Local( "a.txt" ), "a" );
+      Remote( "a.txt", "old" );
+
+      Assert.Throws<QuickFtpException>( () => QuickFtp.GetFtpContents( "127.0.0.1", m_server.Port, FtpServer.User, FtpServer.Password, "/none", false ) );
+      Assert.Throws<QuickFtpException>( () => QuickFtp.Send( "127.0.0.1", m_server.Port, FtpServer.User, FtpServer.Password, AuthenticationMethod.None, VerificationFlags.None, null, DataChannelProtection.Clear, false,
+        "/", false, false, false, null, null, null, null, null, null, Local( "a.txt" ) ) );
+      Assert.Equal( "old", File.ReadAllText( m_server.PathOf( "a.txt" ) ) );
+    }
   }
 }

@@ -662,6 +662,7 @@ namespace Xceed.Ftp
 				{
 					sourceConnection.ReleaseConnection( sourceClient );
 					targetConnection.ReleaseConnection( targetClient );
+					targetConnection.DiscardFolderInfo( target.m_parentFolder );
 				}
 
 				// For consistency with AbstractFile.DoCopyTo, we should raise the preserve events during an
