@@ -129,7 +129,7 @@ namespace Tests.FtpFileSystem
       byte[] data = Data( 100000 );
       File.WriteAllBytes( m_server.PathOf( "source.bin" ), data );
 
-      using( FtpServer other = new FtpServer() )
+      using( FtpServer other = new FtpServer( "--fxp" ) )
       using( FtpConnection target = new FtpConnection( "127.0.0.1", other.Port, FtpServer.User, FtpServer.Password ) )
       {
         StringWriter trace = new StringWriter();
