@@ -153,5 +153,40 @@ namespace Tests.FtpFileSystem
         "/", false, false, false, null, null, null, null, null, null, Local( "a.txt" ) ) );
       Assert.Equal( "old", File.ReadAllText( m_server.PathOf( "a.txt" ) ) );
     }
+
+    // Over explicit TLS the certificate callbacks decide on the server's certificate and see its request for the client's.
+    [Fact]
+    public void GetFtpContentsAndDeleteWithCallbacks()
+    {
+      using( FtpServer server = new FtpServer( "--tls" ) )
+      {
+        File.WriteAllText( server.PathOf( "a.txt" ), "a" );
+        File.WriteAllText( server.PathOf( "b.log" ), "b" );
+        List<string> received = new List<string>();
+        int required = 0;
+        VerificationAction answer = VerificationAction.Accept;
+        QuickFtp.CertificateReceivedCallback onReceived = ( Certificate certificate, ref VerificationAction action, ref VerificationFlags flags, VerificationStatus status ) =>
+        {
+          received.Add( certificate.Subject );
+          action = answer;
+        };
+        QuickFtp.CertificateRequiredCallback onRequired = certificate => required++;
+
+        QuickFtpItem[] items = QuickFtp.GetFtpContents( "127.0.0.1", server.Port, FtpServer.User, FtpServer.Password, AuthenticationMethod.Tls, VerificationFlags.None, null, DataChannelProtection.Private, false,
+          null, 30, true, RepresentationType.Binary, null, "/", false, null, onReceived, onRequired, "*" );
+        Assert.Equal( new[] { "a.txt", "b.log" }, items.Select( item => item.Name ).OrderBy( name => name, StringComparer.Ordinal ) );
+        Assert.Contains( "CN=127.0.0.1", received );
+        Assert.True( required > 0 );
+
+        QuickFtp.Delete( "127.0.0.1", server.Port, FtpServer.User, FtpServer.Password, AuthenticationMethod.Tls, VerificationFlags.None, null, DataChannelProtection.Private, false,
+          false, null, 30, true, RepresentationType.Binary, null, null, onReceived, onRequired, null, "*.log" );
+        Assert.Equal( new[] { "a.txt" }, Files( server.Root ) );
+
+        answer = VerificationAction.Reject;
+        Assert.ThrowsAny<Exception>( () => QuickFtp.Delete( "127.0.0.1", server.Port, FtpServer.User, FtpServer.Password, AuthenticationMethod.Tls, VerificationFlags.None, null, DataChannelProtection.Private, false,
+          false, null, 30, true, RepresentationType.Binary, null, null, onReceived, onRequired, null, "*" ) );
+        Assert.Equal( new[] { "a.txt" }, Files( server.Root ) );
+      }
+    }
   }
 }
