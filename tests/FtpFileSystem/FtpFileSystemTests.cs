@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Tests.Ftp;
 using Xceed.FileSystem;
 using Xceed.Ftp;
+using Xceed.Zip;
 using Xunit;
 
 namespace Tests.FtpFileSystem
@@ -228,6 +230,41 @@ namespace Tests.FtpFileSystem
       Assert.Equal( "small", File.ReadAllText( Path.Combine( m_local, "down", "sub", "small.txt" ) ) );
       Assert.Equal( 2, items.Count );
       Assert.Equal( total, bytes );
+    }
+
+    [Fact]
+    public void CopyZipEntriesToServer()
+    {
+      byte[] big = Data( 120000 );
+      Directory.CreateDirectory( Path.Combine( m_local, "tree", "sub" ) );
+      File.WriteAllBytes( Path.Combine( m_local, "tree", "big.bin" ), big );
+      File.WriteAllText( Path.Combine( m_local, "tree", "sub", "small.txt" ), "small" );
+      string zipPath = Path.Combine( m_local, "tree.zip" );
+      ProcessStartInfo info = new ProcessStartInfo( "zip", "-q -r \"" + zipPath + "\" big.bin sub" );
+      info.WorkingDirectory = Path.Combine( m_local, "tree" );
+      info.UseShellExecute = false;
+      using( Process zip = Process.Start( info ) )
+      {
+        zip.WaitForExit();
+        Assert.Equal( 0, zip.ExitCode );
+      }
+
+      long bytes = 0;
+      FileSystemEvents events = new FileSystemEvents();
+      events.ByteProgression += ( sender, e ) => bytes = e.AllFilesBytes.Processed;
+      FtpFolder remote = new FtpFolder( m_connection, "/unzipped" );
+      new ZipArchive( new DiskFile( zipPath ) ).CopyFilesTo( events, null, remote, true, false );
+
+      Assert.Equal( big, File.ReadAllBytes( m_server.PathOf( "unzipped/big.bin" ) ) );
+      Assert.Equal( "small", File.ReadAllText( m_server.PathOf( "unzipped/sub/small.txt" ) ) );
+      Assert.Equal( big.Length + 5, bytes );
+
+      // And back from the server into a new archive.
+      string backPath = Path.Combine( m_local, "back.zip" );
+      remote.CopyFilesTo( new ZipArchive( new DiskFile( backPath ) ), true, false );
+      AbstractFile small = new ZipArchive( new DiskFile( backPath ) ).GetFile( "sub/small.txt" );
+      using( StreamReader reader = new StreamReader( small.OpenRead() ) )
+        Assert.Equal( "small", reader.ReadToEnd() );
     }
   }
 }
