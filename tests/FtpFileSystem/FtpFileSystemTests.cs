@@ -190,6 +190,8 @@ namespace Tests.FtpFileSystem
 
       folder.Name = "moved";
       Assert.True( Directory.Exists( m_server.PathOf( "moved" ) ) );
+      // What was known of the folders below is forgotten too.
+      Assert.False( new FtpFile( m_connection, "/made/renamed.txt" ).Exists );
       Assert.Equal( new[] { "renamed.txt" }, Names( folder.GetFiles( false ) ) );
 
       folder.GetFile( "renamed.txt" ).Delete();
