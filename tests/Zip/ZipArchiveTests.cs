@@ -129,12 +129,12 @@ namespace Tests.Zip
       new DiskFolder( source ).CopyFilesTo( new ZipArchive( new DiskFile( zipPath ) ), true, true );
 
       ZipArchive archive = this.Reopen( zipPath );
-      archive.Comment = "The archive's comment";
+      archive.Comment = "The archive's comment, café déjà";
       ( ( ZippedFile )archive.GetFile( "a.txt" ) ).Comment = "A file's comment";
       ( ( ZippedFolder )archive.GetFolder( "sub" ) ).Comment = "A folder's comment";
 
       ZipArchive read = this.Reopen( zipPath );
-      Assert.Equal( "The archive's comment", read.Comment );
+      Assert.Equal( "The archive's comment, café déjà", read.Comment );
       Assert.Equal( "A file's comment", ( ( ZippedFile )read.GetFile( "a.txt" ) ).Comment );
       Assert.Equal( "A folder's comment", ( ( ZippedFolder )read.GetFolder( "sub" ) ).Comment );
       Assert.Equal( string.Empty, ( ( ZippedFile )read.GetFile( "b.log" ) ).Comment );
@@ -211,6 +211,50 @@ namespace Tests.Zip
       string output;
       Assert.Equal( 0, m_folder.Run( "unzip", "-l utf8.zip", out output ) );
       Assert.Contains( name, output );
+    }
+
+    [Fact]
+    public void RewritingAnItemKeepsTheEncodingOfItsName()
+    {
+      string zipPath = m_folder.Path( "names.zip" );
+      const string name = "日本語/中文名.txt";
+      ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+      archive.DefaultTextEncoding = TextEncoding.Unicode;
+      Write( archive.GetFile( name ), "first" );
+
+      Write( this.Reopen( zipPath ).GetFile( name ), "second" );
+
+      ZipArchive read = this.Reopen( zipPath );
+      Assert.Equal( new[] { "/日本語/", "/日本語/中文名.txt" }, Names( read ) );
+      Assert.Equal( "second", Text( read.GetFile( name ) ) );
+    }
+
+    // An empty file has no compressed data and, with a Compatible password, no encryption
+    // header: it is recorded stored, and unencrypted but under AES, so that the tools accept it.
+    [Theory]
+    [InlineData( CompressionMethod.Deflated, EncryptionMethod.Compatible, "" )]
+    [InlineData( CompressionMethod.BZip2, EncryptionMethod.Compatible, "s3cret" )]
+    [InlineData( CompressionMethod.PPMd, EncryptionMethod.WinZipAes, "s3cret" )]
+    public void EmptyFilesAreStoredSoThatToolsAcceptThem( CompressionMethod method, EncryptionMethod encryption, string password )
+    {
+      m_folder.Write( "src/empty.txt", string.Empty );
+      m_folder.Write( "src/full.txt", "full" );
+      string zipPath = m_folder.Path( "empty.zip" );
+      ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+      archive.DefaultCompressionMethod = method;
+      archive.DefaultEncryptionMethod = encryption;
+      archive.DefaultEncryptionPassword = password;
+      new DiskFolder( m_folder.Path( "src" ) ).CopyFilesTo( archive, true, true );
+      archive.GetFile( "created.txt" ).CreateWrite().Close();
+
+      ZipArchive read = this.Reopen( zipPath );
+      Assert.Equal( CompressionMethod.Stored, ( ( ZippedFile )read.GetFile( "created.txt" ) ).CompressionMethod );
+      Assert.Equal( password.Length > 0, ( ( ZippedFile )read.GetFile( "full.txt" ) ).Encrypted );
+      Assert.Equal( encryption == EncryptionMethod.WinZipAes, ( ( ZippedFile )read.GetFile( "empty.txt" ) ).Encrypted );
+      string output;
+      Assert.True( m_folder.Run( "7z", "t -ps3cret empty.zip", out output ) == 0, output );
+      if( encryption == EncryptionMethod.Compatible )
+        Assert.True( m_folder.Run( "unzip", "-t -P s3cret empty.zip", out output ) == 0, output );
     }
 
     [Fact]

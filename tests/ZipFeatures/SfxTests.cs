@@ -71,17 +71,18 @@ namespace Tests.ZipFeatures
     {
       XceedSfxPrefix sfx = new XceedSfxPrefix( new DiskFile( this.MakeStub() ) );
       sfx.DialogMessages[ DialogMessages.Introduction ] = "Unpacking the tools.";
-      sfx.DialogStrings[ DialogStrings.Title ] = "Tools setup";
+      sfx.DialogStrings[ DialogStrings.Title ] = "Café setup";
       sfx.DefaultDestinationFolder = "C:\\Tools";
       sfx.ExistingFileBehavior = ExistingFileBehavior.OverwriteOlderOnly;
 
       string zipPath = this.ZipWithPrefix( sfx );
       m_folder.AssertToolsAccept( zipPath );
 
+      ZipArchive.ClearCachedZipHandlers();
       ZipArchive zip = new ZipArchive( new DiskFile( zipPath ) );
       XceedSfxPrefix read = Assert.IsType<XceedSfxPrefix>( zip.SfxPrefix );
       Assert.Equal( "Unpacking the tools.", read.DialogMessages[ DialogMessages.Introduction ] );
-      Assert.Equal( "Tools setup", read.DialogStrings[ DialogStrings.Title ] );
+      Assert.Equal( "Café setup", read.DialogStrings[ DialogStrings.Title ] );
       Assert.Equal( "C:\\Tools", read.DefaultDestinationFolder );
       Assert.Equal( ExistingFileBehavior.OverwriteOlderOnly, read.ExistingFileBehavior );
       Assert.Equal( new FileInfo( this.MakeStub() ).Length, read.SourceModuleSize );

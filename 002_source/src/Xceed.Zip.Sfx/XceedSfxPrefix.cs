@@ -1232,7 +1232,7 @@ namespace Xceed.Zip.Sfx {
 
       if( !writeAsUnicode )
       {
-        valueLength = (ushort)value.Length;
+        valueLength = (ushort)Encoding.Default.GetByteCount( value );
       }
       else
       {

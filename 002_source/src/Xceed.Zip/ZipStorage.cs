@@ -358,6 +358,15 @@ namespace Xceed.Zip
 
       header.CompressedSize = item.Location.DataSize;
 
+      // An item with no data is recorded stored, and unencrypted when nothing was written,
+      // as ZipWriter does; its local header is written again.
+      if( header.UncompressedSize == 0 && destStream.CanSeek )
+      {
+        header.CompressionMethod = ZipCompressionMethod.Stored;
+        header.Encrypted = header.Encrypted && ( item.Location.DataSize > 0 );
+        header.HasDescriptorHeader = false;
+      }
+
       // Without a way back to the local header, the values follow the data.
       if( !header.HasDescriptorHeader && !destStream.CanSeek )
         header.HasDescriptorHeader = true;

@@ -649,8 +649,13 @@ namespace Xceed.Zip
       if( encryptionMethod == Xceed.Zip.EncryptionMethod.WinZipAes )
         m_header.EncryptionStrength = encryptionStrength;
 
-      m_header.LanguageEncoding = ( textEncoding == TextEncoding.Unicode );
-      m_header.UnicodeOnNonASCIIOnly = ( unicodeUsagePolicy == UnicodeUsagePolicy.NonASCIIOnly );
+      // An existing item keeps the encoding of its name.
+      if( createWrite )
+      {
+        m_header.LanguageEncoding = ( textEncoding == TextEncoding.Unicode );
+        m_header.UnicodeOnNonASCIIOnly = ( unicodeUsagePolicy == UnicodeUsagePolicy.NonASCIIOnly );
+      }
+
       m_header.HasDescriptorHeader = true;
       m_header.Crc32 = 0;
       m_header.CompressedSize = 0;

@@ -144,7 +144,7 @@ namespace Xceed.Zip
 				if( value.Length > 65535 ) //0xFFFF
 					throw new ArgumentException( "The zip comment can not exceed 65535 characters." );
 
-				m_zipCommentLength = checked((ushort)value.Length);
+				m_zipCommentLength = checked((ushort)Encoding.Default.GetByteCount( value ));
 				m_zipComment = value;
 			}
 		}
