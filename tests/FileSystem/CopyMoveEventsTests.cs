@@ -104,6 +104,16 @@ namespace Tests.FileSystem
     }
 
     [Fact]
+    public void MoveFilesToDoesNotEnterFoldersThatARecurseFilterRejects()
+    {
+      m_source.MoveFilesTo( m_target, true, false, new NotFilter( new NameFilter( "sub*", FilterScope.Recurse ) ) );
+
+      Assert.True( File.Exists( Path.Combine( m_path, "target", "small.txt" ) ) );
+      Assert.True( File.Exists( Path.Combine( m_path, "source", "sub", "inner.txt" ) ) );
+      Assert.False( Directory.Exists( Path.Combine( m_path, "target", "sub" ) ) );
+    }
+
+    [Fact]
     public void CopyOntoExistingItemWithoutReplaceIsRefused()
     {
       Directory.CreateDirectory( Path.Combine( m_path, "target" ) );

@@ -45,5 +45,17 @@ namespace Tests.FileSystem
       m_folder.GetFolder( "sub" ).Delete();
       Assert.Empty( m_folder.GetItems( true ) );
     }
+
+    [Fact]
+    public void FoldersBelowAMissingFolderAreCreatedWithTheirFile()
+    {
+      m_folder.Create();
+      Assert.False( m_folder.GetFolder( "sub/deep" ).Exists );
+
+      DiskItemTests.Write( m_folder.GetFile( "sub/deep/two.bin" ), "deep" );
+
+      Assert.True( m_folder.GetFolder( "sub/deep" ).Exists );
+      Assert.Equal( "deep", DiskItemTests.Read( m_folder.GetFile( "sub/deep/two.bin" ) ) );
+    }
   }
 }

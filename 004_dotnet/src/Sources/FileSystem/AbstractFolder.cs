@@ -890,6 +890,9 @@ namespace Xceed.FileSystem
           {
             if( recursive )
             {
+              if( Filter.IsItemMatchingAll( item, FilterScope.Recurse, filters ) == FilterResult.Reject )
+                continue;
+
               if( destination != null )
               {
                 var name = item.Name;

@@ -322,6 +322,10 @@ namespace Xceed.FileSystem
         if( this.IsRoot )
           return true;
 
+        // The store fails on a folder below a missing one.
+        if( !this.ParentFolder.Exists )
+          return false;
+
         try
         {
           // remove the '\'
