@@ -164,6 +164,7 @@ namespace Garbetra.SIS.ReglasNegocio.Model
                 LicenciaModel licencia = new LicenciaModel();
                 licencia.EsValida = licenciaValida;
                 licencia.Mensaje = mensajeDevolver;
+                licencia.EsDemo = licenciaDemo;
                 licencia.ListadoReglasValidacion = new List<ReglasValidacion>();
                 datos.Licencia = licencia;
                 foreach (DataRow drDatos in dtDatos.Rows)
