@@ -45,7 +45,8 @@ namespace SisExample
             Intentar("ControlSeguridad.ObtenerCodigoIdentificacionPLUS", () => control.ObtenerCodigoIdentificacionPLUS());
 
             Utilidades.EscribirArchivoSeguimiento("SisExample terminado");
-            Console.WriteLine("Seguimiento escrito en SeguimientoGarbetraSIS, junto al programa");
+            // Utilidades appends a Windows path to the program's folder: on Linux that names a folder beside it.
+            Console.WriteLine("Seguimiento escrito en la carpeta " + System.IO.Path.GetDirectoryName(typeof(Program).Assembly.Location) + @"\SeguimientoGarbetraSIS\");
         }
 
         private static void Intentar(string trabajo, Func<object> llamada)
