@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Tests.Zip;
 using Xceed.FileSystem;
 using Xceed.Zip;
@@ -63,6 +64,9 @@ namespace Tests.ZipFeatures
       string output;
       Assert.True( m_folder.Run( "7z", "t out/split.zip", out output ) == 0, output );
       Assert.Contains( "Volumes = 3", output );
+
+      // The first part begins with the spanning signature.
+      Assert.Equal( new byte[] { 0x50, 0x4B, 0x07, 0x08 }, File.ReadAllBytes( m_folder.Path( "out/split.z01" ) ).Take( 4 ) );
     }
 
     private static byte[] ReadAll( AbstractFile file )

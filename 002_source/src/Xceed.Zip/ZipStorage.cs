@@ -346,6 +346,10 @@ namespace Xceed.Zip
       if( commitFile != null && PassThroughStream.Find<ISpannedStream>( stream ) == null )
         stream = new ContiguousStorageStream( stream );
 
+      // A split or spanned archive begins with the spanning signature on its first disk.
+      if( commitFile != null && this.IsSplittingOrSpanning && !( this.FirstItem is SpanningHeaderStorageItem ) )
+        new SpanningHeaderStorageItem().WriteHeader( stream );
+
       return stream;
     }
 
