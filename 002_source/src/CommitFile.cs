@@ -313,6 +313,11 @@ namespace Xceed.Utils.Storage {
 			}
 		}
 
+		// The changes are reverted, not committed, when the stream written is closed.
+		public virtual void Revert() {
+			m_revert = true;
+		}
+
 		#region kludge
 
 		protected AbstractFile WritingFile {
@@ -403,7 +408,7 @@ namespace Xceed.Utils.Storage {
 		}
 
 		private void NotifyStream_ClosingWriteStream( object sender, NotifyStreamArgs args ) {
-			this.ReleaseWriteReference( true );
+			this.ReleaseWriteReference( !m_revert );
 		}
 
 		#endregion
@@ -418,6 +423,7 @@ namespace Xceed.Utils.Storage {
 
 		private string m_originalName = string.Empty;
 		private bool m_sameParent;
+		private bool m_revert;
 
 		private IBatchUpdateable m_batchUpdateable;
 	}

@@ -129,6 +129,18 @@ namespace Xceed.Utils.Storage {
 			}
 		}
 
+		// The parts written before the current one are deleted too.
+		public override void Revert() {
+			base.Revert();
+
+			if( m_matchingFiles != null ) {
+				foreach( FilePair pair in m_matchingFiles ) {
+					if( pair.WritingFile != this.WritingFile )
+						pair.WritingFile.Delete();
+				}
+			}
+		}
+
 		protected virtual void OnSpannedCommitMovingWritingFiles( FileSystemEventsSession session, ISpannedStorage storage, IList<FilePair> matchingFiles ) {
 		}
 

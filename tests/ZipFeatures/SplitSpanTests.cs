@@ -69,6 +69,55 @@ namespace Tests.ZipFeatures
       Assert.Equal( new byte[] { 0x50, 0x4B, 0x07, 0x08 }, File.ReadAllBytes( m_folder.Path( "out/split.z01" ) ).Take( 4 ) );
     }
 
+    [Fact]
+    public void SplitArchiveUpdatedWholeOrNotAtAll()
+    {
+      string source = this.MakeFiles();
+      string zipPath = m_folder.Path( "out/split.zip" );
+      Directory.CreateDirectory( m_folder.Path( "out" ) );
+      m_folder.Write( "new.txt", "the new one" );
+
+      ZipArchive zip = new ZipArchive( new DiskFile( zipPath ) );
+      using( new AutoBatchUpdate( zip ) )
+      {
+        zip.SplitNameFormat = SplitNameFormat.WinZip;
+        zip.SplitSize = 20000;
+        new DiskFolder( source ).CopyFilesTo( zip, true, true );
+      }
+
+      // Read as it stands on disk, with only the split size given again.
+      ZipArchive.ClearCachedZipHandlers();
+      ZipArchive again = new ZipArchive( new DiskFile( zipPath ) );
+      again.SplitSize = 20000;
+
+      // An update that fails leaves the parts as they were.
+      string[] parts = Directory.GetFiles( m_folder.Path( "out" ) );
+      byte[][] before = parts.Select( File.ReadAllBytes ).ToArray();
+      ZipEvents events = new ZipEvents();
+      events.BuildingZipItemProgression += ( sender, e ) =>
+      {
+        if( e.CurrentItem.Name == "new.txt" )
+          throw new InvalidOperationException( "stop" );
+      };
+      again.BeginUpdate( events, null );
+      new DiskFile( m_folder.Path( "new.txt" ) ).CopyTo( events, null, again, true );
+      Assert.Contains( "stop", Assert.ThrowsAny<Exception>( () => again.EndUpdate( events, null ) ).ToString() );
+      Assert.Equal( parts, Directory.GetFiles( m_folder.Path( "out" ) ) );
+      Assert.Equal( before, parts.Select( File.ReadAllBytes ).ToArray() );
+
+      // The update gives a split archive with the old and the new items.
+      new DiskFile( m_folder.Path( "new.txt" ) ).CopyTo( again, true );
+
+      string output;
+      Assert.True( m_folder.Run( "7z", "t out/split.zip", out output ) == 0, output );
+      Assert.Contains( "Volumes = 4", output );
+      Assert.Contains( "Files: 7", output );
+      Assert.True( m_folder.Run( "7z", "e -so out/split.zip new.txt", out output ) == 0, output );
+      Assert.StartsWith( "the new one", output );
+      Assert.True( m_folder.Run( "7z", "e -so out/split.zip a.txt", out output ) == 0, output );
+      Assert.StartsWith( "alpha", output );
+    }
+
     private static byte[] ReadAll( AbstractFile file )
     {
       using( Stream stream = file.OpenRead() )

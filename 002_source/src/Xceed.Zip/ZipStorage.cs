@@ -142,6 +142,10 @@ namespace Xceed.Zip
       m_zipHandler.IsSplitOrSpanned = ( diskNumber > 0 );
       m_zipHandler.SetZipComment( endHeader.ZipComment );
 
+      // Parts named the way PKZIP and WinZip name them tell the split name format.
+      if( diskNumber > 0 && m_zipHandler.SplitNameFormat == SplitNameFormat.None && ZipStorage.GetSplitPart( m_zipHandler.MainFile, 0 ).Exists )
+        m_zipHandler.SplitNameFormat = SplitNameFormat.PkZip;
+
       if( endHeader.CentralDiskNumber != diskNumber && endHeader.CentralHeadersTotal > 0 )
       {
         ISpannedStream spannedStream = PassThroughStream.Find<ISpannedStream>( source );
@@ -579,6 +583,13 @@ namespace Xceed.Zip
       }
 
       return stream;
+    }
+
+    // And when they are moved.
+    protected override long OnMoveItemsSeekToData( FileSystemEventsSession session, Stream sourceStream, StorageItem item )
+    {
+      this.OnReadStreamOpened( session, item, sourceStream, null );
+      return base.OnMoveItemsSeekToData( session, sourceStream, item );
     }
 
     #endregion Split and spanned archives

@@ -841,6 +841,13 @@ namespace Xceed.Utils.Storage
 
             this.Complete( session, destStream );
           }
+          catch
+          {
+            // An update that fails leaves the storage file as it was.
+            if( commitFile != null )
+              commitFile.Revert();
+            throw;
+          }
           finally
           {
             if( destStream != null )
@@ -1146,6 +1153,8 @@ namespace Xceed.Utils.Storage
             ISpannedStream spannedDestStream = null;
 
             spannedDestStream = PassThroughStream.Find<ISpannedStream>( destStream );
+            // The disk the source positions count from: reading on over the end of a disk keeps them counting.
+            uint sourceDisk = this.CurrentDiskNumber;
             long deltaOffset = 0;
             long sourceCopyStart = 0;
             uint sourceCopyDisk = 0;
@@ -1242,11 +1251,12 @@ namespace Xceed.Utils.Storage
                 }
                 if( endOfPreviousItem != 0 )
                 {
-                  if( sourceCopyDisk != this.CurrentDiskNumber )
+                  if( sourceCopyDisk != sourceDisk )
                   {
                     if( spannedSourceStream == null )
                       throw new ArgumentException( "Source stream must contain a " + typeof( ISpannedStream ).Name + " somewhere in the stream stack." );
                     spannedSourceStream.ChangeDisk( sourceCopyDisk, DiskRequiredReason.Reading );
+                    sourceDisk = sourceCopyDisk;
                   }
                   if( sourceCopyStart != 0 )
                     sourceStream.Seek( sourceCopyStart, SeekOrigin.Begin );
@@ -1259,11 +1269,12 @@ namespace Xceed.Utils.Storage
                   if( item.Location.DataSize > 0 )
                   {
                     uint itemDiskNumber = item.Location.DiskNumber;
-                    if( itemDiskNumber != this.CurrentDiskNumber )
+                    if( itemDiskNumber != sourceDisk )
                     {
                       if( spannedSourceStream == null )
                         throw new ArgumentException( "Source stream must contain a " + typeof( ISpannedStream ).Name + " somewhere in the stream stack." );
                       spannedSourceStream.ChangeDisk( itemDiskNumber, DiskRequiredReason.MovingExistingItems );
+                      sourceDisk = itemDiskNumber;
                     }
                     this.OnMoveItemsSeekToData( session, sourceStream, item );
                   }
@@ -1312,7 +1323,7 @@ namespace Xceed.Utils.Storage
               if( sourceStream == null )
                 sourceStream = this.OnMoveItemsOpenSourceStream( session, out spannedSourceStream );
               
-              if( sourceCopyDisk != this.CurrentDiskNumber )
+              if( sourceCopyDisk != sourceDisk )
               {
                 if( spannedSourceStream == null )
                   throw new ArgumentException( "Source stream must contain a " + typeof( ISpannedStream ).Name + " somewhere in the stream stack." );
