@@ -450,17 +450,17 @@ namespace Tests.Ftp
     {
       using( FtpServer server = new FtpServer( true ) )
       {
-        File.WriteAllText( server.PathOf( "file.txt" ), "through the proxy" );
+        File.WriteAllBytes( server.PathOf( "file.bin" ), Data( 70001 ) );
         FtpClient client = new FtpClient();
         client.Proxy = new HttpProxyClient( "127.0.0.1", server.ProxyPort );
 
         client.Connect( "127.0.0.1", server.Port );
         client.Login( FtpServer.User, FtpServer.Password );
         MemoryStream received = new MemoryStream();
-        client.ReceiveFile( "file.txt", received );
+        client.ReceiveFile( "file.bin", received );
         client.Disconnect();
 
-        Assert.Equal( "through the proxy", Encoding.ASCII.GetString( received.ToArray() ) );
+        Assert.Equal( Data( 70001 ), received.ToArray() );
       }
     }
 

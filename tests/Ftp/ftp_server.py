@@ -272,6 +272,7 @@ def relay(a, b):
                 if not data:
                     return
                 (b if s is a else a).sendall(data)
+                a.setsockopt(socket.IPPROTO_TCP, socket.TCP_CORK, 0)
     except OSError:
         pass
     finally:
@@ -299,6 +300,8 @@ def proxy_client(conn):
         conn.sendall(b"HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n")
         conn.close()
         return
+    # The reply and the server's first bytes leave in one segment (relay uncorks), as they may through any proxy.
+    conn.setsockopt(socket.IPPROTO_TCP, socket.TCP_CORK, 1)
     conn.sendall(b"HTTP/1.1 200 Connection established\r\n\r\n")
     relay(conn, upstream)
 

@@ -174,7 +174,7 @@ namespace Xceed.Ftp {
                 byte[] newBuffer = null;
                 if ((state.Reply == null) || (state.Reply.Type == HttpReplyType.Incomplete)) {
                     string line;
-                    state.AsyncReceiveState.AddBuffer(count, null);
+                    state.AsyncReceiveState.AddBuffer(count, System.Text.Encoding.GetEncoding(28591));
                     while ((line = state.AsyncReceiveState.ReadLine()) != null) {
                         state.CommandChannel.Engine.Tracing.WriteLine("<< " + line);
                         if (state.Reply == null) {
@@ -182,7 +182,7 @@ namespace Xceed.Ftp {
                         }
                         state.Reply.AddLine(line);
                         if (state.Reply.Type != HttpReplyType.Incomplete) {
-                            newBuffer = state.AsyncReceiveState.GetRemainingBuffer(null);
+                            newBuffer = state.AsyncReceiveState.GetRemainingBuffer(System.Text.Encoding.GetEncoding(28591));
                             if ((newBuffer != null) && (newBuffer.Length > 0) && (state.Reply.ContentLength > 0)) {
                                 int length = newBuffer.Length;
                                 if (length > state.Reply.ContentLength) {
