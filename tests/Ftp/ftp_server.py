@@ -160,12 +160,6 @@ def tls_handlers(certfile):
                 return False
             return TLS_DTPHandler.readable(self)
 
-        def close(self):
-            # An upload may end without close_notify; OpenSSL 3 would then refuse SSL_shutdown for ever.
-            if self.receive and self.transfer_finished:
-                self._ssl_established = False
-            TLS_DTPHandler.close(self)
-
     class TlsHandler(TLS_FTPHandler, TestHandler):
         """Explicit TLS, with CCC, SSCN and CPSV, which pyftpdlib lacks."""
 

@@ -284,7 +284,7 @@ namespace Xceed.Ftp.Engine
 
             if( CommandChannel.DataChannelSecurityProtocol != SslProtocols.None )
             {
-              SslStream secureStream = new SslStream(
+              SslStream secureStream = new FtpDataSslStream(
                 m_socketStream,
                 false,
                 new RemoteCertificateValidationCallback( this.OnServerCertificateValidationCallback ),
@@ -319,7 +319,7 @@ namespace Xceed.Ftp.Engine
 
             if( CommandChannel.DataChannelSecurityProtocol != SslProtocols.None )
             {
-              SslStream secureStream = new SslStream(
+              SslStream secureStream = new FtpDataSslStream(
                 m_socketStream,
                 false,
                 new RemoteCertificateValidationCallback( this.OnServerCertificateValidationCallback ),

@@ -225,7 +225,7 @@ namespace Xceed.Ftp.Engine
 
           if( CommandChannel.DataChannelSecurityProtocol != SslProtocols.None )
           {
-            SslStream secureStream = new SslStream(
+            SslStream secureStream = new FtpDataSslStream(
               ftpStream,
               false,
               new RemoteCertificateValidationCallback( this.OnServerCertificateValidationCallback ),
