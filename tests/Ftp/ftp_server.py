@@ -160,12 +160,6 @@ def tls_handlers(certfile):
                 return False
             return TLS_DTPHandler.readable(self)
 
-        def close(self):
-            # An upload may end without close_notify; OpenSSL 3 would then refuse SSL_shutdown for ever.
-            if self.receive and self.transfer_finished:
-                self._ssl_established = False
-            TLS_DTPHandler.close(self)
-
     class TlsHandler(TLS_FTPHandler, TestHandler):
         """Explicit TLS, with CCC, SSCN and CPSV, which pyftpdlib lacks."""
 
@@ -272,6 +266,7 @@ def relay(a, b):
                 if not data:
                     return
                 (b if s is a else a).sendall(data)
+                a.setsockopt(socket.IPPROTO_TCP, socket.TCP_CORK, 0)
     except OSError:
         pass
     finally:
@@ -299,6 +294,8 @@ def proxy_client(conn):
         conn.sendall(b"HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n")
         conn.close()
         return
+    # The reply and the server's first bytes leave in one segment (relay uncorks), as they may through any proxy.
+    conn.setsockopt(socket.IPPROTO_TCP, socket.TCP_CORK, 1)
     conn.sendall(b"HTTP/1.1 200 Connection established\r\n\r\n")
     relay(conn, upstream)
 
