@@ -174,7 +174,9 @@ namespace Xceed.Ftp {
                 byte[] newBuffer = null;
                 if ((state.Reply == null) || (state.Reply.Type == HttpReplyType.Incomplete)) {
                     string line;
-                    state.AsyncReceiveState.AddBuffer(count, System.Text.Encoding.GetEncoding(28591));
+                    // One character a byte, so the bytes after the reply come back as they came.
+                    System.Text.Encoding byteEncoding = System.Text.Encoding.GetEncoding(28591);
+                    state.AsyncReceiveState.AddBuffer(count, byteEncoding);
                     while ((line = state.AsyncReceiveState.ReadLine()) != null) {
                         state.CommandChannel.Engine.Tracing.WriteLine("<< " + line);
                         if (state.Reply == null) {
@@ -182,7 +184,7 @@ namespace Xceed.Ftp {
                         }
                         state.Reply.AddLine(line);
                         if (state.Reply.Type != HttpReplyType.Incomplete) {
-                            newBuffer = state.AsyncReceiveState.GetRemainingBuffer(System.Text.Encoding.GetEncoding(28591));
+                            newBuffer = state.AsyncReceiveState.GetRemainingBuffer(byteEncoding);
                             if ((newBuffer != null) && (newBuffer.Length > 0) && (state.Reply.ContentLength > 0)) {
                                 int length = newBuffer.Length;
                                 if (length > state.Reply.ContentLength) {
