@@ -118,6 +118,63 @@ namespace Tests.ZipFeatures
       Assert.StartsWith( "alpha", output );
     }
 
+    // Many small items: local headers, and a central directory that begins two disks
+    // before the last, fall across the ends of the parts.
+    [Fact]
+    public void SplitArchiveOfManyItemsRecordsLocalHeadersWhereTheyLie()
+    {
+      for( int i = 0; i < 1200; i++ )
+        m_folder.Write( "many/f" + i.ToString( "0000" ) + ".txt", "item " + i + " abcd".Substring( 0, 1 + i % 4 ) );
+      ZipArchive zip = new ZipArchive( new DiskFile( m_folder.Path( "m.zip" ) ) );
+      using( new AutoBatchUpdate( zip ) )
+      {
+        zip.SplitNameFormat = SplitNameFormat.WinZip;
+        zip.SplitSize = 65536;
+        new DiskFolder( m_folder.Path( "many" ) ).CopyFilesTo( zip, true, true );
+      }
+
+      string output;
+      Assert.True( m_folder.Run( "7z", "t m.zip", out output ) == 0, output );
+      Assert.True( m_folder.Run( "zip", "-s 0 m.zip --out whole.zip", out output ) == 0, output );
+      Assert.True( m_folder.Run( "unzip", "-t whole.zip", out output ) == 0, output );
+
+      ZipArchive.ClearCachedZipHandlers();
+      ZipArchive again = new ZipArchive( new DiskFile( m_folder.Path( "m.zip" ) ) );
+      again.CopyFilesTo( new DiskFolder( m_folder.Path( "back" ) ), true, true );
+      for( int i = 0; i < 1200; i++ )
+        Assert.Equal( m_folder.Read( "many/f" + i.ToString( "0000" ) + ".txt" ), m_folder.Read( "back/f" + i.ToString( "0000" ) + ".txt" ) );
+
+      // An item added later, with the split name format and size given again.
+      m_folder.Write( "new.txt", "the new one" );
+      using( new AutoBatchUpdate( again ) )
+      {
+        again.SplitNameFormat = SplitNameFormat.WinZip;
+        again.SplitSize = 65536;
+        new DiskFile( m_folder.Path( "new.txt" ) ).CopyTo( again, true );
+      }
+      Assert.True( m_folder.Run( "7z", "t m.zip", out output ) == 0, output );
+      Assert.Contains( "Files: 1201", output );
+    }
+
+    [Fact]
+    public void MissingPartOfSplitArchiveIsNamed()
+    {
+      string source = this.MakeFiles();
+      ZipArchive zip = new ZipArchive( new DiskFile( m_folder.Path( "arch.zip" ) ) );
+      using( new AutoBatchUpdate( zip ) )
+      {
+        zip.SplitNameFormat = SplitNameFormat.WinZip;
+        zip.SplitSize = 20000;
+        new DiskFolder( source ).CopyFilesTo( zip, true, true );
+      }
+      File.Delete( m_folder.Path( "arch.z02" ) );
+      ZipArchive.ClearCachedZipHandlers();
+
+      ZipArchive lost = new ZipArchive( new DiskFile( m_folder.Path( "arch.zip" ) ) );
+      Exception error = Assert.ThrowsAny<Exception>( () => lost.CopyFilesTo( new DiskFolder( m_folder.Path( "out" ) ), true, true ) );
+      Assert.Contains( "Disk 2 of the zip file is required.", error.ToString() );
+    }
+
     private static byte[] ReadAll( AbstractFile file )
     {
       using( Stream stream = file.OpenRead() )

@@ -123,7 +123,8 @@ namespace Xceed.Zip
       long offsetDelta = 0;
       long centralDirectoryStart = endHeader.CentralDirectoryOffset;
 
-      if( endHeader.CentralDirectorySize > ( ulong )centralDirectoryEnd )
+      // A central directory on the disk of the ending header fits before it.
+      if( endHeader.CentralDiskNumber == diskNumber && endHeader.CentralDirectorySize > ( ulong )centralDirectoryEnd )
         return null;
 
       if( diskNumber == 0 )
@@ -520,24 +521,16 @@ namespace Xceed.Zip
 
       if( !this.HaveLastDiskNumber || diskNumber != this.LastDiskNumber )
       {
-        SplitNameFormat format = m_zipHandler.SplitNameFormat;
+        // A disk being read is the part named the usual way when it is there; a
+        // disk being written is the part named after the split name format.
+        // Otherwise the caller inserts the disk or names its file.
+        AbstractFile part = ZipStorage.GetSplitPart( zipFile, diskNumber );
+        bool reading = ( reason == DiskRequiredReason.Reading || reason == DiskRequiredReason.MovingExistingItems );
 
-        if( format != SplitNameFormat.None )
-        {
-          file = ZipStorage.GetSplitPart( zipFile, diskNumber );
-        }
+        if( reading ? part.Exists : ( m_zipHandler.SplitNameFormat != SplitNameFormat.None ) )
+          file = part;
         else
-        {
-          // A disk being read may be a part named the usual way; otherwise the
-          // caller inserts the disk or names its file.
-          AbstractFile part = ZipStorage.GetSplitPart( zipFile, diskNumber );
-          bool reading = ( reason == DiskRequiredReason.Reading || reason == DiskRequiredReason.MovingExistingItems );
-
-          if( reading && part.Exists )
-            file = part;
-          else
-            action = DiskRequiredAction.Fail;
-        }
+          action = DiskRequiredAction.Fail;
       }
 
       ZipEventsSession zipSession = session as ZipEventsSession;

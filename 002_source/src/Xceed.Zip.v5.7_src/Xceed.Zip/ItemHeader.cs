@@ -150,7 +150,14 @@ namespace Xceed.Zip
 
       int localHeaderSize;
 
-      this.WriteLocalHeader( dest, out localHeaderSize );
+      long headerOffset = this.WriteLocalHeader( dest, out localHeaderSize );
+
+      // A local header that does not fit at the end of a disk begins the next one.
+      if( headerOffset != this.LocalHeaderOffset )
+      {
+        this.LocalHeaderDisk = this.Location.DiskNumber = PassThroughStream.Find<Xceed.Utils.Storage.ISpannedStream>( dest ).DiskNumber;
+        this.LocalHeaderOffset = this.Location.Offset = headerOffset;
+      }
 
       long currentFooterSize = this.CurrentFooterSize;
       if( currentFooterSize == 0 )
