@@ -125,6 +125,7 @@ namespace Tests.ZipFeatures
     {
       for( int i = 0; i < 1200; i++ )
         m_folder.Write( "many/f" + i.ToString( "0000" ) + ".txt", "item " + i + " abcd".Substring( 0, 1 + i % 4 ) );
+
       ZipArchive zip = new ZipArchive( new DiskFile( m_folder.Path( "m.zip" ) ) );
       using( new AutoBatchUpdate( zip ) )
       {
