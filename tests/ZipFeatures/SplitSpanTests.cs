@@ -35,6 +35,18 @@ namespace Tests.ZipFeatures
       return source;
     }
 
+    // The files of the source folder, in a new split archive.
+    private static void WriteSplit( string source, string zipPath, SplitNameFormat format, long splitSize )
+    {
+      ZipArchive zip = new ZipArchive( new DiskFile( zipPath ) );
+      using( new AutoBatchUpdate( zip ) )
+      {
+        zip.SplitNameFormat = format;
+        zip.SplitSize = splitSize;
+        new DiskFolder( source ).CopyFilesTo( zip, true, true );
+      }
+    }
+
     [Fact]
     public void SplitArchiveIsWrittenInPartsAndReadBackWhole()
     {
@@ -42,13 +54,7 @@ namespace Tests.ZipFeatures
       string zipPath = m_folder.Path( "out/split.zip" );
       Directory.CreateDirectory( m_folder.Path( "out" ) );
 
-      ZipArchive zip = new ZipArchive( new DiskFile( zipPath ) );
-      using( new AutoBatchUpdate( zip ) )
-      {
-        zip.SplitNameFormat = SplitNameFormat.PkZip;
-        zip.SplitSize = 32768;
-        new DiskFolder( source ).CopyFilesTo( zip, true, true );
-      }
+      WriteSplit( source, zipPath, SplitNameFormat.PkZip, 32768 );
 
       string[] parts = { "split.z01", "split.z02", "split.zip" };
       foreach( string part in parts )
@@ -77,13 +83,7 @@ namespace Tests.ZipFeatures
       Directory.CreateDirectory( m_folder.Path( "out" ) );
       m_folder.Write( "new.txt", "the new one" );
 
-      ZipArchive zip = new ZipArchive( new DiskFile( zipPath ) );
-      using( new AutoBatchUpdate( zip ) )
-      {
-        zip.SplitNameFormat = SplitNameFormat.WinZip;
-        zip.SplitSize = 20000;
-        new DiskFolder( source ).CopyFilesTo( zip, true, true );
-      }
+      WriteSplit( source, zipPath, SplitNameFormat.WinZip, 20000 );
 
       // Read as it stands on disk, with only the split size given again.
       ZipArchive.ClearCachedZipHandlers();
@@ -126,13 +126,7 @@ namespace Tests.ZipFeatures
       for( int i = 0; i < 1200; i++ )
         m_folder.Write( "many/f" + i.ToString( "0000" ) + ".txt", "item " + i + " abcd".Substring( 0, 1 + i % 4 ) );
 
-      ZipArchive zip = new ZipArchive( new DiskFile( m_folder.Path( "m.zip" ) ) );
-      using( new AutoBatchUpdate( zip ) )
-      {
-        zip.SplitNameFormat = SplitNameFormat.WinZip;
-        zip.SplitSize = 65536;
-        new DiskFolder( m_folder.Path( "many" ) ).CopyFilesTo( zip, true, true );
-      }
+      WriteSplit( m_folder.Path( "many" ), m_folder.Path( "m.zip" ), SplitNameFormat.WinZip, 65536 );
 
       string output;
       Assert.True( m_folder.Run( "7z", "t m.zip", out output ) == 0, output );
@@ -161,13 +155,7 @@ namespace Tests.ZipFeatures
     public void MissingPartOfSplitArchiveIsNamed()
     {
       string source = this.MakeFiles();
-      ZipArchive zip = new ZipArchive( new DiskFile( m_folder.Path( "arch.zip" ) ) );
-      using( new AutoBatchUpdate( zip ) )
-      {
-        zip.SplitNameFormat = SplitNameFormat.WinZip;
-        zip.SplitSize = 20000;
-        new DiskFolder( source ).CopyFilesTo( zip, true, true );
-      }
+      WriteSplit( source, m_folder.Path( "arch.zip" ), SplitNameFormat.WinZip, 20000 );
       File.Delete( m_folder.Path( "arch.z02" ) );
       ZipArchive.ClearCachedZipHandlers();
 
