@@ -69,9 +69,14 @@ namespace Tests.ZipFeatures
     {
       string zipPath = this.ZipSource( method, 256, "right" );
 
+      // Compatible encryption checks a single byte of its header, so one wrong password in 256
+      // passes that check and fails later in the data: of three, one at least must be refused.
       ZipArchive zip = new ZipArchive( new DiskFile( zipPath ) );
-      zip.DefaultDecryptionPassword = "wrong";
-      Assert.Throws<InvalidDecryptionPasswordException>( () => ReadText( zip.GetFile( "big.txt" ) ) );
+      Assert.Contains( new[] { "wrong", "wrong2", "wrong3" }, password =>
+      {
+        zip.DefaultDecryptionPassword = password;
+        return Record.Exception( () => ReadText( zip.GetFile( "big.txt" ) ) ) is InvalidDecryptionPasswordException;
+      } );
     }
 
     [Fact]
