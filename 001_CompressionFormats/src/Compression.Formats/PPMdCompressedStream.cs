@@ -290,6 +290,14 @@ namespace Xceed.Compression.Formats
 
       byte[] headerMarker = new byte[ 5 ];
       int availableByte = stream.Read( headerMarker, 0, headerMarker.Length );
+      int readSize;
+
+      while( availableByte > 0 && availableByte < headerMarker.Length &&
+        ( readSize = stream.Read( headerMarker, availableByte,
+          headerMarker.Length - availableByte ) ) > 0 )
+      {
+        availableByte += readSize;
+      }
 
       if( availableByte != 0 ) 
       {
