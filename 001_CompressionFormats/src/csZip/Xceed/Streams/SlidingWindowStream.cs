@@ -287,10 +287,18 @@ namespace Xceed.Utils.Streams
 
       // The new position lies beyond the data held in the window,
       // so the bytes up to it are read and dropped.
-      int numBytesToRead = (int) offset;
-      byte[] buffer = new byte[ numBytesToRead ];
+      long numBytesToRead = offset;
+      byte[] buffer = new byte[ (int) Math.Min( numBytesToRead, m_bufferSize ) ];
 
-      Read( buffer, 0, numBytesToRead );
+      while( numBytesToRead > 0 )
+      {
+        int bytesRead = Read( buffer, 0, (int) Math.Min( numBytesToRead, buffer.Length ) );
+
+        if( bytesRead == 0 )
+          break;
+
+        numBytesToRead -= bytesRead;
+      }
     }
 
     public void LockWindow()
@@ -383,7 +391,9 @@ namespace Xceed.Utils.Streams
         return this.Position;
       }
 
-      return m_innerStream.Seek( offset, origin );
+      long newPosition = m_innerStream.Seek( offset, origin );
+      m_slidingWindowFillCount = m_slidingWindowCurrentIndex;
+      return newPosition;
     }
 
     public override void SetLength( long value )
