@@ -162,7 +162,7 @@ namespace Xceed.Utils.Storage {
 		}
 
 		public override bool IsSameAs( FileSystemItem target ) {
-			MethodInfo method = target.GetType().GetMethod( "IsSameAs", BindingFlags.NonPublic );
+			MethodInfo method = target.GetType().GetMethod( "IsSameAs", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic );
 			if( method == null ) {
 				return false;
 			}
@@ -171,7 +171,7 @@ namespace Xceed.Utils.Storage {
 		}
 
 		protected override bool IsPathRooted( string path ) {
-			MethodInfo method = m_matchingFile.GetType().GetMethod( "IsPathRooted", BindingFlags.NonPublic );
+			MethodInfo method = m_matchingFile.GetType().GetMethod( "IsPathRooted", BindingFlags.Instance | BindingFlags.NonPublic );
 			if( method == null ) {
 				return false;
 			}
