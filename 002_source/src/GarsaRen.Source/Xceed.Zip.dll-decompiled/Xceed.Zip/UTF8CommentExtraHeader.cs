@@ -98,7 +98,7 @@ namespace Xceed.Zip
 			writer.Write(this.Signature);
 			short dataSize = 5;
 			byte[] commentBytes = Encoding.UTF8.GetBytes(transientData.FileCommentArray);
-			short commentLength = (short)Math.Min(commentBytes.Length, 32767);
+			short commentLength = (short)Math.Min(commentBytes.Length, 32767 - dataSize);
 			dataSize += commentLength;
 			writer.Write(dataSize);
 			writer.Write((byte)1);
@@ -106,7 +106,7 @@ namespace Xceed.Zip
 			writer.Write(crc);
 			if (commentLength > 0)
 			{
-				writer.Write(commentBytes);
+				writer.Write(commentBytes, 0, commentLength);
 			}
 			return dataSize;
 		}
