@@ -26,6 +26,7 @@ namespace Xceed.Utils.Storage {
 			m_session = session;
 			m_storage = storage;
 			m_firstCommitDiskNumber = diskNumber;
+			m_currentDiskNumber = diskNumber;
 			m_matchingFiles = new List<FilePair>();
 
 			this.SetBatchUpdateable( alternateWorkingFolder );
