@@ -13,6 +13,7 @@ namespace Xceed.Utils.Collections
     private const int DefaultCapacity = 16;
     private object [] m_array;
     private int m_count;
+    private readonly object m_syncRoot = new object();
     [NonSerialized]
     private int m_version;
 
@@ -573,7 +574,7 @@ namespace Xceed.Utils.Collections
 	{
 		get
 		{
-			 return m_array.SyncRoot;
+			 return m_syncRoot;
 		}
 	}
 	#endregion ICollection

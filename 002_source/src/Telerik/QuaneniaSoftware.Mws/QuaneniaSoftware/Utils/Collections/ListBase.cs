@@ -19,6 +19,7 @@ namespace Xceed.Utils.Collections
 
     private object[]	m_array        = null;
     private int			m_count        = 0;
+    private readonly object	m_syncRoot     = new object();
     
     [NonSerialized]
     private int			m_version      = 0;
@@ -547,7 +548,7 @@ namespace Xceed.Utils.Collections
     {
       get
       {
-        return ( m_array.SyncRoot );
+        return ( m_syncRoot );
       }
     }
     #endregion
