@@ -319,7 +319,10 @@ namespace Xceed.Utils.Streams
 				int bytesToRead = checked( (Int32)offset );
 				byte[] returnBuffer = new byte[ bytesToRead ];
 				//force-read the bytes to go to the seek position
-				this.Read( returnBuffer, 0, bytesToRead );
+				int totalRead = 0;
+				int bytesRead;
+				while( totalRead < bytesToRead && ( bytesRead = this.Read( returnBuffer, totalRead, bytesToRead - totalRead ) ) > 0 )
+					totalRead += bytesRead;
 			}
 		}
 
@@ -410,7 +413,9 @@ namespace Xceed.Utils.Streams
 			}
 
 			//if the position mode is absolute, go right ahead and use the real file position
-			return m_innerStream.Seek( offset, origin );
+			Int64 newPosition = m_innerStream.Seek( offset, origin );
+			m_slidingWindowFillCount = m_slidingWindowCurrentIndex;
+			return newPosition;
 		}
 
 		public override void SetLength( Int64 value )
