@@ -202,14 +202,17 @@ namespace Xceed.Utils.Streams
 					else if( matchingBytes > 0 ) // back track the loop if we have a partial match and didn't find what we were looking for
 					{
 						index -= matchingBytes;
-						// Don't ever seek before the beginning of the stream
+						// The partial match began in a previous buffer: rescan it from the pattern itself
 						if( index < 0 )
 						{
-							index = 0;
+							index += matchingBytes;
+							matchingBytes = StreamSearcher.GetFallbackMatch( value, matchingBytes, buffer[ index ] );
 						}
-
-						// Start (searching) the pattern
-						matchingBytes = 0;
+						else
+						{
+							// Start (searching) the pattern
+							matchingBytes = 0;
+						}
 					}
 
 					index++;
@@ -328,6 +331,31 @@ namespace Xceed.Utils.Streams
 		private bool InternalFind( byte[] value )
 		{
 			return value.Length == 0 ? true : this.FindImpl( value );
+		}
+
+		private static Int32 GetFallbackMatch( byte[] value, Int32 matchingBytes, byte current )
+		{
+			// Longest prefix of value that ends the sequence value[0..matchingBytes-1] followed by current
+			for( Int32 length = matchingBytes; length > 0; length-- )
+			{
+				if( value[ length - 1 ] != current )
+					continue;
+
+				bool match = true;
+				for( Int32 i = 0; i < length - 1; i++ )
+				{
+					if( value[ i ] != value[ matchingBytes - length + 1 + i ] )
+					{
+						match = false;
+						break;
+					}
+				}
+
+				if( match )
+					return length;
+			}
+
+			return 0;
 		}
 
 		private bool InternalReverseFind( byte[] value )
