@@ -913,6 +913,41 @@ namespace Xceed.Zip.Sfx {
 
                       registryKeyValue = registryKeyParts[2].Substring( 1, registryKeyParts[2].Length - 2 );
                     }
+                    else if( registryKeyParts[2].StartsWith( "X\"" ) )
+                    {
+                      if( ( registryKeyParts[2].Length < 3 ) || !registryKeyParts[2].EndsWith( "\"" ) )
+                      {
+                        throw new InvalidSfxModuleException( XceedSfxPrefix.InvalidSfxConfigMessage );
+                      }
+
+                      string hexValue = registryKeyParts[2].Substring( 2, registryKeyParts[2].Length - 3 );
+
+                      if( ( hexValue.Length % 5 ) != 0 )
+                      {
+                        throw new InvalidSfxModuleException( XceedSfxPrefix.InvalidSfxConfigMessage );
+                      }
+
+                      byte[] binaryValue = new byte[hexValue.Length / 5];
+
+                      try
+                      {
+                        for( int hexIndex = 0; hexIndex < binaryValue.Length; hexIndex++ )
+                        {
+                          if( hexValue.Substring( hexIndex * 5, 2 ) != "\\x" )
+                          {
+                            throw new FormatException();
+                          }
+
+                          binaryValue[hexIndex] = Convert.ToByte( hexValue.Substring( hexIndex * 5 + 2, 3 ), 16 );
+                        }
+                      }
+                      catch
+                      {
+                        throw new InvalidSfxModuleException( XceedSfxPrefix.InvalidSfxConfigMessage );
+                      }
+
+                      registryKeyValue = binaryValue;
+                    }
                     else
                     {
                       try
