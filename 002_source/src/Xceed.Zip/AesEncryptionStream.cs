@@ -486,18 +486,18 @@ namespace Xceed.Zip
             {
                 if( disposing )
                 {
+                    if( m_footerStream == null && m_header != null )
+                    {
+                        byte[] headerBytes = m_header.ToArray();
+                        m_innerStream.Write( headerBytes, 0, headerBytes.Length );
+                        m_header = null;
+                    }
+
                     if( m_computeAuthenticationCode )
                     {
                         if( m_footerStream == null )
                         {
-                            if( m_header != null )
-                            {
-                                // No data was written: the salt and the verifier still lead the code.
-                                byte[] headerBytes = m_header.ToArray();
-                                m_innerStream.Write( headerBytes, 0, headerBytes.Length );
-                                m_header = null;
-                            }
-
+                            if( m_header == null )
                             {
                                 m_hmacSha1.TransformFinalBlock( new byte[ 0 ], 0, 0 );
                                 byte[] hash = m_hmacSha1.Hash;
