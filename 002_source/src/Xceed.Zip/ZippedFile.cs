@@ -1076,7 +1076,7 @@ namespace Xceed.Zip
       try
       {
         return item.OpenWrite( session, share, false, compressionMethod, compressionLevel, encryptionPassword, 
-                EncryptionMethod.Compatible, 0, m_zipHandler.DefaultTextEncoding, m_zipHandler.DefaultDefaultUnicodeUsagePolicy );
+                m_zipHandler.DefaultEncryptionMethod, m_zipHandler.DefaultEncryptionStrength, m_zipHandler.DefaultTextEncoding, m_zipHandler.DefaultDefaultUnicodeUsagePolicy );
       }
       catch( Exception exception )
       {
