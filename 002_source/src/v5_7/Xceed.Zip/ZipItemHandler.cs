@@ -164,6 +164,13 @@ namespace Xceed.Zip
     {
       stream = base.OnPreparingWriteStream( session, stream );
 
+      if( this.TouchFile && EncryptionPassword.Length > 0 &&
+          m_header.EncryptionMethod == Xceed.Zip.EncryptionMethod.Compatible )
+      {
+        m_header.LastModifiedDateTime = DateTime.Now;
+        m_header.LastAccessedDateTime = m_header.LastModifiedDateTime;
+      }
+
       this.WriteLocalHeader( session, stream );
 
       if( m_header.CompressionMethod == Xceed.Zip.ZipCompressionMethod.Deflated64 )
@@ -190,12 +197,6 @@ namespace Xceed.Zip
           switch( m_header.EncryptionMethod )
           {
             case Xceed.Zip.EncryptionMethod.Compatible:
-              if( this.TouchFile )
-              {
-                m_header.LastModifiedDateTime = DateTime.Now;
-                m_header.LastAccessedDateTime = m_header.LastModifiedDateTime;
-              }
-
               preparedStream = new ZCryptStream( stream, this.EncryptionPassword, (long)m_header.EncryptionKey, true );
 
               // The headers keep the time the check byte comes from, and their size is known anew.
@@ -354,6 +355,7 @@ namespace Xceed.Zip
         m_header.LastModifiedDateTime = value;
         if( this.IsFolder )
           this.FolderPersistent = true;
+        this.RequiresUpdate();
       }
     }
 
@@ -676,9 +678,9 @@ namespace Xceed.Zip
           throw new ArgumentNullException( "endHeader" );
 
         int headerSize;
-        long endOfCentralDirOffset = m_header.WriteCentralHeader( stream, out headerSize );
-
         uint centralDiskNumber = storage.CurrentDiskNumber;
+
+        long endOfCentralDirOffset = m_header.WriteCentralHeader( stream, out headerSize );
 
         if( endHeader.CentralHeadersTotal == 0 )
         {
