@@ -117,15 +117,19 @@ namespace Xceed.Ftp.Engine
 				}
 				catch
 				{
+					if( disposing == true )
+						throw;
 				}
-
-				if( disposing == true )
+				finally
 				{
-					m_innerStream.Close();
-				}
+					if( disposing == true )
+					{
+						m_innerStream.Close();
+					}
 
-				m_innerStream = null;
-				m_disposed = true;
+					m_innerStream = null;
+					m_disposed = true;
+				}
 			}
 		}
 
