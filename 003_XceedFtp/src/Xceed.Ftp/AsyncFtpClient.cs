@@ -525,13 +525,23 @@ namespace Xceed.Ftp
 		{
 			FtpAsyncResult results = (FtpAsyncResult)asyncResult.AsyncState;
 
-			bool isSslClient = this.EndGetSecuredClientNegotiation( asyncResult );
-			results.Complete( null, isSslClient );
+			try
+			{
+				bool isSslClient = this.EndGetSecuredClientNegotiation( asyncResult );
+				results.Complete( null, isSslClient );
+			}
+			catch( Exception ex )
+			{
+				results.Complete( ex, null );
+			}
 		}
 
 		private bool? EndFxpGetSecureClientNegotiation( IAsyncResult asyncResult )
 		{
 			FtpAsyncResult results = (FtpAsyncResult)asyncResult;
+			if( results.Error != null )
+				throw results.Error;
+
 			return (bool?)results.ReturnValue;
 		}
 
@@ -680,7 +690,14 @@ namespace Xceed.Ftp
 
 		public void EndChangeListingMethod( IAsyncResult asyncResult )
 		{
-			ListingMethod listingMethod = (ListingMethod)( (FtpAsyncResult)asyncResult ).UserState;
+			FtpAsyncResult results = (FtpAsyncResult)asyncResult;
+			if( !results.IsCompleted )
+				results.AsyncWaitHandle.WaitOne();
+
+			if( results.Error != null )
+				throw results.Error;
+
+			ListingMethod listingMethod = (ListingMethod)results.UserState;
 			this.ListingMethod = listingMethod;
 		}
 
@@ -778,6 +795,9 @@ namespace Xceed.Ftp
 				throw new ArgumentNullException( "asyncResult" );
 
 			FtpCommandAsyncResult opAsyncResult = ( asyncResult as FtpCommandAsyncResult );
+			if( opAsyncResult == null && asyncResult is FtpAsyncResult )
+				return; // No command channel existed, so nothing was sent.
+
 			if( opAsyncResult == null )
 				throw new ArgumentException( "An invalid IAsyncResult was provided.", "asyncResult" );
 
@@ -1930,8 +1950,8 @@ namespace Xceed.Ftp
 
 			try
 			{
-				fromCommand = new RenameFromFtpCommand( currentFilename );
-				toCommand = new RenameToFtpCommand( newFilename );
+				fromCommand = new RenameFromFtpCommand( this.LocalToServer( currentFilename ) );
+				toCommand = new RenameToFtpCommand( this.LocalToServer( newFilename ) );
 
 				return this.BeginRenameFile( commandChannel, fromCommand, toCommand, callback, state );
 			}
@@ -3077,7 +3097,10 @@ namespace Xceed.Ftp
 			catch( Exception ex )
 			{
 				if( receiveSequence != null )
+				{
+					this.ResetState( receiveSequence.CommandChannel, FtpClientState.ReceivingFile );
 					receiveSequence.Dispose();
+				}
 
 				flowcontrolResult.Complete( ex, null );
 			}
@@ -3107,9 +3130,9 @@ namespace Xceed.Ftp
 				BaseStoreFileFtpCommand storeCommand;
 
 				if( !append ) // Replacing file
-					storeCommand = new StoreFileFtpCommand( remoteFilename );
+					storeCommand = new StoreFileFtpCommand( this.LocalToServer( remoteFilename ) );
 				else // Appending data to file
-					storeCommand = new AppendFileFtpCommand( remoteFilename );
+					storeCommand = new AppendFileFtpCommand( this.LocalToServer( remoteFilename ) );
 
 				sendSequence = new SendFileFtpCommandSequence( typeCommand, dataCommand, null, storeCommand );
 
@@ -3201,7 +3224,10 @@ namespace Xceed.Ftp
 			catch( Exception ex )
 			{
 				if( sendSequence != null )
+				{
+					this.ResetState( sendSequence.CommandChannel, FtpClientState.SendingFile );
 					sendSequence.Dispose();
+				}
 
 				flowcontrolResult.Complete( ex, null );
 			}
