@@ -172,10 +172,10 @@ namespace Xceed.Ftp {
                     throw new FtpIOException("An IO error occurred while receiving an HTTP proxy reply.");
                 }
                 byte[] newBuffer = null;
+                string line;
+                // One character a byte, so the bytes after the reply come back as they came.
+                System.Text.Encoding byteEncoding = System.Text.Encoding.GetEncoding(28591);
                 if ((state.Reply == null) || (state.Reply.Type == HttpReplyType.Incomplete)) {
-                    string line;
-                    // One character a byte, so the bytes after the reply come back as they came.
-                    System.Text.Encoding byteEncoding = System.Text.Encoding.GetEncoding(28591);
                     state.AsyncReceiveState.AddBuffer(count, byteEncoding);
                     while ((line = state.AsyncReceiveState.ReadLine()) != null) {
                         state.CommandChannel.Engine.Tracing.WriteLine("<< " + line);
@@ -207,15 +207,46 @@ namespace Xceed.Ftp {
                 }
                 int readCount = 0;
                 do {
-                    readCount = state.Reply.Content == null ? 0 : state.Reply.Content.Length;
+                    readCount = ((state.Reply == null) || (state.Reply.Content == null)) ? 0 : state.Reply.Content.Length;
                     int length = state.AsyncReceiveState.Buffer.Length;
                     if ((state.Reply != null) && (state.Reply.Type != HttpReplyType.Incomplete)) {
-                        length = state.Reply.ContentLength - readCount;
+                        length = System.Math.Min(state.Reply.ContentLength - readCount, length);
                     }
                     if (length == 0) {
                         break;
                     }
-                    state.SocketStream.Read(state.AsyncReceiveState.Buffer, 0, length);
+                    count = state.SocketStream.Read(state.AsyncReceiveState.Buffer, 0, length);
+                    if (count == 0) {
+                        throw new FtpIOException("An IO error occurred while receiving an HTTP proxy reply.");
+                    }
+                    if ((state.Reply == null) || (state.Reply.Type == HttpReplyType.Incomplete)) {
+                        state.AsyncReceiveState.AddBuffer(count, byteEncoding);
+                        while ((line = state.AsyncReceiveState.ReadLine()) != null) {
+                            state.CommandChannel.Engine.Tracing.WriteLine("<< " + line);
+                            if (state.Reply == null) {
+                                state.Reply = new HttpReply();
+                            }
+                            state.Reply.AddLine(line);
+                            if (state.Reply.Type != HttpReplyType.Incomplete) {
+                                newBuffer = state.AsyncReceiveState.GetRemainingBuffer(byteEncoding);
+                                if ((newBuffer != null) && (newBuffer.Length > 0) && (state.Reply.ContentLength > 0)) {
+                                    int contentLength = System.Math.Min(newBuffer.Length, state.Reply.ContentLength);
+                                    state.Reply.AddContent(newBuffer, 0, contentLength);
+                                    if (contentLength < newBuffer.Length) {
+                                        byte[] origin = newBuffer;
+                                        newBuffer = new byte[origin.Length - contentLength];
+                                        System.Buffer.BlockCopy(origin, contentLength, newBuffer, 0, newBuffer.Length);
+                                    } else {
+                                        newBuffer = null;
+                                    }
+                                }
+                                break;
+                            }
+                        }
+                    } else {
+                        state.Reply.AddContent(state.AsyncReceiveState.Buffer, 0, count);
+                        readCount += count;
+                    }
                 } while ((state.Reply == null) || (state.Reply.Type == HttpReplyType.Incomplete) || (readCount < state.Reply.ContentLength));
                 if (state.Reply.Type == HttpReplyType.Success) {
                     return newBuffer;
