@@ -58,7 +58,7 @@ namespace Xceed.Ftp.Engine
       if( m_sendTelnetInterruptSignal )
       {
         commandChannel.SendBytes( new byte[] { 0xFF, 0xF4 } );
-        commandChannel.SendBytes( new byte[] { 0xF2 } );
+        commandChannel.SendBytes( new byte[] { 0xFF, 0xF2 } );
       }
 
       base.SendCommand( commandChannel );
