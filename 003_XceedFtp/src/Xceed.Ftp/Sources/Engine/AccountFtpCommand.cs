@@ -15,7 +15,7 @@ namespace Xceed.Ftp.Engine
       m_accountName = accountName;
     }
 
-    public AccountFtpCommand() : this( string.Empty )
+    public AccountFtpCommand()
     {
     }
 
