@@ -33,7 +33,11 @@ namespace Xceed.Utils.Threading
         WaitHandle disposedCheck = base.AsyncWaitHandle;
 
         if( m_event == null )
+        {
           m_event = new ManualResetEvent( m_completed );
+          if( m_completed )
+            m_event.Set();
+        }
 
         return m_event;
       }
