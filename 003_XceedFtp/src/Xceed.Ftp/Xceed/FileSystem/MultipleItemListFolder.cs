@@ -371,7 +371,6 @@ namespace Xceed.FileSystem
         if( pair != null )
         {
           firstItemPair = pair;
-          pair = session.GetNextItemPair( true );
           ListMoveToCore( session, pair, replaceExistingFiles );
         }
       } while( pair != null );
