@@ -68,13 +68,15 @@ namespace Xceed.Ftp.Engine
     {
       add
       {
-        m_retrieveCommand.Progression += new ProgressionEventHandler( this.OnProgression );
+        if( m_fileTransferStatusStorage == null && value != null )
+          m_retrieveCommand.Progression += new ProgressionEventHandler( this.OnProgression );
         m_fileTransferStatusStorage += value;
       }
       remove
       {
         m_fileTransferStatusStorage -= value;
-        m_retrieveCommand.Progression -= new ProgressionEventHandler( this.OnProgression );
+        if( m_fileTransferStatusStorage == null )
+          m_retrieveCommand.Progression -= new ProgressionEventHandler( this.OnProgression );
       }
     }
 

@@ -66,13 +66,15 @@ namespace Xceed.Ftp.Engine
     {
       add
       {
-        m_storeCommand.Progression += new ProgressionEventHandler( this.OnProgression );
+        if( m_fileTransferStatusStorage == null && value != null )
+          m_storeCommand.Progression += new ProgressionEventHandler( this.OnProgression );
         m_fileTransferStatusStorage += value;
       }
       remove
       {
         m_fileTransferStatusStorage -= value;
-        m_storeCommand.Progression -= new ProgressionEventHandler( this.OnProgression );
+        if( m_fileTransferStatusStorage == null )
+          m_storeCommand.Progression -= new ProgressionEventHandler( this.OnProgression );
       }
     }
 
