@@ -135,7 +135,7 @@ namespace Xceed.Ftp.Engine
       {
         matchRemoteFiles.ChangingFolder += new ChangingFolderEventHandler( this.OnChangingFolder );
         matchRemoteFiles.RemoteFileMatched += new RemoteFileMatchedEventHandler( this.OnRemoteFileMatched );
-        matchRemoteFiles.MultipleFileTransferError += ( MultipleFileTransferErrorEventHandler )m_multipleFileTransferErrorStorage.Clone();
+        matchRemoteFiles.MultipleFileTransferError += m_multipleFileTransferErrorStorage;
       }
 
       return true;
@@ -200,7 +200,7 @@ namespace Xceed.Ftp.Engine
       {
         matchRemoteFiles.ChangingFolder -= new ChangingFolderEventHandler( this.OnChangingFolder );
         matchRemoteFiles.RemoteFileMatched -= new RemoteFileMatchedEventHandler( this.OnRemoteFileMatched );
-        matchRemoteFiles.MultipleFileTransferError -= ( MultipleFileTransferErrorEventHandler )m_multipleFileTransferErrorStorage.Clone();
+        matchRemoteFiles.MultipleFileTransferError -= m_multipleFileTransferErrorStorage;
       }
     }
 
