@@ -88,7 +88,7 @@ namespace Xceed.Ftp.Engine
       try
       {
         // Will throw an FtpException *******
-        m_proxy.Handshake(this.CommandChannel, this.CommandChannel.CommandChannelStream,
+        remainingBuffer = m_proxy.Handshake(this.CommandChannel, this.CommandChannel.CommandChannelStream,
           this.HostName, this.Port);
 
         // Set the proxy only once the handshake has been done.
@@ -105,22 +105,30 @@ namespace Xceed.Ftp.Engine
 
         if (ftpAsyncResult != null)
           ftpAsyncResult.Complete(e, null);
+        else
+          throw;
       }
       catch (SocketException e)
       {
         this.OnCompleting(false);
 
+        FtpIOException ioException = new FtpIOException("An I/O error occurred while connecting to remote FTP server.", e);
+
         if (ftpAsyncResult != null)
-          ftpAsyncResult.Complete(
-            new FtpIOException("An I/O error occurred while connecting to remote FTP server.", e), null);
+          ftpAsyncResult.Complete(ioException, null);
+        else
+          throw ioException;
       }
       catch (Exception e)
       {
         this.OnCompleting(false);
 
+        FtpInternalException internalException = new FtpInternalException("An unexpected error occurred while connecting to remote FTP server.", e);
+
         if (ftpAsyncResult != null)
-          ftpAsyncResult.Complete(
-            new FtpInternalException("An unexpected error occurred while connecting to remote FTP server.", e), null);
+          ftpAsyncResult.Complete(internalException, null);
+        else
+          throw internalException;
       }
     }
   }
