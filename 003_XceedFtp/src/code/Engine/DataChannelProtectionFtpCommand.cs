@@ -16,11 +16,20 @@ namespace Xceed.Ftp.Engine
       if (!Enum.IsDefined(typeof(DataChannelProtection), protection))
         throw new ArgumentException("Invalid enumeration value.", "protection");
 
-      if (!Enum.IsDefined(typeof(SslProtocols), sslProtocol))
+      if (!IsValidSslProtocols(sslProtocol))
         throw new ArgumentException("Invalid enumeration value.", "sslProtocol");
 
       m_protection = protection;
       m_sslProtocols = sslProtocol;
+    }
+
+    //*******************************************************************
+    private static bool IsValidSslProtocols(SslProtocols value)
+    {
+      int all = 0;
+      foreach (SslProtocols defined in Enum.GetValues(typeof(SslProtocols)))
+        all |= (int)defined;
+      return ((int)value & ~all) == 0;
     }
 
     //*******************************************************************
