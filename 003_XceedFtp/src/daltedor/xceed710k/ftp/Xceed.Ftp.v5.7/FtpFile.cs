@@ -519,6 +519,10 @@ namespace Xceed.Ftp
 
 					return itemInfo.Size;
 				}
+				catch ( ItemDoesNotExistException )
+				{
+					throw;
+				}
 				catch ( FtpIOException ex )
 				{
 					throw new FileSystemIOException( this, ex );
