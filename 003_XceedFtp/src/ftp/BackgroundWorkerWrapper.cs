@@ -150,6 +150,7 @@ namespace Xceed.Ftp
 			lock( m_lock )
 			{
 				m_arguments = parameters;
+				m_cancelled = false;
 
 				m_thread = new Thread( new ThreadStart( this.DoWorkThreadStart ) );
 				m_thread.Name = this.ThreadName;
