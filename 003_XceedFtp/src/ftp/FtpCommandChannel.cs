@@ -152,7 +152,8 @@ namespace Xceed.Ftp.Engine
                 } );
             }
 
-            sslStream.AuthenticateAsClient( CachedServerAddress.Address.ToString(),
+            sslStream.AuthenticateAsClient( String.IsNullOrEmpty( m_hostName ) ?
+              CachedServerAddress.Address.ToString() : m_hostName,
               clientCerts,
               CommandChannelSecurityProtocol,
               false );
@@ -399,6 +400,13 @@ namespace Xceed.Ftp.Engine
         {
           if( socket != null )
           {
+            lock( m_lock )
+            {
+              if( m_socket == socket )
+              {
+                m_socket = null;
+              }
+            }
             socket.Close();
             socket = null;
           }
@@ -412,8 +420,10 @@ namespace Xceed.Ftp.Engine
     public IAsyncResult BeginConnect( IPEndPoint localAddress, IPEndPoint remoteAddress,
         AsyncCallback callback, object state )
     {
+      FtpAsyncResult connectAsyncResult = new FtpAsyncResult( this, callback, state );
       lock( m_lock )
       {
+        m_asyncConnectResult = connectAsyncResult;
         m_asyncConnectBackgroundWorker = new BackgroundWorkerWrapper();
         m_asyncConnectBackgroundWorker.DoWork += AsyncConnectBackgroundWorker_DoWork;
         m_asyncConnectBackgroundWorker.RunWorkerCompleted +=
@@ -422,7 +432,7 @@ namespace Xceed.Ftp.Engine
             localAddress, remoteAddress ) );
       }
 
-      return new FtpAsyncResult( this, callback, state );
+      return connectAsyncResult;
     }
 
     public byte[] EndConnect( IAsyncResult asyncResult )
@@ -1026,6 +1036,11 @@ namespace Xceed.Ftp.Engine
         RunWorkerCompletedEventArgs e )
     {
       FtpAsyncResult ftpAsyncResult = null;
+      lock( m_lock )
+      {
+        ftpAsyncResult = m_asyncConnectResult;
+        m_asyncConnectResult = null;
+      }
       try
       {
         Exception error = e.Error;
@@ -1761,6 +1776,7 @@ namespace Xceed.Ftp.Engine
     private string m_hostName = String.Empty;
     private FtpReply m_incompleteReply = null;
     private BackgroundWorkerWrapper m_asyncConnectBackgroundWorker;
+    private FtpAsyncResult m_asyncConnectResult;
     private List<BaseFtpCommand> m_pendingCommands = new List<BaseFtpCommand>();
     private ReceiveReplyOperation m_receiveReplyOperation = null;
     private Queue<FtpReply> m_queuedReplies = null;
