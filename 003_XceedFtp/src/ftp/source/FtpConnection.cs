@@ -883,7 +883,7 @@ namespace Xceed.Ftp
 
       try
       {
-        if(m_serverAddress == null)
+        if(m_serverAddress == null || (m_authenticationMethod != AuthenticationMethod.None && m_implicitSsl))
         {
           if(m_authenticationMethod != AuthenticationMethod.None && m_implicitSsl)
           {
