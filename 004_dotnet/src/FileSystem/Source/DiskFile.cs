@@ -985,6 +985,8 @@ namespace Xceed.FileSystem
       if( ( lastAccessDateTime != null ) && ( lastAccessDateTime.Equals( nullDateTime ) == true ) )
         lastAccessDateTime = null;
 
+      m_info.Refresh();
+
       if( m_info.Exists )
       {
         try
