@@ -139,6 +139,7 @@ namespace Xceed.FileSystem
             // The file now has the fullname and name of the new file.
             m_fullName = newFile.FullName;
             m_name = newFile.Name;
+            this.RefreshSize();
           }
           catch( Exception e )
           {
