@@ -523,7 +523,7 @@ namespace Garbetra.SIS.ReglasNegocio.Model
         public static DataTable ConsultarCliente(string Nit)
         {
             string nombreSP;
-            nombreSP = "select * from RegistroCliente";
+            nombreSP = "select * from RegistroCliente where idTributario = @NIT";
             Dictionary<string, object> param = new Dictionary<string, object>();
             param.Add("@NIT", Nit);
             DataTable datos = AccesoSQL.EjecutarQuery(nombreSP, param);
