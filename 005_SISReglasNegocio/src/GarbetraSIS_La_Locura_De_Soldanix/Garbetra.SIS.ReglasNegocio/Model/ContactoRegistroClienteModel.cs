@@ -44,6 +44,7 @@ namespace Garbetra.SIS.ReglasNegocio.Model
                              select new ContactoRegistroClienteModel
                              {
                                  Eliminar = false,
+                                 IdContactoRegistroCliente = contactoRegistroCliente.IdContactoRegistroCliente,
                                  IdContacto = contactoRegistroCliente.IdContactoCliente,
                                  IdCliente = contactoRegistroCliente.IdRegistroCliente
                              }).FirstOrDefault();
