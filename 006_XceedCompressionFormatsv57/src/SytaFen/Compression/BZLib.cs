@@ -466,7 +466,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               }
 
               var retVal = handle_compress(ref strm);
-              if (retVal && (s.avail_in_expect > 0 || !isempty_RL(ref s) || (s.state_out_pos < s.numZ)))
+              if (s.avail_in_expect > 0 || !isempty_RL(ref s) || (s.state_out_pos < s.numZ))
               {
                 return BZLib.BZReturnValue.BZ_FLUSH_OK;
               }
