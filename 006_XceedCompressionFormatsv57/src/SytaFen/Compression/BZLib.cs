@@ -624,6 +624,11 @@ namespace Xceed.Compression.CompressionEngine.Managed
             unRLE_obuf_to_output_FAST(ref s);
           }
 
+          if (s.nblock_used > s.save_nblock + 1)
+          {
+            return BZLib.BZReturnValue.BZ_DATA_ERROR;
+          }
+
           if (s.nblock_used == s.save_nblock + 1 && s.state_out_len == 0)
           {
             CRCTable.BZ_FINALISE_CRC( ref s.calculatedBlockCRC );

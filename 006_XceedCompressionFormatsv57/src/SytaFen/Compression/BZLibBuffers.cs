@@ -227,7 +227,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
         }
 
         // can a new run be started?
-        if( s.nblock_used == s.save_nblock + 1 )
+        if( s.nblock_used >= s.save_nblock + 1 )
           return;
 
         s.state_out_len = 1;
