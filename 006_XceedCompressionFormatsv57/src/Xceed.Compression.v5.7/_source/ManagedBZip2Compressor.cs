@@ -200,7 +200,7 @@ namespace Xceed.Compression
 
             status = BZ2_bzCompress( ref m_bzstream, action );
 
-            if( m_bzstream.avail_out == 0 && m_bzstream.avail_in != 0 )
+            if( m_bzstream.avail_out == 0 && ( m_bzstream.avail_in != 0 || status == BZReturnValue.BZ_FLUSH_OK ) )
             {
               bufferLength += 64 * 1024;
 
