@@ -157,6 +157,15 @@ namespace Xceed.Compression
 
           while( status == BZReturnValue.BZ_OK || status == BZReturnValue.BZ_OUTBUFF_FULL )
           {
+            if( m_bzstream.total_out - lastTotalIn >= (ulong)bufferLength )
+            {
+              // The output buffer is full; make room before asking for more output
+              bufferLength += ( bufferLength < 268435456 ) ? bufferLength : 134217728;
+              byte[] incrementDecompressionBuffer = new byte[ bufferLength ];
+              m_decompressionBuffer.CopyTo( incrementDecompressionBuffer, 0 );
+              m_decompressionBuffer = incrementDecompressionBuffer;
+            }
+
             m_bzstream.next_out = m_decompressionBuffer;
             m_bzstream.next_out_index = (uint)( m_bzstream.total_out - lastTotalIn );
             m_bzstream.avail_out = (uint)bufferLength - (uint)( m_bzstream.total_out - lastTotalIn );
