@@ -113,6 +113,18 @@ namespace Tests.FileSystem
       Assert.False( Directory.Exists( Path.Combine( m_path, "target", "sub" ) ) );
     }
 
+    // The list folder that QuickFtp moves items through: every item of the list is moved.
+    [Fact]
+    public void ListOfItemsIsMovedWhole()
+    {
+      MultipleItemListFolder list = new MultipleItemListFolder( new List<FileSystemItem> { m_source.GetFile( "big.bin" ), m_source.GetFile( "small.txt" ), m_source.GetFile( "sub/inner.txt" ) }, false );
+
+      list.MoveFilesTo( m_target, true, true );
+
+      Assert.Equal( new[] { "big.bin", "inner.txt", "small.txt" }, m_target.GetFiles( false ).Select( file => file.Name ).OrderBy( name => name ).ToArray() );
+      Assert.Equal( new[] { "skip.log" }, Directory.GetFiles( Path.Combine( m_path, "source" ), "*", SearchOption.AllDirectories ).Select( Path.GetFileName ).ToArray() );
+    }
+
     [Fact]
     public void CopyOntoExistingItemWithoutReplaceIsRefused()
     {

@@ -34,6 +34,7 @@ namespace Tests.FileSystem
       Assert.Equal( new[] { "one.txt" }, m_folder.GetFiles( true ).Select( item => item.Name ) );
 
       file.Name = "two.txt";
+      Assert.Equal( 8, file.Size );
       Assert.False( m_folder.GetFile( @"sub/one.txt" ).Exists );
       Assert.Equal( "isolated", DiskItemTests.Read( m_folder.GetFile( @"sub/two.txt" ) ) );
 

@@ -68,11 +68,21 @@ namespace Tests.Ftp
     [Fact]
     public void ErrorsComeOutOfTheEndMethod()
     {
+      // Nothing to abort without a connection.
+      m_client.EndAbort( m_client.BeginAbort( null, null ) );
+
       m_client.EndConnect( m_client.BeginConnect( "127.0.0.1", m_server.Port, null, null ) );
 
       IAsyncResult login = m_client.BeginLogin( FtpServer.User, "wrong", null, null );
 
       Assert.ThrowsAny<FtpException>( () => m_client.EndLogin( login ) );
+      Assert.Equal( FtpClientState.Connected, m_client.State );
+
+      // A stream that can't be had leaves the client ready for the next command.
+      m_client.EndLogin( m_client.BeginLogin( FtpServer.User, FtpServer.Password, null, null ) );
+      Assert.ThrowsAny<FtpException>( () => m_client.EndGetDownloadStream( m_client.BeginGetDownloadStream( "missing.txt", null, null ) ) );
+      Assert.Equal( FtpClientState.Connected, m_client.State );
+      Assert.ThrowsAny<FtpException>( () => m_client.EndGetUploadStream( m_client.BeginGetUploadStream( "missing/new.txt", null, null ) ) );
       Assert.Equal( FtpClientState.Connected, m_client.State );
     }
   }

@@ -171,6 +171,7 @@ namespace Tests.FtpFileSystem
       Assert.Equal( 5, file.Size );
 
       Assert.Throws<ItemDoesNotExistException>( () => new FtpFile( m_connection, "/none.bin" ).OpenWrite( true ) );
+      Assert.Throws<ItemDoesNotExistException>( () => new FtpFile( m_connection, "/none.bin" ).Size );
     }
 
     [Fact]

@@ -73,7 +73,11 @@ namespace Tests.FtpSecure
         Assert.Equal( new[] { "down.bin" }, new FtpFolder( connection ).GetFiles( false ).Select( file => file.Name ).ToArray() );
         Assert.Equal( Data( 50000 ), ReadAll( new FtpFile( connection, "/down.bin" ) ) );
         using( Stream stream = new FtpFile( connection, "/up.bin" ).CreateWrite() )
+        {
+          // While this connection writes, a second one lists, under implicit TLS too.
+          Assert.Equal( 2, new FtpFolder( connection ).GetFiles( false ).Length );
           stream.Write( Data( 3000 ), 0, 3000 );
+        }
       }
 
       Assert.Equal( Data( 3000 ), File.ReadAllBytes( m_server.PathOf( "up.bin" ) ) );

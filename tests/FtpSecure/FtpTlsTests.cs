@@ -125,6 +125,10 @@ namespace Tests.FtpSecure
       m_client.ChangeDataChannelProtection( DataChannelProtection.Clear, SslProtocols.None );
       Assert.Equal( DataChannelProtection.Clear, m_client.DataChannelProtection );
       Assert.Equal( 2, m_client.GetFolderContents().Count );
+
+      // Several protocols may be allowed at once.
+      m_client.ChangeDataChannelProtection( DataChannelProtection.Private, SslProtocols.Tls11 | SslProtocols.Tls12 );
+      Assert.Equal( 2, m_client.GetFolderContents().Count );
     }
 
     // Connect with an AuthenticationMethod: TLS from the first byte, then PBSZ and PROT P.

@@ -194,6 +194,18 @@ namespace Tests.Zip
     }
 
     [Fact]
+    public void NewLastWriteTimeOfAnItemIsSaved()
+    {
+      string zipPath = m_folder.Path( "times.zip" );
+      Write( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "a.txt" ), "alpha" );
+      DateTime write = new DateTime( 2003, 4, 5, 6, 7, 8, DateTimeKind.Local );
+
+      this.Reopen( zipPath ).GetFile( "a.txt" ).LastWriteDateTime = write;
+
+      Assert.Equal( write, this.Reopen( zipPath ).GetFile( "a.txt" ).LastWriteDateTime );
+    }
+
+    [Fact]
     public void UnicodeTextEncodingSetsTheLanguageEncodingFlag()
     {
       string zipPath = m_folder.Path( "utf8.zip" );

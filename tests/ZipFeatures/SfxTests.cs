@@ -74,6 +74,7 @@ namespace Tests.ZipFeatures
       sfx.DialogStrings[ DialogStrings.Title ] = "Café setup";
       sfx.DefaultDestinationFolder = "C:\\Tools";
       sfx.ExistingFileBehavior = ExistingFileBehavior.OverwriteOlderOnly;
+      sfx.RegistryKeys.Add( "HKEY_CURRENT_USER\\Software\\Tools", "Data", new byte[] { 1, 0xAB } );
 
       string zipPath = this.ZipWithPrefix( sfx );
       m_folder.AssertToolsAccept( zipPath );
@@ -85,6 +86,7 @@ namespace Tests.ZipFeatures
       Assert.Equal( "Café setup", read.DialogStrings[ DialogStrings.Title ] );
       Assert.Equal( "C:\\Tools", read.DefaultDestinationFolder );
       Assert.Equal( ExistingFileBehavior.OverwriteOlderOnly, read.ExistingFileBehavior );
+      Assert.Equal( new byte[] { 1, 0xAB }, read.RegistryKeys[ 0 ].Value );
       Assert.Equal( new FileInfo( this.MakeStub() ).Length, read.SourceModuleSize );
     }
 

@@ -133,6 +133,11 @@ namespace Tests.ZipFeatures
       Assert.True( m_folder.Run( "zip", "-s 0 m.zip --out whole.zip", out output ) == 0, output );
       Assert.True( m_folder.Run( "unzip", "-t whole.zip", out output ) == 0, output );
 
+      // The ending header counts the central headers that lie on its own disk, the last.
+      byte[] last = File.ReadAllBytes( m_folder.Path( "m.zip" ) );
+      int onLastDisk = Enumerable.Range( 0, last.Length - 3 ).Count( i => last[ i ] == 0x50 && last[ i + 1 ] == 0x4B && last[ i + 2 ] == 1 && last[ i + 3 ] == 2 );
+      Assert.Equal( onLastDisk, BitConverter.ToUInt16( last, last.Length - 22 + 8 ) );
+
       ZipArchive.ClearCachedZipHandlers();
       ZipArchive again = new ZipArchive( new DiskFile( m_folder.Path( "m.zip" ) ) );
       again.CopyFilesTo( new DiskFolder( m_folder.Path( "back" ) ), true, true );
