@@ -358,7 +358,7 @@ namespace Xceed.FileSystem
       bool replaceExistingFiles )
     {
       ItemPair pair;
-      ItemPair firstItemPair = null;
+      ItemPair lastItemPair = null;
 
       do
       {
@@ -370,13 +370,13 @@ namespace Xceed.FileSystem
         pair = session.GetNextItemPair( true );
         if( pair != null )
         {
-          firstItemPair = pair;
+          lastItemPair = pair;
           ListMoveToCore( session, pair, replaceExistingFiles );
         }
       } while( pair != null );
 
-      if( firstItemPair != null )
-        return firstItemPair.target;
+      if( lastItemPair != null )
+        return lastItemPair.target;
       else
         throw new FileSystemInternalException( "The lastItemPair is null in ListMoveTo" );
     }
