@@ -167,44 +167,11 @@ namespace Xceed.Ftp {
             try {
                 state.SocketStream.Write(buffer, 0, buffer.Length);
                 state.AsyncReceiveState = new HttpProxyClient.AsyncReceiveState();
-                int count = state.SocketStream.Read(state.AsyncReceiveState.Buffer, 0, state.AsyncReceiveState.Buffer.Length);
-                if (count == 0) {
-                    throw new FtpIOException("An IO error occurred while receiving an HTTP proxy reply.");
-                }
+                int count;
                 byte[] newBuffer = null;
                 string line;
                 // One character a byte, so the bytes after the reply come back as they came.
                 System.Text.Encoding byteEncoding = System.Text.Encoding.GetEncoding(28591);
-                if ((state.Reply == null) || (state.Reply.Type == HttpReplyType.Incomplete)) {
-                    state.AsyncReceiveState.AddBuffer(count, byteEncoding);
-                    while ((line = state.AsyncReceiveState.ReadLine()) != null) {
-                        state.CommandChannel.Engine.Tracing.WriteLine("<< " + line);
-                        if (state.Reply == null) {
-                            state.Reply = new HttpReply();
-                        }
-                        state.Reply.AddLine(line);
-                        if (state.Reply.Type != HttpReplyType.Incomplete) {
-                            newBuffer = state.AsyncReceiveState.GetRemainingBuffer(byteEncoding);
-                            if ((newBuffer != null) && (newBuffer.Length > 0) && (state.Reply.ContentLength > 0)) {
-                                int length = newBuffer.Length;
-                                if (length > state.Reply.ContentLength) {
-                                    length = state.Reply.ContentLength;
-                                }
-                                state.Reply.AddContent(newBuffer, 0, length);
-                                if (length < newBuffer.Length) {
-                                    byte[] origin = newBuffer;
-                                    newBuffer = new byte[origin.Length - length];
-                                    System.Buffer.BlockCopy(origin, length, newBuffer, 0, newBuffer.Length);
-                                } else {
-                                    newBuffer = null;
-                                }
-                            }
-                            break;
-                        }
-                    }
-                } else {
-                    state.Reply.AddContent(state.AsyncReceiveState.Buffer, 0, count);
-                }
                 int readCount = 0;
                 do {
                     readCount = ((state.Reply == null) || (state.Reply.Content == null)) ? 0 : state.Reply.Content.Length;
