@@ -42,15 +42,16 @@ namespace Tests.ZipFeatures
     [InlineData( EncryptionMethod.WinZipAes, 256 )]
     public void ZipAndUnzipWithPassword( EncryptionMethod method, int strength )
     {
-      string zipPath = this.ZipSource( method, strength, "s3cret" );
+      // A password with a letter beyond ASCII gives the same key as 7-Zip's.
+      string zipPath = this.ZipSource( method, strength, "s3crét" );
 
       string output;
-      Assert.True( m_folder.Run( "7z", "t -ps3cret \"" + zipPath + "\"", out output ) == 0, output );
+      Assert.True( m_folder.Run( "7z", "t -ps3crét \"" + zipPath + "\"", out output ) == 0, output );
       if( method == EncryptionMethod.WinZipAes )
         Assert.Contains( "AES-" + strength, RunSlt( zipPath ) );
 
       ZipArchive zip = new ZipArchive( new DiskFile( zipPath ) );
-      zip.DefaultDecryptionPassword = "s3cret";
+      zip.DefaultDecryptionPassword = "s3crét";
       Assert.Equal( m_folder.Read( "src/big.txt" ), ReadText( zip.GetFile( "big.txt" ) ) );
       Assert.Equal( "charlie", ReadText( zip.GetFile( "sub/c.txt" ) ) );
     }
@@ -58,7 +59,7 @@ namespace Tests.ZipFeatures
     private string RunSlt( string zipPath )
     {
       string output;
-      m_folder.Run( "7z", "l -slt -ps3cret \"" + zipPath + "\"", out output );
+      m_folder.Run( "7z", "l -slt -ps3crét \"" + zipPath + "\"", out output );
       return output;
     }
 

@@ -104,8 +104,8 @@ namespace Xceed.Utils.Streams
 
     private void InitializeKeys()
     {
-      Encoding ASCII = Encoding.ASCII;
-      byte[] passwordBytes = ASCII.GetBytes( m_zcrypt.Password );
+      Encoding encoding = Encoding.UTF8;
+      byte[] passwordBytes = encoding.GetBytes( m_zcrypt.Password );
 
       m_zcrypt.Keys = new uint[ 3 ];
       m_zcrypt.Keys[ 0 ] = 0x12345678;
