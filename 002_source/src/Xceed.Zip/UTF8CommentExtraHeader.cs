@@ -108,7 +108,7 @@ namespace Xceed.Zip
 			{
 				writer.Write(commentBytes, 0, commentLength);
 			}
-			return dataSize;
+			return (short)(dataSize + 4);
 		}
 	}
 }
