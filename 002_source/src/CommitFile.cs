@@ -17,7 +17,7 @@ namespace Xceed.Utils.Storage {
 			}
 
 			m_matchingFile = matchingFile;
-			m_alternateWorkingFolder = alternateWorkingFolder;
+			m_alternateWorkingFolder = ( alternateWorkingFolder != null ) ? alternateWorkingFolder : StorageHandler.DefaultTempFolder;
 
 			this.SetBatchUpdateable( matchingFile );
 		}
